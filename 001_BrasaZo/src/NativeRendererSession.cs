@@ -1,0 +1,610 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BrasaZo;
+
+internal sealed partial class NativeRendererSession : IDisposable, INativeChartRenderer
+{
+    private static readonly object LoadSync = new object();
+    private static readonly IComparer<SealedTradeCandidate> SealedTradeTopOrder = new SealedTradeTopComparer();
+    private static readonly IComparer<SealedTradeCandidate> SealedTradeTimeOrder = new SealedTradeTimeComparer();
+    private static readonly IComparer<HeatmapSurfaceAuthorityEntry> HeatmapSurfaceAuthorityOrder = new HeatmapSurfaceAuthorityEntryComparer();
+    private static readonly IComparer<HeatmapExtrusionSortEntry> HeatmapExtrusionSortOrder = new HeatmapExtrusionSortEntryComparer();
+
+    private readonly NativeInterop.T3dxRect[] rects = new NativeInterop.T3dxRect[4096];
+    private readonly NativeInterop.T3dxLineVertex[] box = new NativeInterop.T3dxLineVertex[5], lead = new NativeInterop.T3dxLineVertex[2];
+    private NativeInterop.T3dxHeatmapTileRegionCommand[] heatCommands = new NativeInterop.T3dxHeatmapTileRegionCommand[16];
+    private NativeInterop.T3dxHeatmapTileQuadCommand[] heatQuadCommands = new NativeInterop.T3dxHeatmapTileQuadCommand[16];
+    private int[] heatmapDrawOrder = new int[16];
+    private NativeInterop.T3dxSolidQuad[] solidQuads = new NativeInterop.T3dxSolidQuad[4096];
+    private NativeInterop.T3dxBboSeriesDrawDesc[] bboSeriesDescs = new NativeInterop.T3dxBboSeriesDrawDesc[64];
+    private NativeInterop.T3dxBboSeriesRun[] bboRunScratch = new NativeInterop.T3dxBboSeriesRun[2048];
+    private long[] tradeVolumeBucketTotalScratch = new long[512], tradeVolumeBucketBuyScratch = new long[512], tradeVolumeBucketSellScratch = new long[512];
+    private NativeInterop.T3dxTradeBubbleInstance[] sealedTradeBubbles = new NativeInterop.T3dxTradeBubbleInstance[4096];
+    private TradeMarkerMeta[] sealedTradeMeta = new TradeMarkerMeta[4096];
+    private readonly TradeMarkerHitIndex tradeMarkerHitIndex = new();
+    private readonly ProjectedHeatmapHitIndex heatmapBlockHitIndex = new();
+    private NativeRendererSession.TradeMarkerModel[] tradeMarkerModels = new NativeRendererSession.TradeMarkerModel[4096];
+    private void AddTradeMarkerHitTarget(NativeRendererSession.TradeMarkerModel model, float markerBottomZ)
+    {
+        // Without a frame evaluation there is no projection, so nothing is recorded or indexed.
+        if (activeFrameEvaluation == null)
+        {
+            return;
+        }
+        // A marker whose body does not project to usable screen geometry gets no hit target and no
+        // inspection record. This keeps hover inspection in line with what can be hit.
+        if (!SceneHitTest.TryTradeMarkerBodyHitGeometry(activeFrameEvaluation, model.X, model.Y, markerBottomZ, model.RadiusX, model.RadiusY, model.Height,
+            out ProjectedTradeHitGeometry geometry))
+        {
+            return;
+        }
+        // The inspection record is added before the hit entry, and only for markers that passed
+        // the projection test above.
+        AddTradeMarkerInspectionRecord(model);
+        tradeMarkerHitIndex.AddProjected(
+            model.Instrument,
+            model.MarkerId,
+            model.Key,
+            model.TimeMs,
+            model.PriceTicks,
+            geometry.CenterX,
+            geometry.CenterY,
+            geometry.BaseX,
+            geometry.BaseY,
+            geometry.TopX,
+            geometry.TopY,
+            geometry.BodyRadiusPx,
+            geometry.Depth,
+            model.X,
+            model.Y,
+            model.Volume,
+            model.BuyVolume,
+            model.SellVolume,
+            model.NeutralVolume,
+            model.PrintCount,
+            model.Kind,
+            activeFrameEvaluation.TradeMarker.Shape,
+            model.BidPercent,
+            model.AskPercent,
+            0f,
+            3,
+            model.BookDepthAvailable);
+    }
+
+    private void AddTradeMarkerInspectionRecord(TradeMarkerMeta meta, string sourceKind)
+    {
+        if (activeTradeMarkerInspectionRecords == null || activeFrameEvaluation == null)
+        {
+            return;
+        }
+        TradeMarkerResolvedSettings settings = activeFrameEvaluation.TradeMarker;
+        settings.ResolveBookImbalance(meta.BookImbalance, out float imbalance, out float signedImbalance, out bool bookDepthAvailable);
+        activeTradeMarkerInspectionRecords.Add(TradeMarkerInspectionRecord.FromMeta(
+            meta,
+            sourceKind,
+            settings.Shape,
+            activeFrameEvaluation.ProjectedSceneEnabled,
+            imbalance,
+            signedImbalance,
+            bookDepthAvailable));
+    }
+
+    private void AddTradeMarkerInspectionRecord(NativeRendererSession.TradeMarkerModel model)
+    {
+        if (activeTradeMarkerInspectionRecords == null || activeFrameEvaluation == null)
+        {
+            return;
+        }
+        // A marker merged from more than one group is reported as "consolidated", whatever its own
+        // source kind says.
+        string sourceKind = model.ConsolidatedGroupCount > 1 ? "consolidated" : model.SourceKind;
+        // A start or end time of zero or below counts as absent. Start falls back to the marker
+        // time and end falls back to start. The end is then clamped so the range is never
+        // reversed; for example, start 500 with end 400 becomes 500 to 500.
+        long startMs = model.StartTimeMs > 0 ? model.StartTimeMs : model.TimeMs;
+        long endMs = model.EndTimeMs > 0 ? model.EndTimeMs : startMs;
+        if (endMs < startMs)
+        {
+            endMs = startMs;
+        }
+        // Exact constituent times are reported only when both raw times were positive, not when
+        // they came from the fallbacks above. The count fields are floored at 1, so a single trade
+        // reports one level, one slice and one group.
+        activeTradeMarkerInspectionRecords.Add(new TradeMarkerInspectionRecord
+        {
+            Instrument = model.Instrument ?? string.Empty,
+            MarkerId = model.MarkerId,
+            LegacyKey = model.Key,
+            TimeMs = model.TimeMs,
+            PriceTicks = model.PriceTicks,
+            Volume = model.Volume,
+            BuyVolume = model.BuyVolume,
+            SellVolume = model.SellVolume,
+            NeutralVolume = model.NeutralVolume,
+            DeltaVolume = model.BuyVolume - model.SellVolume,
+            PrintCount = model.PrintCount,
+            Kind = model.Kind,
+            StartTimeMs = startMs,
+            EndTimeMs = endMs,
+            ExactConstituentTimesAvailable = model.StartTimeMs > 0 && model.EndTimeMs > 0,
+            LargestTradeVolume = model.LargestTradeVolume > 0 ? model.LargestTradeVolume : model.Volume,
+            LargestTradeSide = model.LargestTradeSide,
+            LargestTradeTimeMs = model.LargestTradeTimeMs > 0 ? model.LargestTradeTimeMs : model.TimeMs,
+            LargestTradePriceTicks = model.LargestTradePriceTicks > 0 ? model.LargestTradePriceTicks : model.PriceTicks,
+            NativePriceLevelCount = Math.Max(1, model.NativePriceLevelCount),
+            TimeSliceCount = Math.Max(1, model.TimeSliceCount),
+            ConsolidatedGroupCount = Math.Max(1, model.ConsolidatedGroupCount),
+            VelocityPerSecond = (int)Math.Round(model.VelocityPerSecond),
+            AggregationWindowMs = model.AggregationWindowMs,
+            MarkerShape = activeFrameEvaluation.TradeMarker.Shape,
+            ProjectedScene = activeFrameEvaluation.ProjectedSceneEnabled,
+            BookDepthAvailable = model.BookDepthAvailable,
+            BookBidPercent = model.BidPercent,
+            BookAskPercent = model.AskPercent,
+            SourceKind = sourceKind ?? string.Empty,
+        });
+    }
+
+    /// <summary>
+    /// Returns 1 when buy volume is larger, 2 when sell volume is larger, and 0 when they are
+    /// equal. Two zero volumes therefore count as neutral.
+    /// </summary>
+    private static int TradeKind(int buyVolume, int sellVolume) => buyVolume > sellVolume ? 1 : sellVolume > buyVolume ? 2 : 0;
+
+    private static void AddBookImbalance(ref TradeBookImbalanceWeights target, TradeBookImbalanceWeights source)
+    {
+        // The weights at each depth level are added separately, so merged markers keep an
+        // imbalance that is summed per level.
+        target.Bid1 += source.Bid1;
+        target.Ask1 += source.Ask1;
+        target.Bid3 += source.Bid3;
+        target.Ask3 += source.Ask3;
+        target.Bid5 += source.Bid5;
+        target.Ask5 += source.Ask5;
+        target.Bid10 += source.Bid10;
+        target.Ask10 += source.Ask10;
+    }
+
+    /// <summary>
+    /// Averages each 8-bit channel of two packed RGBA values on its own. Shifting before masking
+    /// keeps channels from carrying into each other. Each average rounds down, for example
+    /// (255+0)/2 gives 127.
+    /// </summary>
+    private static uint BlendRgba(uint a, uint b) { uint r = ((a >> 24 & 255) + (b >> 24 & 255)) / 2, g = ((a >> 16 & 255) + (b >> 16 & 255)) / 2, c = ((a >> 8 & 255) + (b >> 8 & 255)) / 2, al = ((a & 255) + (b & 255)) / 2; return r << 24 | g << 16 | c << 8 | al; }
+
+    private readonly struct TradeMarkerHeatmapAnchor
+    {
+        internal readonly bool IsAnchored;
+        internal readonly ulong TileKey;
+        internal readonly int RowIndex;
+        internal readonly int SourceColumn0;
+        internal readonly int SourceColumn1Exclusive;
+        internal readonly float X;
+        internal readonly float Y;
+        internal readonly float BaseZ;
+        internal readonly int PriceTicks;
+        internal readonly float BlockWidth;
+        internal readonly float BlockHeight;
+
+        internal TradeMarkerHeatmapAnchor(
+            bool isAnchored,
+            ulong tileKey,
+            int rowIndex,
+            int sourceColumn0,
+            int sourceColumn1Exclusive,
+            float x,
+            float y,
+            float baseZ,
+            int priceTicks,
+            float blockWidth,
+            float blockHeight)
+        {
+            IsAnchored = isAnchored;
+            TileKey = tileKey;
+            RowIndex = rowIndex;
+            SourceColumn0 = sourceColumn0;
+            SourceColumn1Exclusive = sourceColumn1Exclusive;
+            X = x;
+            Y = y;
+            BaseZ = baseZ;
+            PriceTicks = priceTicks;
+            BlockWidth = blockWidth;
+            BlockHeight = blockHeight;
+        }
+
+        /// <summary>
+        /// An unanchored marker keeps its row and price, but every geometric field and the tile key
+        /// are zero. Callers must check IsAnchored before using X, Y, BaseZ or the block size.
+        /// </summary>
+        internal static NativeRendererSession.TradeMarkerHeatmapAnchor Unanchored(int rowIndex, int priceTicks)
+        {
+            return new NativeRendererSession.TradeMarkerHeatmapAnchor(false, 0UL, rowIndex, 0, 0, 0f, 0f, 0f, priceTicks, 0f, 0f);
+        }
+    }
+
+    private NativeRendererSession.HeatmapSurfaceAuthorityEntry[] heatmapSurfaceAuthorityEntries = new NativeRendererSession.HeatmapSurfaceAuthorityEntry[4096];
+    private NativeRendererSession.HeatmapExtrusionSortEntry[] heatmapExtrusionSortEntries = new NativeRendererSession.HeatmapExtrusionSortEntry[4096];
+    private int[] heatmapSurfaceAuthorityRowStart = Array.Empty<int>(), heatmapSurfaceAuthorityRowEnd = Array.Empty<int>();
+    private NativeRendererSession.HeatmapExtrusionRegion[] heatmapExtrusionRegions = new NativeRendererSession.HeatmapExtrusionRegion[64];
+    private long[] archiveRolloverIntervalStarts = new long[16];
+    private long[] archiveRolloverIntervalEnds = new long[16];
+    private readonly TradeMarkerMeta[] archiveRolloverFrozenOpenTradePredecessorMeta = new TradeMarkerMeta[4096];
+    private readonly TradeBubbleFrame archiveRolloverTradePredecessorFrame = new();
+    /// <summary>
+    /// The -1 values are set before the first frame so the first comparison always differs and the
+    /// state is applied.
+    /// </summary>
+    private int lastSampler = -1;
+    private int lastSmooth = -1;
+    private int lastAntiAliasingMode = -1;
+    private readonly Dictionary<HeatmapDeltaVfxKey, HeatmapDeltaVfxTracked> heatmapDeltaVfxTracked = new Dictionary<HeatmapDeltaVfxKey, HeatmapDeltaVfxTracked>(4096);
+    private readonly List<HeatmapDeltaVfxKey> heatmapDeltaVfxPruneKeys = new List<HeatmapDeltaVfxKey>(1024);
+    private HeatmapDeltaVfxLabel[] heatmapDeltaVfxLabels = new HeatmapDeltaVfxLabel[512];
+    private NativeInterop.T3dxProjectedBboInstance[] heatmapDeltaArrowInstances = new NativeInterop.T3dxProjectedBboInstance[512];
+
+    private int[] bboRetainScratch = new int[128];
+
+    private sealed class SealedTradeTopComparer : IComparer<SealedTradeCandidate>
+    {
+        public int Compare(SealedTradeCandidate a, SealedTradeCandidate b)
+        {
+            // Sorts by volume from largest to smallest, then by earlier time, then by lower price.
+            // The time and price tiebreaks make the order deterministic when volumes are equal.
+            int c = b.Volume.CompareTo(a.Volume);
+            if (c != 0) return c;
+            c = a.TimeMs.CompareTo(b.TimeMs);
+            if (c != 0) return c;
+            return a.PriceTicks.CompareTo(b.PriceTicks);
+        }
+    }
+
+    private sealed class SealedTradeTimeComparer : IComparer<SealedTradeCandidate>
+    {
+        public int Compare(SealedTradeCandidate a, SealedTradeCandidate b)
+        {
+            // Sorts by time, with price as the tiebreak, for candidates that share a timestamp.
+            int c = a.TimeMs.CompareTo(b.TimeMs);
+            return c != 0 ? c : a.PriceTicks.CompareTo(b.PriceTicks);
+        }
+    }
+
+    private sealed class HeatmapSurfaceAuthorityEntryComparer : IComparer<NativeRendererSession.HeatmapSurfaceAuthorityEntry>
+    {
+        public int Compare(NativeRendererSession.HeatmapSurfaceAuthorityEntry a, NativeRendererSession.HeatmapSurfaceAuthorityEntry b)
+        {
+            // Sorts entries by row, then by x span, then by tile, then by raw depth, so entries on
+            // the same row sit next to each other in ascending x order.
+            int c = a.RowIndex.CompareTo(b.RowIndex); if (c != 0) return c;
+            c = a.X0.CompareTo(b.X0); if (c != 0) return c;
+            c = a.X1.CompareTo(b.X1); if (c != 0) return c;
+            c = a.TileKey.CompareTo(b.TileKey); if (c != 0) return c;
+            return a.RawDepth.CompareTo(b.RawDepth);
+        }
+    }
+
+    private sealed class HeatmapExtrusionSortEntryComparer : IComparer<NativeRendererSession.HeatmapExtrusionSortEntry>
+    {
+        public int Compare(NativeRendererSession.HeatmapExtrusionSortEntry a, NativeRendererSession.HeatmapExtrusionSortEntry b)
+        {
+            int c = a.DepthKey.CompareTo(b.DepthKey); if (c != 0) return c;
+            NativeInterop.T3dxHeatmapExtrusionInstance ia = a.Instance, ib = b.Instance;
+            c = ia.tileKey.CompareTo(ib.tileKey); if (c != 0) return c;
+            c = ia.rowIndex.CompareTo(ib.rowIndex); if (c != 0) return c;
+            c = ia.sourceColumn0.CompareTo(ib.sourceColumn0); if (c != 0) return c;
+            // Only the low 28 bits of sourceColumn1Exclusive are compared; the upper four bits are
+            // masked off so they cannot change the sort order. After depth, the tile, row and
+            // column fields keep ties in a stable order from frame to frame.
+            uint ca = ia.sourceColumn1Exclusive & 0x0FFFFFFFu;
+            uint cb = ib.sourceColumn1Exclusive & 0x0FFFFFFFu;
+            return ca.CompareTo(cb);
+        }
+    }
+    private NativeRendererSession.TradeMarkerModel[] tradeMarkerConsolidatedModels = new NativeRendererSession.TradeMarkerModel[4096];
+    private int[] tradeMarkerCollisionParent = new int[4096];
+    private int[] tradeMarkerCollisionRank = new int[4096];
+    private int[] tradeMarkerCollisionGroupIndex = new int[4096];
+    private float[] tradeMarkerCollisionHalfExtent = new float[4096];
+    private readonly Dictionary<long, List<int>> tradeMarkerCollisionCells = new Dictionary<long, List<int>>(1024);
+    private NativeRendererSession.TradeMarkerMergeGroup[] tradeMarkerMergeGroups = new NativeRendererSession.TradeMarkerMergeGroup[4096];
+    private NativeInterop.T3dxHeatmapBlockMeshVertex[] projectedBlockMeshVertices = new NativeInterop.T3dxHeatmapBlockMeshVertex[65536];
+    private NativeInterop.T3dxProjectedBboInstance[] projectedBboInstances = new NativeInterop.T3dxProjectedBboInstance[4096];
+    private NativeInterop.T3dxHeatmapExtrusionInstance[] heatmapExtrusionInstances = new NativeInterop.T3dxHeatmapExtrusionInstance[4096];
+    private NativeInterop.T3dxHeatmapExtrusionInstance[] heatmapExtrusionCachedInstances = new NativeInterop.T3dxHeatmapExtrusionInstance[4096];
+    private HeatmapExtrusionSurfaceRole[] heatmapExtrusionSurfaceRoles = new HeatmapExtrusionSurfaceRole[4096];
+    private HeatmapExtrusionSurfaceRole[] heatmapExtrusionCachedSurfaceRoles = new HeatmapExtrusionSurfaceRole[4096];
+    private NativeInterop.T3dxPanelBarInstance[] panelBarInstances = new NativeInterop.T3dxPanelBarInstance[4096];
+    private NativeInterop.T3dxProjectedTradeInstance[] projectedTradeInstances = new NativeInterop.T3dxProjectedTradeInstance[4096];
+    private HeatmapBlockSelection[] activeBboBidHeatmapHistory = new HeatmapBlockSelection[MaxUploadedHeatTiles * 16];
+    private HeatmapBlockSelection[] activeBboAskHeatmapHistory = new HeatmapBlockSelection[MaxUploadedHeatTiles * 16];
+    private HeatmapBlockSelection[] activeBboLastHeatmapHistory = new HeatmapBlockSelection[MaxUploadedHeatTiles * 16];
+    private SealedTradeCandidate[] sealedTradeCandidates = new SealedTradeCandidate[4096];
+    private SealedTradeCandidate[] sealedTradeSelected = new SealedTradeCandidate[4096];
+    /// <summary>
+    /// -1 means no selection has been made yet, which is not the same as an empty selection with a
+    /// count of 0.
+    /// </summary>
+    private int sealedTradeSelectionCount = -1;
+    private readonly List<int> frameTradeMarkerNormalizationVolumes = new List<int>(4096);
+    private readonly uint[] pal10 = new uint[10];
+    private readonly Dictionary<int, ulong> uploadedHeat = new Dictionary<int, ulong>();
+    private readonly Dictionary<int, ulong> uploadedHeatDesc = new Dictionary<int, ulong>();
+    private readonly Dictionary<int, ulong> uploadedBboSeries = new Dictionary<int, ulong>();
+    private readonly Queue<int> uploadedOrder = new Queue<int>();
+    private readonly Queue<int> uploadedBboOrder = new Queue<int>();
+    private readonly HashSet<int> currentFrameHeatKeys = new HashSet<int>();
+    private readonly HashSet<int> currentFrameBboSeriesKeys = new HashSet<int>();
+
+    /// <summary>
+    /// Resizes every per-marker collision buffer to hold at least n entries. Call this before
+    /// indexing any of them with a marker index below n. Apart from the models array, the buffers
+    /// grow to exactly n.
+    /// </summary>
+    private void EnsureTradeMarkerCollisionCapacity(int n)
+    {
+        EnsureTradeMarkerModels(n);
+        if (tradeMarkerConsolidatedModels.Length < n) Array.Resize(ref tradeMarkerConsolidatedModels, n);
+        if (tradeMarkerCollisionParent.Length < n) Array.Resize(ref tradeMarkerCollisionParent, n);
+        if (tradeMarkerCollisionRank.Length < n) Array.Resize(ref tradeMarkerCollisionRank, n);
+        if (tradeMarkerCollisionGroupIndex.Length < n) Array.Resize(ref tradeMarkerCollisionGroupIndex, n);
+        if (tradeMarkerCollisionHalfExtent.Length < n) Array.Resize(ref tradeMarkerCollisionHalfExtent, n);
+        if (tradeMarkerMergeGroups.Length < n) Array.Resize(ref tradeMarkerMergeGroups, n);
+    }
+    private int FindTradeMarkerGroup(int x)
+    {
+        int p = tradeMarkerCollisionParent[x];
+        if (p == x) return x;
+        // Path compression: every node on the walk is repointed straight at the root, so later
+        // finds are close to constant time. Recursion depth is bounded by the tree height, which
+        // union by rank keeps logarithmic.
+        int r = FindTradeMarkerGroup(p);
+        tradeMarkerCollisionParent[x] = r;
+        return r;
+    }
+    private bool UnionTradeMarkerGroups(int a, int b)
+    {
+        int ra = FindTradeMarkerGroup(a), rb = FindTradeMarkerGroup(b);
+        if (ra == rb) return false;
+        int rankA = tradeMarkerCollisionRank[ra], rankB = tradeMarkerCollisionRank[rb];
+        // Union by rank: the shorter tree goes under the taller one, and a root's rank grows only
+        // when two trees of equal rank merge. Returns false when both markers already share a
+        // root, so callers can count real merges.
+        if (rankA < rankB) tradeMarkerCollisionParent[ra] = rb;
+        else if (rankA > rankB) tradeMarkerCollisionParent[rb] = ra;
+        else { tradeMarkerCollisionParent[rb] = ra; tradeMarkerCollisionRank[ra] = rankA + 1; }
+        return true;
+    }
+    /// <summary>
+    /// The cell size is clamped to at least 1 so a zero or tiny size cannot divide by zero. Floor
+    /// rather than truncation keeps negative coordinates in their own cells, so -0.5 maps to cell
+    /// -1, not cell 0.
+    /// </summary>
+    private static int CollisionCell(float v, float cellSize) => (int)Math.Floor(v / Math.Max(1f, cellSize));
+    /// <summary>
+    /// Packs two cell indices into one key: x fills the high 32 bits and y the low 32. The uint
+    /// cast stops a negative y from sign-extending over x, so (1,-1) and (0,-1) stay distinct keys.
+    /// </summary>
+    private static long CollisionKey(int x, int y) => ((long)x << 32) ^ (uint)y;
+
+    private void ClearTradeMarkerCollisionCells()
+    {
+        // Cell sizes adapt to zoom, so pruning old keys alone does not bound distinct lists.
+        if (tradeMarkerCollisionCells.Count > 4096) tradeMarkerCollisionCells.Clear();
+        else foreach (List<int> cell in tradeMarkerCollisionCells.Values) cell.Clear();
+    }
+
+    private void EnsureTradeMarkerModels(int n)
+    {
+        if (tradeMarkerModels.Length >= n) return;
+        int newLen = tradeMarkerModels.Length;
+        while (newLen < n) newLen *= 2;
+        Array.Resize(ref tradeMarkerModels, newLen);
+    }
+
+    private readonly struct HeatmapExtrusionDiagnosticIdentity : IEquatable<HeatmapExtrusionDiagnosticIdentity>
+    {
+        internal readonly uint TileKey;
+        internal readonly uint RowIndex;
+        internal readonly uint Column0;
+        internal readonly uint Column1;
+        internal readonly HeatmapExtrusionSurfaceRole SurfaceRole;
+
+        internal HeatmapExtrusionDiagnosticIdentity(uint tileKey, uint rowIndex, uint column0, uint column1, HeatmapExtrusionSurfaceRole surfaceRole)
+        {
+            TileKey = tileKey;
+            RowIndex = rowIndex;
+            Column0 = column0;
+            Column1 = column1;
+            SurfaceRole = surfaceRole;
+        }
+
+        public bool Equals(HeatmapExtrusionDiagnosticIdentity other) =>
+            TileKey == other.TileKey && RowIndex == other.RowIndex && Column0 == other.Column0 &&
+            Column1 == other.Column1 && SurfaceRole == other.SurfaceRole;
+
+        public override bool Equals(object? value) => value is HeatmapExtrusionDiagnosticIdentity other && Equals(other);
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = (int)TileKey;
+                hash = hash * 397 ^ (int)RowIndex;
+                hash = hash * 397 ^ (int)Column0;
+                hash = hash * 397 ^ (int)Column1;
+                // Fields are folded with multiplier 397 in unchecked context, so overflow wraps
+                // instead of throwing. Every field used by Equals feeds the hash.
+                return hash * 397 ^ (byte)SurfaceRole;
+            }
+        }
+    }
+
+    private struct HeatmapDeltaVfxKey : IEquatable<HeatmapDeltaVfxKey>
+    {
+        internal int TileKey;
+        internal int RowIndex;
+        internal int PriceBucketStartTicks;
+        internal int PriceBucketTicks;
+        internal uint SourceColumn0;
+        internal uint SourceColumn1Exclusive;
+
+        internal HeatmapDeltaVfxKey(uint tileKey, uint rowIndex, int priceBucketStartTicks, int priceBucketTicks, uint sourceColumn0, uint sourceColumn1Exclusive)
+        {
+            // Unsigned ids above int.MaxValue are clamped rather than wrapped, so they can never
+            // turn negative. Two such large ids then give the same key value.
+            TileKey = (int)Math.Min((uint)int.MaxValue, tileKey);
+            RowIndex = (int)Math.Min((uint)int.MaxValue, rowIndex);
+            PriceBucketStartTicks = priceBucketStartTicks;
+            PriceBucketTicks = priceBucketTicks;
+            SourceColumn0 = sourceColumn0;
+            // The end column is stored in decoded form, so equality and hashing see only the
+            // column value from BboHeatmapBlockDecodedColumn1.
+            SourceColumn1Exclusive = BboHeatmapBlockDecodedColumn1(sourceColumn1Exclusive);
+        }
+
+        /// <summary>
+        /// RowIndex is left out of both equality and the hash. Two keys that differ only by row
+        /// therefore count as the same tracked block.
+        /// </summary>
+        public bool Equals(HeatmapDeltaVfxKey other) =>
+            TileKey == other.TileKey && PriceBucketStartTicks == other.PriceBucketStartTicks &&
+            PriceBucketTicks == other.PriceBucketTicks && SourceColumn0 == other.SourceColumn0 &&
+            SourceColumn1Exclusive == other.SourceColumn1Exclusive;
+
+        public override bool Equals(object? obj) => obj is HeatmapDeltaVfxKey other && Equals(other);
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                // The hash uses the same fields as Equals, which keeps equal keys in the same
+                // dictionary bucket.
+                int hash = 17 * 31 + TileKey;
+                hash = hash * 31 + PriceBucketStartTicks;
+                hash = hash * 31 + PriceBucketTicks;
+                hash = hash * 31 + (int)SourceColumn0;
+                return hash * 31 + (int)SourceColumn1Exclusive;
+            }
+        }
+    }
+
+    private struct ArchiveRolloverCommitDecision
+    {
+        internal ArchiveRolloverDiagnosticSnapshot Candidate, Presented;
+        internal bool TopologyChanged, ArchiveSwitchCandidate, OpenSegmentChanged, SealedCompositionChanged, VisibleCompositionChanged;
+        internal bool CandidateCoverageDegraded, UsedCommittedFrame, CommitAccepted, BlankPrevented;
+        internal bool AtomicCompositionAttempted, AtomicCompositionAccepted, AtomicProvisionalSealedUsed;
+        internal int AtomicProvisionalSealedTileKey;
+        internal long AtomicProvisionalSealedStartMs, AtomicProvisionalSealedEndMs;
+        internal string Action, Reason;
+    }
+
+    private struct ArchiveRolloverDiagnosticSnapshot
+    {
+        internal int FrameCount, HasDataCount, VisibleFrameCount, OpenCount, SealedCount, VisibleOpenCount, VisibleSealedCount, EmptyDataCount;
+        internal int FirstVisibleTileKey, LastVisibleTileKey, LatestOpenTileKey, LatestSealedTileKey;
+        internal long LatestOpenStartMs, LatestOpenEndMs, LatestSealedEndMs, CoverageStartMs, CoverageEndMs, CoveredMs, GapMs;
+        internal ulong TopologySignature;
+    }
+
+    private struct BboHeatmapHistoryBuildState
+    {
+        internal int SampleMs, Capped;
+    }
+
+    private struct HeatmapDeltaVfxLabel
+    {
+        internal HeatmapDeltaVfxKey Key;
+        internal int Delta;
+        internal long StartMs, LastUpdateMs;
+        internal float ChartX, ChartY, HeightDip;
+        internal int Side, LifetimeMs;
+    }
+
+    private struct HeatmapDeltaVfxTracked
+    {
+        internal int RawDepth;
+        internal long LastSeenFrame;
+        internal float ChartX, ChartY, HeightDip;
+        internal float X0, X1, Y0, Y1;
+    }
+
+    private struct HeatmapExtrusionRegion
+    {
+        internal HeatmapFrame Heatmap;
+        internal float U0, V0, U1, V1;
+        internal float X, Y, W, H;
+        internal HeatmapExtrusionSurfaceRole SurfaceRole;
+    }
+
+    private struct HeatmapExtrusionSortEntry
+    {
+        internal NativeInterop.T3dxHeatmapExtrusionInstance Instance;
+        internal float DepthKey;
+    }
+
+    private enum HeatmapExtrusionSurfaceRole : byte
+    {
+        None = 0,
+        CanonicalBlock = 1,
+        LiveRightBufferPreview = 2,
+    }
+
+    private struct HeatmapSurfaceAuthorityEntry
+    {
+        internal int TileKey, RowIndex;
+        internal uint SourceColumn0, SourceColumn1Exclusive;
+        internal int RawDepth;
+        internal float X0, Y0, X1, Y1, BaseZ;
+    }
+
+    private struct HoverMetrics
+    {
+        internal int BidDepth, AskDepth;
+        internal int TradeVolume, BuyVolume, SellVolume, NeutralVolume, PrintCount, Kind;
+        internal int BidTicks, AskTicks, LastTicks;
+        internal bool HasBbo, HasTradeMarker;
+        internal int MarkerShape;
+        internal float BidPercent, AskPercent, RingTiltRadians;
+        internal int ImbalanceDepthTicks;
+        internal bool BookDepthAvailable;
+    }
+
+    private struct SealedTradeCandidate
+    {
+        internal long TimeMs;
+        internal int PriceTicks, Volume, BuyVolume, SellVolume, NeutralVolume, Count, Kind;
+        internal long StartTimeMs, EndTimeMs;
+        internal int LargestTradeVolume, LargestTradeSide;
+        internal long LargestTradeTimeMs;
+        internal int AggregationWindowMs;
+        internal TradeBookImbalanceWeights BookImbalance;
+    }
+
+    private struct TradeMarkerMergeGroup
+    {
+        internal int Count, TotalVolume, BuyVolume, SellVolume, NeutralVolume, PrintCount, Key;
+        internal string Instrument;
+        internal ulong MarkerId;
+        internal long TimeMs;
+        internal int PriceTicks, KeyVolume, MaxActivityVolume;
+        internal long StartTimeMs, EndTimeMs;
+        internal int LargestTradeVolume, LargestTradeSide;
+        internal long LargestTradeTimeMs;
+        internal int LargestTradePriceTicks, NativePriceLevelCount, TimeSliceCount, ConsolidatedGroupCount, AggregationWindowMs;
+        internal string SourceKind;
+        internal bool HasSelected;
+        internal float WeightedOriginZ;
+        internal bool HasHeatmapAnchor;
+        internal ulong AnchorTileKey;
+        internal int AnchorRowIndex, AnchorSourceColumn0, AnchorSourceColumn1Exclusive;
+        internal float MaxActivityRadiusX, MaxActivityRadiusY, MaxActivityHeight;
+        internal float MinX, MaxX, MinY, MaxY;
+        internal float DominantX, DominantY, DominantBaseZ;
+        internal int DominantRow, DominantVolume;
+        internal float MaxAnchorBlockWidth, MaxAnchorBlockHeight;
+        internal uint BuyFill, SellFill, Outline;
+        internal TradeBookImbalanceWeights BookImbalance;
+    }
+}
