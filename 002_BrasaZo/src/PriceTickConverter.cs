@@ -87,7 +87,7 @@ internal sealed class PriceTickConverter
         var ticks = (int)rounded;
         // Prices that are not on the tick grid are rejected as 0 instead of being rounded to a
         // neighbouring tick; the tolerance only absorbs float-to-decimal noise.
-        return decimal.Abs(exact - rounded) <= 0.000001m ? ticks : 0;
+        return Math.Abs(exact - rounded) <= 0.000001m ? ticks : 0;
     }
 
     internal static int ToSize(object value)

@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Loader;
 using System.Text;
 using System.Threading;
 
@@ -421,12 +420,12 @@ namespace BrasaZo
                     case "tradingclass": options.TradingClass = value; break;
                     case "pricemultiplier":
                         if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out options.PriceMultiplier) ||
-                            !double.IsFinite(options.PriceMultiplier) || options.PriceMultiplier <= 0.0)
+                            double.IsNaN(options.PriceMultiplier) || double.IsInfinity(options.PriceMultiplier) || options.PriceMultiplier <= 0.0)
                             return Fail("Invalid --price-multiplier.", out error);
                         break;
                     case "ticksize":
                         if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out options.TickSize) ||
-                            !double.IsFinite(options.TickSize) || options.TickSize <= 0.0)
+                            double.IsNaN(options.TickSize) || double.IsInfinity(options.TickSize) || options.TickSize <= 0.0)
                             return Fail("Invalid --tick-size.", out error);
                         options.TickSizeExplicit = true; break;
                     case "depthrows":

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
 
 namespace BrasaZo;
 
@@ -111,7 +110,7 @@ internal static class ReflectionUtil
     /// Failures are logged and reported as false and never propagate, so one failed API call does
     /// not end the session.
     /// </summary>
-    internal static bool TryInvoke(object target, string name, object?[]? args)
+    internal static bool TryInvoke(object target, string name, params object?[]? args)
     {
         try
         {
@@ -214,10 +213,9 @@ internal static class ReflectionUtil
             ResolverRegistered = true;
         }
 
-        // Both the legacy and the load-context events are hooked so dependencies of the API DLL
-        // resolve from the same folder on either path.
+        // The AppDomain event is hooked so dependencies of the API DLL resolve from the same
+        // folder.
         AppDomain.CurrentDomain.AssemblyResolve += (_, args) => ResolveAssembly(args.Name);
-        AssemblyLoadContext.Default.Resolving += (_, name) => ResolveAssembly(name.FullName);
     }
 
     private static Assembly? ResolveAssembly(string fullName)

@@ -27,8 +27,9 @@ internal sealed class SimulatedFeed
     internal int Run(CancellationToken token)
     {
         publisher.PublishInstrument(options.InstrumentName, options.TickSize);
-        // The book is cleared before the first updates so a reconnecting display does not mix
-        // stale levels with simulated ones.
+        // The book is cleared before the first updates, and again for every display that
+        // connects, so a reconnecting display does not mix stale levels with simulated ones.
+        publisher.ClientConnected += PublishReset;
         PublishReset();
         Console.WriteLine("Simulated BrasaZo feed is running for " + options.InstrumentName + ". Press Ctrl+C to stop.");
 
