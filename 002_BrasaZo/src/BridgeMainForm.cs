@@ -71,7 +71,7 @@ internal sealed class BridgeMainForm : Form
         Controls.Add(fields);
     }
 
-    internal bool IsBridgeRunning => child is not null;
+    internal Process? ChildProcess => child;
 
     /// <summary>
     /// The child is started from this assembly's own file, with its streams redirected and
