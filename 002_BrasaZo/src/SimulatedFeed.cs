@@ -13,6 +13,7 @@ internal sealed class SimulatedFeed
     private readonly BrasaZoPipePublisher publisher;
     private readonly PriceTickConverter ticks;
     private long sequence;
+    private int resetRequested;
 
     internal SimulatedFeed(
         IbkrBridgeOptions options,
@@ -27,9 +28,10 @@ internal sealed class SimulatedFeed
     internal int Run(CancellationToken token)
     {
         publisher.PublishInstrument(options.InstrumentName, options.TickSize);
-        // The book is cleared before the first updates, and again for every display that
-        // connects, so a reconnecting display does not mix stale levels with simulated ones.
-        publisher.ClientConnected += PublishReset;
+        // The book is cleared before the first updates, and again at the next step after a
+        // display connects, so a reconnecting display does not mix stale levels with simulated
+        // ones.
+        publisher.ClientConnected += () => Interlocked.Exchange(ref resetRequested, 1);
         PublishReset();
         Console.WriteLine("Simulated BrasaZo feed is running for " + options.InstrumentName + ". Press Ctrl+C to stop.");
 
@@ -41,6 +43,8 @@ internal sealed class SimulatedFeed
         var phase = 0;
         while (!token.IsCancellationRequested)
         {
+            if (Interlocked.Exchange(ref resetRequested, 0) == 1)
+                PublishReset();
             var now = IbkrCallbackRouter.NowMs();
             // The drift swings between -4 and +4 ticks over roughly 126 iterations (2π·20), while
             // the spread stays fixed at 2 ticks.

@@ -61,6 +61,8 @@ public sealed class BridgeJobTests
         publisher.Start();
         using var cts = new CancellationTokenSource();
         var feed = Task.Run(() => new SimulatedFeed(options, publisher, new PriceTickConverter(options.TickSize)).Run(cts.Token));
+        // The client connects to a feed already under way, as a viewer does.
+        Thread.Sleep(300);
 
         using (var reader = PipeFrames.Connect(pipeName))
         {
@@ -69,9 +71,13 @@ public sealed class BridgeJobTests
             Assert.Equal("SIM", instrument.Instrument);
             Assert.Equal(0.25, instrument.TickSize);
 
+            // The rest of a step under way when the client connected may come before the reset.
             var bidReset = PipeFrames.Read(reader).Record;
+            for (var i = 0; i < 6 && bidReset.Operation != (byte)DepthOperation.Reset; i++)
+                bidReset = PipeFrames.Read(reader).Record;
             var askReset = PipeFrames.Read(reader).Record;
             Assert.Equal((byte)DepthOperation.Reset, bidReset.Operation);
+            Assert.Equal((byte)DepthOperation.Reset, askReset.Operation);
             Assert.Equal((byte)DepthSide.Bid, bidReset.Side);
             Assert.Equal((byte)DepthSide.Ask, askReset.Side);
 
