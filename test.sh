@@ -8,9 +8,10 @@ dotnet build tests/BrasaZo.IbkrBridge.Tests/BrasaZo.IbkrBridge.Tests.csproj -c R
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
+# The runner's output is passed on whole, with its summary also as an 'N passed, N failed' line.
 xvfb-run -a mono "$runner" tests/BrasaZo.IbkrBridge.Tests/bin/Release/net48/BrasaZo.IbkrBridge.Tests.dll -parallel none \
-  | tee /dev/stderr \
-  | sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' \
-  | while read -r total errors failed skipped; do
-      echo "bridge: $((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
-    done
+  | awk '{ print }
+      match($0, /Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+/) {
+        split(substr($0, RSTART, RLENGTH), n, /[^0-9]+/)
+        printf "bridge: %d passed, %d failed, %d skipped\n", n[2] - n[4] - n[5], n[3] + n[4], n[5]
+      }'
