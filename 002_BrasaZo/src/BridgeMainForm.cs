@@ -186,10 +186,17 @@ internal sealed class BridgeMainForm : Form
         if (IsDisposed)
             return;
 
-        if (InvokeRequired)
-            BeginInvoke(action);
-        else
-            action();
+        try
+        {
+            if (InvokeRequired)
+                BeginInvoke(action);
+            else
+                action();
+        }
+        catch (InvalidOperationException)
+        {
+            // The window closed while the child's last lines or its exit were arriving.
+        }
     }
 
     private static void AddField(TableLayoutPanel panel, string label, TextBox box)
