@@ -125,7 +125,7 @@ internal sealed class BridgeMainForm : Form
     /// Only fields with a value become arguments; the child validates them and reports any error
     /// in the log.
     /// </summary>
-    internal string[] BuildArguments()
+    private string[] BuildArguments()
     {
         var args = new List<string>();
         AddArgument(args, "--symbol", SymbolBox.Text);
