@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds everything and runs all the tests. The bridge is net48 and runs under Mono; its window
-# test needs a display, so the xunit console runner runs under xvfb-run.
+# test needs a display, so the xunit console runner runs under xvfb-run. -noshadow keeps the
+# bridge exe that the tests start beside the DLLs it loads.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -9,7 +10,7 @@ packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages:
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
 # The runner's output is passed on whole, with its summary also as an 'N passed, N failed' line.
-xvfb-run -a mono "$runner" tests/BrasaZo.IbkrBridge.Tests/bin/Release/net48/BrasaZo.IbkrBridge.Tests.dll -parallel none \
+xvfb-run -a mono "$runner" tests/BrasaZo.IbkrBridge.Tests/bin/Release/net48/BrasaZo.IbkrBridge.Tests.dll -parallel none -noshadow \
   | awk '{ print }
       match($0, /Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+/) {
         split(substr($0, RSTART, RLENGTH), n, /[^0-9]+/)

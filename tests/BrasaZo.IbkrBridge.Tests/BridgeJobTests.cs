@@ -16,7 +16,7 @@ public sealed class BridgeJobTests
 {
     private static readonly string BridgeExe = typeof(BridgeMainForm).Assembly.Location;
 
-    private static (int ExitCode, string Output, string Error) RunBridge(string arguments)
+    internal static (int ExitCode, string Output, string Error) RunBridge(string arguments)
     {
         var info = new ProcessStartInfo(BridgeExe, arguments)
         {
