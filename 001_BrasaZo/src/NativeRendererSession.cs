@@ -607,4 +607,80 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         internal uint BuyFill, SellFill, Outline;
         internal TradeBookImbalanceWeights BookImbalance;
     }
+
+    private const int MaxUploadedHeatTiles = 64;
+    private const uint BackgroundRgba = 0x0B0E13FFu;
+    private nint handle;
+    private FrameEvaluation? activeFrameEvaluation;
+    private TradeMarkerInspectionRecordSet? activeTradeMarkerInspectionRecords;
+    private readonly Queue<HeatmapFrame> deferredHeatmapUploads = new Queue<HeatmapFrame>();
+
+    public bool IsReady => handle != 0;
+
+    public bool HasDeferredHeatmapUploads => deferredHeatmapUploads.Count > 0;
+
+    public int DeferredHeatmapUploadCount => deferredHeatmapUploads.Count;
+
+    /// <summary>
+    /// The upper four bits of an encoded end column carry flags; the column is the rest.
+    /// </summary>
+    private static uint BboHeatmapBlockDecodedColumn1(uint encoded) => encoded & 0x0FFFFFFFu;
+
+    /// <summary>
+    /// Checks the native structs against the managed layouts, then creates the renderer on the
+    /// window. A failure throws with the renderer's own message.
+    /// </summary>
+    public void Attach(IntPtr windowHandle, int width, int height, double dpiScale)
+    {
+        lock (LoadSync)
+        {
+            NativeInterop.ValidateAbi();
+            int dpi = (int)Math.Round(96.0 * dpiScale);
+            var options = new NativeInterop.T3dxInitOptions { width = width, height = height, dpiX = dpi, dpiY = dpi, enableD2D = 1 };
+            if (NativeInterop.T3dxCreateRenderer(windowHandle, ref options, out nint created) != 0 || created == 0)
+                throw new InvalidOperationException("The native renderer could not be created: " + NativeInterop.LastError(created));
+            handle = created;
+        }
+    }
+
+    public void Resize(int width, int height, double dpiScale)
+    {
+        if (handle != 0)
+            Check(NativeInterop.T3dxResize(handle, width, height), "resize");
+    }
+
+    public void Clear(uint rgba)
+    {
+        if (handle != 0)
+            Check(NativeInterop.T3dxClear(handle, rgba), "clear");
+    }
+
+    /// <summary>
+    /// Draws one frame between BeginFrame and EndFrame; the frame's evaluation and inspection
+    /// records are what the marker hit targets are recorded against.
+    /// </summary>
+    public void Draw(NativeChartRenderFrame frame)
+    {
+        if (handle == 0 || frame == null)
+            return;
+        activeFrameEvaluation = frame.Evaluation;
+        activeTradeMarkerInspectionRecords = frame.TradeMarkerInspectionRecords;
+        Check(NativeInterop.T3dxBeginFrame(handle), "begin frame");
+        Check(NativeInterop.T3dxClear(handle, BackgroundRgba), "clear");
+        Check(NativeInterop.T3dxEndFrame(handle, 1), "end frame");
+    }
+
+    public void Dispose()
+    {
+        if (handle == 0)
+            return;
+        NativeInterop.T3dxDestroyRenderer(handle);
+        handle = 0;
+    }
+
+    private void Check(int result, string step)
+    {
+        if (result != 0)
+            throw new InvalidOperationException("Native renderer " + step + " failed: " + NativeInterop.LastError(handle));
+    }
 }

@@ -47,14 +47,14 @@ internal sealed class RawDepthBookState
 
     internal void Apply(RawEventRecord record)
     {
-        if (record.Kind != RawRecordKind.Depth)
+        if (record.Kind != RawEventKind.Depth)
         {
             return;
         }
 
         // Reset empties the book before the zero-price check, so a reset carrying PriceTicks 0
         // still clears it.
-        if (record.Operation == RawDepthOperation.Reset)
+        if (record.Operation == (byte)DepthOperation.Reset)
         {
             levels.Clear();
             return;

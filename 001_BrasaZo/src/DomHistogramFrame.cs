@@ -1,0 +1,9 @@
+namespace BrasaZo
+{
+    /// <summary>
+    /// The DOM histogram one frame draws.
+    /// </summary>
+    internal sealed class DomHistogramFrame
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrasaZo;
+
+/// <summary>
+/// Why a render was requested.
+/// </summary>
+internal enum RenderRequestReason
+{
+    Settings,
+}

@@ -1,0 +1,9 @@
+namespace BrasaZo
+{
+    /// <summary>
+    /// The trade bubbles one frame draws.
+    /// </summary>
+    internal sealed class TradeBubbleFrame
+    {
+    }
+}
