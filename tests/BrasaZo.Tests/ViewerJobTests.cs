@@ -1,0 +1,186 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using BrasaZo;
+using Xunit;
+
+// The tests point the viewer's folders (LocalApplicationData) and its licence setting at their own.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BrasaZo.Tests;
+
+/// <summary>
+/// The viewer's jobs that run without WPF: settings, diagnostics, licence, archive tiles and the
+/// depth book.
+/// </summary>
+public sealed class ViewerJobTests : ViewerTestHome
+{
+    [Fact]
+    public void SettingsAreSavedAndLoadedWithSurfaceProfilesAndLayoutApart()
+    {
+        var store = new OverlaySettingsIniStore(StandaloneAppPaths.SettingsDirectory);
+        var profiles = new ChartModeSettingsProfiles(StandaloneAppPaths.SettingsDirectory);
+        var settings = store.Load();
+        settings.TradeBubbleMaxSizeDip = 55.5f;
+        settings.DockedSessionVpWindowVisible = true;
+        // The 3D surface gets its own value; switching back brings the 2D one again.
+        profiles.Switch(settings, true);
+        Assert.True(settings.ProjectedSceneEnabled);
+        Assert.Equal(new OverlaySettings().TradeBubbleMaxSizeDip, settings.TradeBubbleMaxSizeDip);
+        settings.TradeBubbleMaxSizeDip = 99f;
+        profiles.Switch(settings, false);
+        Assert.Equal(55.5f, settings.TradeBubbleMaxSizeDip);
+        store.Save(settings);
+        profiles.Save(settings);
+
+        var loaded = new OverlaySettingsIniStore(StandaloneAppPaths.SettingsDirectory).Load();
+        Assert.Equal((55.5f, true, false), (loaded.TradeBubbleMaxSizeDip, loaded.DockedSessionVpWindowVisible, loaded.ProjectedSceneEnabled));
+        Assert.Contains("DockedSessionVpWindowVisible=True", File.ReadAllText(StandaloneAppPaths.SettingsPath("DockWindowLayout.ini")));
+        Assert.DoesNotContain("Docked", File.ReadAllText(StandaloneAppPaths.SettingsPath("OverlaySettings.ini")));
+        Assert.Contains("TradeBubbleMaxSizeDip=99", File.ReadAllText(StandaloneAppPaths.SettingsPath("OverlaySettings.3D.ini")));
+
+        // Restore defaults: both profiles back to their defaults, the surface and layout kept.
+        profiles.ResetAll(loaded);
+        Assert.Equal((40.920246f, true, false), (loaded.TradeBubbleMaxSizeDip, loaded.DockedSessionVpWindowVisible, loaded.ProjectedSceneEnabled));
+        profiles.Switch(loaded, true);
+        Assert.Equal(new OverlaySettings().TradeBubbleMaxSizeDip, loaded.TradeBubbleMaxSizeDip);
+    }
+
+    [Fact]
+    public void DiagnosticsPackageHoldsRedactedEntries()
+    {
+        StandaloneAppPaths.EnsureDirectories();
+        File.WriteAllText(StandaloneAppPaths.SettingsPath("OverlaySettings.ini"), "ShowGrid=True\nLicenseKey=ABCD-1234\n");
+        var status = new BrasaZoConnectionStatus { State = BrasaZoConnectionState.ConnectedLive, Message = "Live", Instrument = "ES", BridgeFound = true, Connected = true };
+        var request = new DiagnosticsExportRequest
+        {
+            SystemSummary = ProductSupport.BuildReport("Unavailable", status, "Default"),
+            SupportSummary = ProductSupport.BuildSupportSummary("Unavailable", status, "Default") + "Contact: trader@example.com\n",
+            RendererSummary = "status=Unavailable",
+            ConnectionSummary = status.BuildDiagnosticsReport(),
+        };
+
+        string path = ProductDiagnostics.ExportPackage(request);
+
+        using var zip = ZipFile.OpenRead(path);
+        string Entry(string name) => new StreamReader(zip.GetEntry(name)!.Open()).ReadToEnd();
+        Assert.Contains("state=ConnectedLive", Entry("connection.log"));
+        Assert.Contains("[REDACTED_EMAIL]", Entry("support_summary.txt"));
+        Assert.Contains("%LOCALAPPDATA%", Entry("system_summary.txt"));
+        Assert.Contains("\"LicenseKey\": \"[REDACTED]\"", Entry("settings.json"));
+        Assert.Contains("\"ShowGrid\": \"True\"", Entry("settings.json"));
+    }
+
+    [Fact]
+    public async Task ActivationIsRefusedByTheLicenceServerAndLiveFeaturesStayDenied()
+    {
+        using var server = LicenceServerStandIn.Start();
+        Environment.SetEnvironmentVariable(LicenseService.ServerSetting, server.Address);
+        var licence = new LicenseService(() => true);
+        Assert.False(licence.CanUse(LicenseFeature.LiveBridge));
+
+        string message = await licence.ActivateAsync("ANY-KEY");
+
+        Assert.Contains("refused", message);
+        var decision = licence.CheckFeature(LicenseFeature.LiveBridge);
+        Assert.False(decision.Allowed);
+        Assert.Contains("refuses every request", decision.Reason);
+        Assert.Equal(LicenseState.Invalid, licence.Snapshot.State);
+        Assert.Contains("allowed=false", File.ReadAllText(StandaloneAppPaths.LogPath("BrasaZoLicense.log")));
+    }
+
+    [Fact]
+    public void TilesWrittenByTheWritersAreReadBackThroughTheirCaches()
+    {
+        long segment = SegmentClock.SegmentStart(1_765_000_123_456);
+        var bbo = new BboTileSample { Column = 3, BidTicks = 401, AskTicks = 402, LastTicks = 402, BidSize = 8, AskSize = 9, Flags = 1 };
+        new BboTileFileWriter().Write(new SealedBboTile
+        {
+            Instrument = "ES 202703", SegmentStartMs = segment, SegmentEndMs = SegmentClock.SegmentEnd(segment), LevelCount = 2, SampleCount = 2,
+            Levels = new[]
+            {
+                new SealedBboTileLevel { LevelId = 0, SliceMs = 50, Width = 6000, Samples = new[] { bbo } },
+                new SealedBboTileLevel { LevelId = 1, SliceMs = 100, Width = 3000, Samples = new[] { bbo with { Column = 1 } } },
+            },
+        });
+        var bucket = new TradeTileBucket { Column = 2, PriceTicks = 402, BuyVolume = 5, SellVolume = 1, Count = 3, MaxPrint = 4, StartTimeMs = segment + 10, EndTimeMs = segment + 90, LargestTradeVolume = 4, LargestTradeSide = 1, LargestTradeTimeMs = segment + 50, BookImbalance = new TradeBookImbalanceWeights { Bid1 = 7, Ask10 = 11 } };
+        new TradeTileFileWriter().Write(new SealedTradeTile
+        {
+            Instrument = "ES 202703", SegmentStartMs = segment, SegmentEndMs = SegmentClock.SegmentEnd(segment), LevelCount = 1, BucketCount = 1, MaxBucketVolume = 6,
+            Levels = new[] { new SealedTradeTileLevel { LevelId = 1, SliceMs = 100, Width = 3000, MaxBucketVolume = 6, Buckets = new[] { bucket } } },
+        });
+
+        var bboLevel = new BboTileCache().TryGetLevel("ES 202703", segment, 1);
+        var tradeLevel = new TradeTileCache().TryGetLevel("ES 202703", segment, 1);
+
+        Assert.Equal(bbo with { Column = 1 }, Assert.Single(bboLevel.Samples));
+        Assert.Equal((1, 100, 3000), (bboLevel.LevelId, bboLevel.SliceMs, bboLevel.Width));
+        Assert.Equal(bucket, Assert.Single(tradeLevel.Buckets));
+        Assert.Equal(6, tradeLevel.MaxBucketVolume);
+        Assert.Null(new TradeTileCache().TryGetLevel("ES 202703", segment, 0));
+    }
+
+    [Fact]
+    public void DepthEventsKeepTheBookPerPrice()
+    {
+        var book = new RawDepthBookState();
+        RawEventRecord Depth(byte operation, int price, int size, DepthRemovalSemantics removal = DepthRemovalSemantics.None) =>
+            new() { Kind = RawEventKind.Depth, Operation = operation, PriceTicks = price, Size = size, Side = (byte)(price > 401 ? 1 : 0), RemovalSemantics = (byte)removal };
+
+        foreach (var record in new[] { Depth(1, 399, 4), Depth(1, 400, 6), Depth(1, 401, 8), Depth(1, 402, 9), Depth(1, 403, 2) })
+            book.Apply(record);
+        book.Apply(new RawEventRecord { Kind = RawEventKind.Trade, PriceTicks = 401, TradeVolume = 1 });
+        book.Apply(Depth(2, 399, 0, DepthRemovalSemantics.ExplicitZero));
+        book.Apply(Depth(1, 400, 5, DepthRemovalSemantics.UnknownOutOfRange));
+        book.Apply(Depth(1, 403, 0));
+        book.Apply(Depth(1, 402, 12));
+
+        Assert.Equal(new[] { (401, 8), (402, 12) }, book.Snapshot().Select(l => (l.PriceTicks, l.Size)));
+        book.Apply(Depth(3, 0, 0));
+        Assert.Equal(0, book.Count);
+    }
+}
+
+/// <summary>
+/// Each test gets its own local application data folder and no licence server.
+/// </summary>
+public abstract class ViewerTestHome : IDisposable
+{
+    protected readonly string Home = Directory.CreateTempSubdirectory("brasazo-").FullName;
+
+    protected ViewerTestHome()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        Environment.SetEnvironmentVariable(LicenseService.ServerSetting, null);
+    }
+
+    public void Dispose() => Directory.Delete(Home, true);
+}
+
+/// <summary>
+/// Runs stubs/license-server/license_server.py on a free loopback port.
+/// </summary>
+internal sealed class LicenceServerStandIn : IDisposable
+{
+    private readonly Process process;
+    internal readonly string Address;
+
+    private LicenceServerStandIn(Process process, string address)
+    {
+        this.process = process;
+        Address = address;
+    }
+
+    internal static LicenceServerStandIn Start()
+    {
+        string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/license-server/license_server.py"));
+        var process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, "0" }, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false })!;
+        return new LicenceServerStandIn(process, process.StandardOutput.ReadLine()!);
+    }
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.WaitForExit();
+        process.Dispose();
+    }
+}
