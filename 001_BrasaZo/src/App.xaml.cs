@@ -12,4 +12,14 @@ public partial class App : Application
     {
         DispatcherUnhandledException += (_, e) => ProductDiagnostics.WriteException("Unhandled UI exception", e.Exception);
     }
+
+    /// <summary>
+    /// The start-up window is created here rather than through StartupUri, whose relative address
+    /// would not follow App.xaml into src/.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
 }
