@@ -336,8 +336,7 @@ public partial class MainWindow
     private CheckBox MCh(Panel panel, string label, string settingName)
     {
         var field = SettingField(settingName);
-        var check = MActionCheck(panel, label, () => (bool)field.GetValue(settings)!, v => ApplySetting(() => field.SetValue(settings, v)));
-        return check;
+        return MActionCheck(panel, label, () => (bool)field.GetValue(settings)!, v => ApplySetting(() => field.SetValue(settings, v)));
     }
 
     private CheckBox MActionCheck(Panel panel, string label, Func<bool> read, Action<bool> write)

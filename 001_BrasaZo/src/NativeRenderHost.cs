@@ -32,7 +32,7 @@ internal sealed class NativeRenderHost : HwndHost
 
     protected override HandleRef BuildWindowCore(HandleRef hwndParent)
     {
-        var dpi = VisualTreeHelperDpi();
+        var dpi = DpiScale();
         int width = Math.Max(1, (int)(ActualWidth * dpi)), height = Math.Max(1, (int)(ActualHeight * dpi));
         nint hwnd = CreateWindowEx(0, "static", string.Empty, WsChild | WsVisible | WsClipChildren, 0, 0, width, height, hwndParent.Handle, 0, 0, 0);
         InitializationAttempted = true;
@@ -61,11 +61,11 @@ internal sealed class NativeRenderHost : HwndHost
     protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
     {
         base.OnRenderSizeChanged(sizeInfo);
-        var dpi = VisualTreeHelperDpi();
+        var dpi = DpiScale();
         renderer?.Resize(Math.Max(1, (int)(sizeInfo.NewSize.Width * dpi)), Math.Max(1, (int)(sizeInfo.NewSize.Height * dpi)), dpi);
     }
 
-    private double VisualTreeHelperDpi() => System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX;
+    private double DpiScale() => System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern nint CreateWindowEx(int exStyle, string className, string windowName, int style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
