@@ -15,13 +15,16 @@ namespace BrasaZo
         internal const int InstalledBridgeMagic = 0x4E544438;
 
         internal const ushort Version = 1;
+        internal const ushort BridgeVersion = 2;
         internal const ushort MessageInstrument = 1;
         internal const ushort MessageRawEvent = 2;
 
         /// <summary>
         /// Payload size of a raw event, counted field by field in write order: two Int64, four
-        /// bytes, nine Int32, one trailing byte, 53 bytes in all. WriteRawEvent and ReadRawEvent
-        /// must keep this exact order and width.
+        /// bytes, nine Int32, one trailing byte, 57 bytes in all. WriteRawEvent and ReadRawEvent
+        /// must keep this exact order and width. The bridge writes BridgeVersion: the same fields,
+        /// then an Int64 source time (65 bytes), then a length-prefixed venue block when it has
+        /// one; ReadRawEvent reads past both.
         /// </summary>
         internal const int RawEventPayloadBytes = 8 + 8 + 1 + 1 + 1 + 1 + 4 + 4 + 4 + 4 + 4 + 4 + 4 + 4 + 4 + 1;
 
@@ -93,11 +96,11 @@ namespace BrasaZo
             var version = reader.ReadUInt16();
             type = reader.ReadUInt16();
             payloadBytes = reader.ReadInt32();
-            // Both magics are accepted and the payload size is only checked for sign. Callers must
-            // Skip payloads of unknown type so the reader stays framed.
+            // Both magics and both versions are accepted and the payload size is only checked for
+            // sign. Callers must Skip payloads of unknown type so the reader stays framed.
             return (magic == BrasaZoBridgeProtocol.Magic
                     || magic == InstalledBridgeMagic)
-                   && version == Version
+                   && (version == Version || version == BridgeVersion)
                    && payloadBytes >= 0;
         }
 

@@ -58,25 +58,36 @@ public partial class MainWindow
         BuildSettingsUi();
         UpdateToolbarToggles();
         UpdateDetachedPanels();
+        liveBridge.StatusChanged += () => Dispatcher.BeginInvoke(() => RefreshSettingsStatusValues(ResolveConnectionStatus()));
         Loaded += (_, _) => RequestRender(RenderRequestReason.Settings);
         Closing += (_, _) => FlushSettingsSave();
+        Closed += (_, _) => liveBridge.Stop();
         ProductDiagnostics.MarkStartupComplete();
     }
 
     private bool IsBridgeMode() => !replay.IsOpen;
 
     /// <summary>
-    /// The live feed runs only while the licence allows it; otherwise the status says why.
+    /// The live feed runs only while the licence allows it; otherwise the status says why. Each
+    /// status is logged; the log keeps only changes.
     /// </summary>
     private BrasaZoConnectionStatus ResolveConnectionStatus()
     {
-        var decision = licenseService.CheckFeature(LicenseFeature.LiveBridge);
-        return decision.Allowed
-            ? new BrasaZoConnectionStatus { State = BrasaZoConnectionState.NotConfigured, Message = "Disconnected" }
-            : new BrasaZoConnectionStatus { State = BrasaZoConnectionState.LicenseBlocked, Message = decision.Reason };
+        var status = liveBridge.ResolveStatus(licenseService.CheckFeature(LicenseFeature.LiveBridge));
+        ProductDiagnostics.RecordConnectionStatus(settings.DiagnosticsLoggingEnabled, status);
+        if (!string.IsNullOrWhiteSpace(status.Instrument))
+            ProductDiagnostics.SetCurrentInstrument(status.Instrument);
+        return status;
     }
 
-    private void RetryConnection() => RefreshSettingsStatusValues(ResolveConnectionStatus());
+    /// <summary>
+    /// Stops the worker and lets the licence check start it again at once.
+    /// </summary>
+    private void RetryConnection()
+    {
+        liveBridge.Stop();
+        RefreshSettingsStatusValues(ResolveConnectionStatus());
+    }
 
     private void RequestRender(RenderRequestReason reason)
     {
@@ -238,7 +249,7 @@ public partial class MainWindow
         if (key.Trim().Length == 0)
             return;
         string message = await licenseService.ActivateAsync(key.Trim());
-        RefreshAccountSettingsValues();
+        RefreshSettingsStatusValues(ResolveConnectionStatus());
         UpdateDetachedPanels();
         MessageBox.Show(this, message, "BrasaZo License", MessageBoxButton.OK, MessageBoxImage.Information);
     }
@@ -255,7 +266,7 @@ public partial class MainWindow
     private async void OnDeactivateLicense(object sender, RoutedEventArgs e)
     {
         string message = await licenseService.DeactivateAsync();
-        RefreshAccountSettingsValues();
+        RefreshSettingsStatusValues(ResolveConnectionStatus());
         UpdateDetachedPanels();
         MessageBox.Show(this, message, "BrasaZo License", MessageBoxButton.OK, MessageBoxImage.Information);
     }

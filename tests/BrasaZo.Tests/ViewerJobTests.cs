@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.IO.Pipes;
 using BrasaZo;
 using Xunit;
 
@@ -138,6 +139,89 @@ public sealed class ViewerJobTests : ViewerTestHome
         book.Apply(Depth(3, 0, 0));
         Assert.Equal(0, book.Count);
     }
+
+    [Fact]
+    public void WorkerReadsTheSimulatedBridgeIntoTheLiveState()
+    {
+        using var bridge = SimulatedBridge.Start();
+        var worker = new BridgeConnectionWorker();
+        var states = new List<BrasaZoConnectionState>();
+        worker.StatusChanged += () => { lock (states) states.Add(worker.BuildStatus().State); };
+
+        worker.Start();
+        try
+        {
+            Wait.Until(() => worker.Snapshot().TradeEvents >= 2);
+            var snapshot = worker.Snapshot();
+            var book = worker.BookSnapshot();
+            lock (states)
+                Assert.Equal(new[] { BrasaZoConnectionState.Connecting, BrasaZoConnectionState.ConnectedNoData, BrasaZoConnectionState.ConnectedLive }, states.Where((s, i) => i == 0 || s != states[i - 1]).Take(3));
+            Assert.Equal(("SIM", 0.25, true), (snapshot.Instrument, snapshot.TickSize, snapshot.Attached));
+            Assert.Equal(2, snapshot.LastAskTicks - snapshot.LastBidTicks);
+            Assert.Contains(book, l => l.PriceTicks == snapshot.LastBidTicks && l.Side == (byte)DepthSide.Bid && l.Size is >= 10 and < 80);
+            Assert.Contains(book, l => l.PriceTicks == snapshot.LastAskTicks && l.Side == (byte)DepthSide.Ask && l.Size is > 0 and <= 70);
+            Assert.True(snapshot.BidLevels >= 20 && snapshot.AskLevels >= 20);
+            Assert.Equal(snapshot.BboEvents, worker.BboEvents().Length);
+            Assert.All(worker.TradeEvents(), t => Assert.True(t.TradeSide is 1 or 2 && t.TradeVolume is >= 1 and <= 6));
+            Assert.Equal(BrasaZoConnectionState.ConnectedLive, worker.BuildStatus().State);
+        }
+        finally
+        {
+            worker.Stop();
+        }
+    }
+
+    [Fact]
+    public void WorkerReconnectsAfterTheBridgeRestartsAndRetryFindsNoBridge()
+    {
+        var bridge = SimulatedBridge.Start();
+        var worker = new BridgeConnectionWorker();
+        worker.Start();
+        try
+        {
+            Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.ConnectedLive);
+            bridge.Dispose();
+            Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.Disconnected);
+            var status = worker.BuildStatus();
+            Assert.Equal((false, true, "SIM"), (status.Connected, status.BridgeFound, status.Instrument));
+            Assert.Equal((false, 0, 0), (worker.Snapshot().Attached, worker.Snapshot().BidLevels, worker.Snapshot().AskLevels));
+
+            bridge = SimulatedBridge.Start();
+            Wait.Until(() => worker.Snapshot().BidLevels >= 20 && worker.Snapshot().AskLevels >= 20);
+            Assert.Equal(BrasaZoConnectionState.ConnectedLive, worker.BuildStatus().State);
+            bridge.Dispose();
+
+            // Retry with no bridge running, as the Data page's button does.
+            worker.Stop();
+            worker.Start();
+            Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.BridgeNotFound);
+            Assert.False(worker.BuildStatus().BridgeFound);
+        }
+        finally
+        {
+            worker.Stop();
+            bridge.Dispose();
+        }
+    }
+
+    [Fact]
+    public async Task RefusedLicenceBlocksTheWorkerBeforeAnyConnection()
+    {
+        using var server = LicenceServerStandIn.Start();
+        Environment.SetEnvironmentVariable(LicenseService.ServerSetting, server.Address);
+        var licence = new LicenseService(() => true);
+        await licence.ActivateAsync("ANY-KEY");
+        using var pipe = new NamedPipeServerStream(BrasaZoBridgeProtocol.PipeName, PipeDirection.Out);
+        var worker = new BridgeConnectionWorker();
+
+        var status = worker.ResolveStatus(licence.CheckFeature(LicenseFeature.LiveBridge));
+
+        Assert.Equal(BrasaZoConnectionState.LicenseBlocked, status.State);
+        Assert.Contains("refuses every request", status.Message);
+        var connected = pipe.WaitForConnectionAsync();
+        Assert.NotSame(connected, await Task.WhenAny(connected, Task.Delay(1500)));
+        Assert.Equal(BrasaZoConnectionState.NotConfigured, worker.BuildStatus().State);
+    }
 }
 
 /// <summary>
@@ -182,5 +266,47 @@ internal sealed class LicenceServerStandIn : IDisposable
         process.Kill();
         process.WaitForExit();
         process.Dispose();
+    }
+}
+
+/// <summary>
+/// The bridge, built by test.sh, run under Mono with a simulated feed as a user starts it.
+/// </summary>
+internal sealed class SimulatedBridge : IDisposable
+{
+    private readonly Process process;
+
+    private SimulatedBridge(Process process) => this.process = process;
+
+    internal static SimulatedBridge Start()
+    {
+        string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../002_BrasaZo/bin/Release/net48/BrasaZo.IbkrBridge.exe"));
+        var start = new ProcessStartInfo("mono") { ArgumentList = { exe, "--simulate", "--tick-size", "0.25", "--symbol", "SIM" }, RedirectStandardOutput = true, UseShellExecute = false };
+        start.Environment["BRASAZO_HEADLESS"] = "1";
+        var process = Process.Start(start)!;
+        while (process.StandardOutput.ReadLine() is string line && !line.StartsWith("Simulated BrasaZo feed is running"))
+        {
+        }
+        return new SimulatedBridge(process);
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited)
+            process.Kill();
+        process.WaitForExit();
+    }
+}
+
+internal static class Wait
+{
+    internal static void Until(Func<bool> condition)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(clock.ElapsedMilliseconds < 15_000, "Timed out waiting for the live state.");
+            Thread.Sleep(20);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using BrasaZo;
@@ -85,5 +86,96 @@ public sealed class ViewerRuleTests : ViewerTestHome
         var unreachable = licence.CheckFeature(LicenseFeature.LiveBridge);
         Assert.Equal((LicenseState.ServerUnavailable, false), (licence.Snapshot.State, unreachable.Allowed));
         Assert.Equal("The license server could not be reached.", unreachable.Reason);
+    }
+
+    [Fact]
+    public void HeadersNeedAKnownMagicAndVersionAndLongerPayloadsAreReadPast()
+    {
+        bool Read(int magic, ushort version, int payload) =>
+            BrasaZoBridgeProtocol.ReadHeader(new BinaryReader(new MemoryStream(Frames.Header(magic, version, 2, payload))), out _, out _);
+
+        Assert.True(Read(BrasaZoBridgeProtocol.Magic, 1, 57));
+        Assert.True(Read(BrasaZoBridgeProtocol.InstalledBridgeMagic, 2, 65));
+        Assert.False(Read(BrasaZoBridgeProtocol.Magic, 3, 65));
+        Assert.False(Read(BrasaZoBridgeProtocol.Magic, 0, 65));
+        Assert.False(Read(0x12345678, 2, 65));
+        Assert.False(Read(BrasaZoBridgeProtocol.Magic, 2, -1));
+
+        var reader = new BinaryReader(new MemoryStream(Frames.BridgeDepth(401, 8, "ARCA,5,0").Concat(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 1, 0)).ToArray()));
+        Assert.True(BrasaZoBridgeProtocol.ReadHeader(reader, out ushort type, out int payloadBytes));
+        Assert.Equal((BrasaZoBridgeProtocol.MessageRawEvent, 65 + 4 + 8), (type, payloadBytes));
+        var record = BrasaZoBridgeProtocol.ReadRawEvent(reader, payloadBytes);
+        Assert.Equal((401, 8), (record.PriceTicks, record.Size));
+        Assert.True(BrasaZoBridgeProtocol.ReadHeader(reader, out type, out _));
+        Assert.Equal(BrasaZoBridgeProtocol.MessageInstrument, type);
+    }
+
+    [Fact]
+    public async Task WorkerSkipsUnknownMessagesFallsBackToTheDefaultTickAndDropsABadHeader()
+    {
+        using var pipe = new NamedPipeServerStream(BrasaZoBridgeProtocol.PipeName, PipeDirection.Out);
+        var worker = new BridgeConnectionWorker();
+        worker.Start();
+        try
+        {
+            await pipe.WaitForConnectionAsync();
+            var instrument = new MemoryStream();
+            using (var writer = new BinaryWriter(instrument))
+            {
+                writer.Write("TEST");
+                writer.Write(0.0);
+            }
+            byte[] payload = instrument.ToArray();
+            pipe.Write(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 1, payload.Length).Concat(payload).ToArray());
+            pipe.Write(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 7, 5).Concat(new byte[5]).ToArray());
+            pipe.Write(Frames.BridgeDepth(401, 8, "ARCA,5,0"));
+            Wait.Until(() => worker.Snapshot().BidLevels == 1);
+            Assert.Equal(("TEST", 0.25), (worker.Snapshot().Instrument, worker.Snapshot().TickSize));
+
+            pipe.Write(Frames.Header(0x12345678, 2, 2, 65));
+            Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.Error);
+            Assert.Contains("header", worker.BuildStatus().Error);
+            Assert.Empty(worker.BookSnapshot());
+        }
+        finally
+        {
+            worker.Stop();
+        }
+    }
+}
+
+/// <summary>
+/// Frames as the bridge writes them: header version 2, a 65-byte raw payload and the venue block.
+/// </summary>
+internal static class Frames
+{
+    internal static byte[] Header(int magic, ushort version, ushort type, int payloadBytes)
+    {
+        var bytes = new MemoryStream();
+        using (var writer = new BinaryWriter(bytes))
+        {
+            writer.Write(magic);
+            writer.Write(version);
+            writer.Write(type);
+            writer.Write(payloadBytes);
+        }
+        return bytes.ToArray();
+    }
+
+    internal static byte[] BridgeDepth(int priceTicks, int size, string venues)
+    {
+        var own = new MemoryStream();
+        using (var writer = new BinaryWriter(own))
+            BrasaZoBridgeProtocol.WriteRawEvent(writer, new RawEventRecord { UnixMs = 1_765_000_000_000, Kind = RawEventKind.Depth, Operation = 1, PriceTicks = priceTicks, Size = size });
+        byte[] venue = System.Text.Encoding.UTF8.GetBytes(venues);
+        var tail = new MemoryStream();
+        using (var writer = new BinaryWriter(tail))
+        {
+            writer.Write(1_765_000_000_000L);
+            writer.Write(venue.Length);
+            writer.Write(venue);
+        }
+        byte[] payload = own.ToArray()[12..].Concat(tail.ToArray()).ToArray();
+        return Header(BrasaZoBridgeProtocol.Magic, 2, BrasaZoBridgeProtocol.MessageRawEvent, payload.Length).Concat(payload).ToArray();
     }
 }
