@@ -18,8 +18,10 @@ xvfb-run -a mono "$runner" tests/BrasaZo.IbkrBridge.Tests/bin/Release/net48/Bras
         printf "bridge: %d passed, %d failed, %d skipped\n", n[2] - n[4] - n[5], n[3] + n[4], n[5]
       }'
 
-# The viewer, built as a WPF app, then its tests, which run on the .NET runtime alone.
+# The viewer, built as a WPF app, then its tests, which run on the .NET runtime alone; they draw
+# through the renderer stand-in, built here with gcc.
 dotnet build 001_BrasaZo/BrasaZo.csproj -c Release --nologo -v quiet
+gcc -shared -fPIC -O2 -o stubs/renderer/BrasaZoRenderer.dll stubs/renderer/BrasaZoRenderer.c
 dotnet test tests/BrasaZo.Tests/BrasaZo.Tests.csproj -c Release --nologo -v quiet \
   | awk '{ print }
       match($0, /Failed: +[0-9]+, Passed: +[0-9]+, Skipped: +[0-9]+/) {

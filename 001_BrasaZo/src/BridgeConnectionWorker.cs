@@ -26,12 +26,17 @@ internal sealed class BridgeConnectionWorker
     private readonly RawDepthBookState book = new();
     private readonly List<RawEventRecord> bboEvents = new();
     private readonly List<RawEventRecord> tradeEvents = new();
+    private readonly List<(long UnixMs, RawDepthBookLevel[] Levels)> depthColumns = new();
+    private readonly Dictionary<int, VolumeAtPrice> sessionVolume = new();
     private Thread? thread;
     private CancellationTokenSource? stop;
     private Stream? pipe;
     private BridgeAdapterState state = BridgeAdapterState.Stopped;
     private string error = string.Empty;
     private OpenSegmentSnapshot segment = new() { Instrument = string.Empty };
+    private long heldRightUnixMs;
+    private (long RenderVersion, int FrameCacheVersion, float Width, float Height, bool Follow) cachedFrameKey;
+    private NativeChartRenderFrame? cachedFrame;
 
     /// <summary>
     /// Raised on the worker's thread when the state shown to the user changes, including the
@@ -172,6 +177,26 @@ internal sealed class BridgeConnectionWorker
             return tradeEvents.ToArray();
     }
 
+    /// <summary>
+    /// The frame for the chart size from the live state. Following, the span ends at the latest
+    /// event; not following, it stays where it was. The same frame comes back until an event, a
+    /// settings change (InvalidateFrameCache), the size or the follow state changes it.
+    /// </summary>
+    internal NativeChartRenderFrame BuildFrame(OverlaySettings settings, float chartWidth, float chartHeight)
+    {
+        lock (sync)
+        {
+            var key = (segment.RenderVersion, FrameCacheVersion, chartWidth, chartHeight, FollowLatest);
+            if (cachedFrame != null && key == cachedFrameKey)
+                return cachedFrame;
+            if (FollowLatest || heldRightUnixMs == 0)
+                heldRightUnixMs = segment.LastUnixMs;
+            cachedFrameKey = key;
+            cachedFrame = LiveFrameBuilder.Build(settings, segment, book.Snapshot(), depthColumns, bboEvents, tradeEvents, sessionVolume.Values, SpanMs, heldRightUnixMs, chartWidth, chartHeight);
+            return cachedFrame;
+        }
+    }
+
     private void Run(CancellationToken token)
     {
         while (!token.IsCancellationRequested)
@@ -267,6 +292,8 @@ internal sealed class BridgeConnectionWorker
                 pipe = null;
                 segment.Attached = false;
                 book.Clear();
+                KeepDepthColumn(segment.LastUnixMs);
+                segment.RenderVersion++;
             }
             client.Dispose();
         }
@@ -283,6 +310,8 @@ internal sealed class BridgeConnectionWorker
             {
                 bboEvents.Clear();
                 tradeEvents.Clear();
+                depthColumns.Clear();
+                sessionVolume.Clear();
             }
             segment.Instrument = instrument;
             segment.TickSize = tickSize;
@@ -292,8 +321,10 @@ internal sealed class BridgeConnectionWorker
     }
 
     /// <summary>
-    /// Depth goes to the book; a reset clears it and does not count as data. BBO and trade events
-    /// are kept for LiveHeatmapGeometry.WindowMs behind the latest. Other kinds are ignored.
+    /// Depth goes to the book, and the book after it is kept as the depth column of its
+    /// LiveHeatmapGeometry slice; a reset clears it and does not count as data. BBO and trade
+    /// events and the columns are kept for LiveHeatmapGeometry.WindowMs behind the latest; the
+    /// session's volume per price is kept for the instrument. Other kinds are ignored.
     /// </summary>
     private void Apply(RawEventRecord record)
     {
@@ -304,6 +335,7 @@ internal sealed class BridgeConnectionWorker
             if (record.Kind == RawEventKind.Depth)
             {
                 book.Apply(record);
+                KeepDepthColumn(record.UnixMs);
                 if (record.Operation != (byte)DepthOperation.Reset)
                     segment.DepthEvents++;
             }
@@ -322,6 +354,14 @@ internal sealed class BridgeConnectionWorker
                 segment.LastTradeTicks = record.PriceTicks;
                 segment.LastTradeVolume = record.TradeVolume;
                 Keep(tradeEvents, record);
+                sessionVolume.TryGetValue(record.PriceTicks, out var volume);
+                volume.PriceTicks = record.PriceTicks;
+                volume.Total += record.TradeVolume;
+                if (record.TradeSide == 1)
+                    volume.Buy += record.TradeVolume;
+                else if (record.TradeSide == 2)
+                    volume.Sell += record.TradeVolume;
+                sessionVolume[record.PriceTicks] = volume;
             }
             else
             {
@@ -348,6 +388,19 @@ internal sealed class BridgeConnectionWorker
             stale++;
         if (stale > 0)
             events.RemoveRange(0, stale);
+    }
+
+    private void KeepDepthColumn(long unixMs)
+    {
+        long slice = unixMs / LiveHeatmapGeometry.SliceMs;
+        if (depthColumns.Count > 0 && depthColumns[^1].UnixMs / LiveHeatmapGeometry.SliceMs == slice)
+            depthColumns.RemoveAt(depthColumns.Count - 1);
+        depthColumns.Add((unixMs, book.Snapshot()));
+        int stale = 0;
+        while (stale < depthColumns.Count - 1 && depthColumns[stale + 1].UnixMs < unixMs - LiveHeatmapGeometry.WindowMs)
+            stale++;
+        if (stale > 0)
+            depthColumns.RemoveRange(0, stale);
     }
 
     private void SetState(BridgeAdapterState next, string failure)

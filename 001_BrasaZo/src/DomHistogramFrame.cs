@@ -1,9 +1,10 @@
 namespace BrasaZo
 {
     /// <summary>
-    /// The DOM histogram one frame draws.
+    /// The DOM histogram one frame draws: the book's levels, price ascending.
     /// </summary>
     internal sealed class DomHistogramFrame
     {
+        internal RawDepthBookLevel[] Levels = System.Array.Empty<RawDepthBookLevel>();
     }
 }

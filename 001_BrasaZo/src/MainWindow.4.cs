@@ -33,6 +33,7 @@ public partial class MainWindow
     private readonly ReplaySession replay = new();
     private readonly Dictionary<string, UIElement> settingsCategoryViews = new();
     private readonly DispatcherTimer settingsSaveTimer = new() { Interval = TimeSpan.FromMilliseconds(750) };
+    private readonly DispatcherTimer liveFrameTimer = new();
     private NativeChartRenderFrame? lastRenderedFrame;
     private bool follow = true;
     private bool settingsUiBuilt;
@@ -59,9 +60,19 @@ public partial class MainWindow
         UpdateToolbarToggles();
         UpdateDetachedPanels();
         liveBridge.StatusChanged += () => Dispatcher.BeginInvoke(() => RefreshSettingsStatusValues(ResolveConnectionStatus()));
-        Loaded += (_, _) => RequestRender(RenderRequestReason.Settings);
+        liveFrameTimer.Tick += (_, _) => OnLiveFrameTick();
+        Loaded += (_, _) =>
+        {
+            RequestRender(RenderRequestReason.Settings);
+            OnLiveFrameTick();
+            liveFrameTimer.Start();
+        };
         Closing += (_, _) => FlushSettingsSave();
-        Closed += (_, _) => liveBridge.Stop();
+        Closed += (_, _) =>
+        {
+            liveFrameTimer.Stop();
+            liveBridge.Stop();
+        };
         ProductDiagnostics.MarkStartupComplete();
     }
 
@@ -89,21 +100,29 @@ public partial class MainWindow
         RefreshSettingsStatusValues(ResolveConnectionStatus());
     }
 
+    /// <summary>
+    /// Builds the frame from the live state for the chart's size and hands it to the renderer
+    /// host. A live-data request whose frame has not changed draws nothing.
+    /// </summary>
     private void RequestRender(RenderRequestReason reason)
     {
-        var frame = new NativeChartRenderFrame
-        {
-            Settings = settings.CapturePresentationSnapshot(),
-            Evaluation = new FrameEvaluation { ProjectedSceneEnabled = settings.ProjectedSceneEnabled, TradeMarker = new TradeMarkerResolvedSettings { Shape = settings.TradeMarkerModeIndex } },
-            TradeMarkerInspectionRecords = new TradeMarkerInspectionRecordSet(),
-            TradeMarkerHitIndex = new TradeMarkerHitIndex(),
-            HeatmapBlockHitIndex = new ProjectedHeatmapHitIndex(),
-        };
+        var frame = liveBridge.BuildFrame(settings, RenderHost?.PixelWidth ?? 0f, RenderHost?.PixelHeight ?? 0f);
+        if (reason == RenderRequestReason.LiveData && ReferenceEquals(frame, lastRenderedFrame))
+            return;
         RenderHost?.Draw(frame);
         rendererInitializationAttempted = RenderHost != null && RenderHost.InitializationAttempted;
         rendererInitializationError = RenderHost?.InitializationError ?? string.Empty;
         lastRenderedFrame = frame;
         UpdateNavigationRails(frame);
+    }
+
+    /// <summary>
+    /// Draws live data at most once per LiveFrameAvailableMinIntervalMs.
+    /// </summary>
+    private void OnLiveFrameTick()
+    {
+        liveFrameTimer.Interval = TimeSpan.FromMilliseconds(Math.Max(1, settings.LiveFrameAvailableMinIntervalMs));
+        RequestRender(RenderRequestReason.LiveData);
     }
 
     private void ScheduleSettingsSave(string reason)

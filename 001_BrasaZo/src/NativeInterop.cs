@@ -409,7 +409,7 @@ internal static class NativeInterop
 
     /// <summary>
     /// Flags such as normalizationEnabled are passed as floats, not bools, to keep every field 4
-    /// bytes. The pad fields keep the native alignment; size is 38 * 4 = 152 bytes.
+    /// bytes. The pad fields keep the native alignment; size is 36 * 4 = 144 bytes.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct T3dxHeatmapExtrusionStyleDesc

@@ -22,6 +22,13 @@ internal sealed class NativeRenderHost : HwndHost
 
     internal bool IsRendererReady => renderer != null && renderer.IsReady;
 
+    /// <summary>
+    /// The chart's size in pixels, which frames are projected into.
+    /// </summary>
+    internal float PixelWidth => (float)(ActualWidth * DpiScale());
+
+    internal float PixelHeight => (float)(ActualHeight * DpiScale());
+
     internal string RenderVersion => IsRendererReady ? "renderer API " + NativeInterop.T3dxGetApiVersion() : "Unavailable";
 
     internal void Draw(NativeChartRenderFrame frame)
@@ -36,18 +43,8 @@ internal sealed class NativeRenderHost : HwndHost
         int width = Math.Max(1, (int)(ActualWidth * dpi)), height = Math.Max(1, (int)(ActualHeight * dpi));
         nint hwnd = CreateWindowEx(0, "static", string.Empty, WsChild | WsVisible | WsClipChildren, 0, 0, width, height, hwndParent.Handle, 0, 0, 0);
         InitializationAttempted = true;
-        var created = NativeRendererFactory.Create();
-        try
-        {
-            created.Attach(hwnd, width, height, dpi);
-            renderer = created;
-        }
-        catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException || ex is InvalidOperationException)
-        {
-            created.Dispose();
-            InitializationError = ex.Message;
-            ProductDiagnostics.WriteException("Native renderer initialization", ex);
-        }
+        renderer = NativeRendererFactory.CreateAttached(hwnd, width, height, dpi, out string error);
+        InitializationError = error;
         return new HandleRef(this, hwnd);
     }
 

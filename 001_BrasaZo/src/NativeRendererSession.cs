@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace BrasaZo;
@@ -609,11 +610,13 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     }
 
     private const int MaxUploadedHeatTiles = 64;
-    private const uint BackgroundRgba = 0x0B0E13FFu;
+    private const uint BackgroundRgba = 0xFF0B0E13u;
+    private const float PanelWidthPx = 120f;
     private nint handle;
     private FrameEvaluation? activeFrameEvaluation;
     private TradeMarkerInspectionRecordSet? activeTradeMarkerInspectionRecords;
     private readonly Queue<HeatmapFrame> deferredHeatmapUploads = new Queue<HeatmapFrame>();
+    private NativeInterop.T3dxLineVertex[] bboLineVertices = new NativeInterop.T3dxLineVertex[1024];
 
     public bool IsReady => handle != 0;
 
@@ -656,8 +659,10 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     }
 
     /// <summary>
-    /// Draws one frame between BeginFrame and EndFrame; the frame's evaluation and inspection
-    /// records are what the marker hit targets are recorded against.
+    /// Draws one frame between BeginFrame and EndFrame: the flat chart, or with
+    /// ProjectedSceneEnabled the projected scene, then the panel labels. Each overlay is drawn only
+    /// while its setting is on. The frame's evaluation and inspection records are what the marker
+    /// hit targets are recorded against.
     /// </summary>
     public void Draw(NativeChartRenderFrame frame)
     {
@@ -665,10 +670,419 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             return;
         activeFrameEvaluation = frame.Evaluation;
         activeTradeMarkerInspectionRecords = frame.TradeMarkerInspectionRecords;
+        var settings = frame.Settings ?? new OverlaySettings();
+        var projection = frame.Projection;
         Check(NativeInterop.T3dxBeginFrame(handle), "begin frame");
         Check(NativeInterop.T3dxClear(handle, BackgroundRgba), "clear");
+        if (projection != null && projection.IsValid)
+        {
+            var bars = PanelBars(frame, settings, projection);
+            if (settings.ProjectedSceneEnabled)
+                DrawProjectedScene(frame, settings, projection, bars);
+            else
+                DrawFlatChart(frame, settings, projection, bars);
+            DrawPanelLabels(settings, bars);
+        }
         Check(NativeInterop.T3dxEndFrame(handle, 1), "end frame");
     }
+
+    private void DrawFlatChart(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection, List<PanelBar> bars)
+    {
+        if (settings.HeatmapOverlayEnabled && frame.Heatmaps != null)
+        {
+            int count = 0;
+            foreach (var heatmap in frame.Heatmaps)
+            {
+                if (heatmap == null || !heatmap.HasData)
+                    continue;
+                UploadHeatmap(heatmap, projection);
+                if (count == heatCommands.Length)
+                    Array.Resize(ref heatCommands, count * 2);
+                float top = projection.PriceToY(heatmap.LastTickEx - 0.5), bottom = projection.PriceToY(heatmap.FirstTick - 0.5);
+                float left = projection.TimeToX(heatmap.StartMs), right = projection.TimeToX(heatmap.EndMs);
+                heatCommands[count++] = new NativeInterop.T3dxHeatmapTileRegionCommand { minuteKey = heatmap.TileKey, sourceRightU = 1f, sourceBottomV = 1f, x = left, y = top, width = right - left, height = bottom - top, opacity = 1f };
+            }
+            if (count > 0)
+                Check(NativeInterop.T3dxDrawHeatmapTileRegionsBatch(handle, heatCommands, count), "heatmap draw");
+        }
+
+        if (settings.BboOverlayEnabled && frame.Bbo != null)
+        {
+            DrawBboLine(frame.Bbo.Quotes, projection, true, settings.BboBidThicknessDip, settings.BboBidColorRgba);
+            DrawBboLine(frame.Bbo.Quotes, projection, false, settings.BboAskThicknessDip, settings.BboAskColorRgba);
+        }
+
+        if (settings.TradeBubbleOverlayEnabled && frame.Trades != null && frame.Trades.Markers.Length > 0)
+        {
+            var markers = frame.Trades.Markers;
+            if (sealedTradeBubbles.Length < markers.Length)
+                Array.Resize(ref sealedTradeBubbles, markers.Length);
+            int maxVolume = markers.Max(m => m.Volume);
+            uint buy = settings.TradeBubbleBuyColorRgba, sell = settings.TradeBubbleSellColorRgba;
+            for (int i = 0; i < markers.Length; i++)
+            {
+                var marker = markers[i];
+                sealedTradeBubbles[i] = new NativeInterop.T3dxTradeBubbleInstance
+                {
+                    x = projection.TimeToX(marker.TimeMs),
+                    y = projection.PriceToY(marker.PriceTicks),
+                    radius = MarkerRadius(settings, marker.Volume, maxVolume),
+                    fillRgba = marker.Kind == 1 ? buy : marker.Kind == 2 ? sell : BlendRgba(buy, sell),
+                    buyFillRgba = buy,
+                    sellFillRgba = sell,
+                    outlineRgba = settings.TradeBubbleOutlineColorRgba,
+                    outlineThicknessDip = settings.TradeBubbleOutlineThicknessDip,
+                    piePrimaryFraction = marker.Volume > 0 ? (float)marker.BuyVolume / marker.Volume : 0f,
+                };
+                AddTradeMarkerInspectionRecord(marker, "live");
+            }
+            Check(NativeInterop.T3dxDrawTradeBubbles(handle, sealedTradeBubbles, markers.Length), "trade bubbles");
+        }
+
+        int rectCount = 0;
+        foreach (var bar in bars)
+        {
+            if (rectCount < rects.Length)
+                rects[rectCount++] = new NativeInterop.T3dxRect { x = bar.X0, y = bar.Y - bar.Thickness * 0.5f, width = bar.X1 - bar.X0, height = bar.Thickness, rgba = bar.Rgba };
+        }
+        if (rectCount > 0)
+            Check(NativeInterop.T3dxDrawRects(handle, rects, rectCount), "panel bars");
+    }
+
+    /// <summary>
+    /// The projected scene: heatmap cells extruded by depth (equal neighbouring cells of a row as
+    /// one block), BBO segments, trade markers in the TradeMarkerModeIndex shape with their hit
+    /// targets, and the panel bars, all seen through the camera settings.
+    /// </summary>
+    private void DrawProjectedScene(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection, List<PanelBar> bars)
+    {
+        var scene = SceneDescription(settings, projection);
+        if (settings.HeatmapOverlayEnabled && frame.Heatmaps != null)
+        {
+            int count = 0;
+            foreach (var heatmap in frame.Heatmaps)
+            {
+                if (heatmap == null || !heatmap.HasData)
+                    continue;
+                for (int row = 0; row < heatmap.Height; row++)
+                {
+                    int rowStartTick = heatmap.FirstTick + row * heatmap.PriceBucketTicks;
+                    float y0 = projection.PriceToY(rowStartTick + heatmap.PriceBucketTicks - 0.5), y1 = projection.PriceToY(rowStartTick - 0.5);
+                    for (int column = 0; column < heatmap.Width;)
+                    {
+                        ushort value = heatmap.Values[row * heatmap.Width + column];
+                        int end = column + 1;
+                        while (end < heatmap.Width && heatmap.Values[row * heatmap.Width + end] == value)
+                            end++;
+                        if (value > 0)
+                        {
+                            if (count == heatmapExtrusionInstances.Length)
+                                Array.Resize(ref heatmapExtrusionInstances, count * 2);
+                            heatmapExtrusionInstances[count++] = new NativeInterop.T3dxHeatmapExtrusionInstance
+                            {
+                                x0 = projection.TimeToX(heatmap.StartMs + (long)column * heatmap.SliceMs),
+                                x1 = projection.TimeToX(heatmap.StartMs + (long)end * heatmap.SliceMs),
+                                y0 = y0,
+                                y1 = y1,
+                                rawDepth = value,
+                                tileKey = (uint)heatmap.TileKey,
+                                rowIndex = (uint)row,
+                                sourceColumn0 = (uint)column,
+                                sourceColumn1Exclusive = (uint)end,
+                            };
+                        }
+                        column = end;
+                    }
+                }
+            }
+            if (count > 0)
+            {
+                var style = ExtrusionStyle(settings, projection);
+                Check(NativeInterop.T3dxDrawHeatmapExtrusionInstances(handle, ref scene, ref style, heatmapExtrusionInstances, count), "heatmap extrusion");
+            }
+        }
+
+        if (settings.BboOverlayEnabled && frame.Bbo != null && frame.Bbo.Quotes.Length > 0)
+        {
+            int count = AddBboSegments(frame.Bbo.Quotes, projection, true, settings.BboBidThicknessDip, settings.BboBidColorRgba, 0);
+            count = AddBboSegments(frame.Bbo.Quotes, projection, false, settings.BboAskThicknessDip, settings.BboAskColorRgba, count);
+            Check(NativeInterop.T3dxDrawProjectedBboInstances(handle, ref scene, projectedBboInstances, count), "projected BBO");
+        }
+
+        if (settings.TradeBubbleOverlayEnabled && settings.TradeMarkerModeIndex != 0 && frame.Trades != null && frame.Trades.Markers.Length > 0)
+        {
+            var markers = frame.Trades.Markers;
+            EnsureTradeMarkerModels(markers.Length);
+            if (projectedTradeInstances.Length < markers.Length)
+                Array.Resize(ref projectedTradeInstances, markers.Length);
+            int maxVolume = markers.Max(m => m.Volume);
+            for (int i = 0; i < markers.Length; i++)
+            {
+                tradeMarkerModels[i] = TradeMarkerModelFor(markers[i], settings, projection, maxVolume);
+                var model = tradeMarkerModels[i];
+                projectedTradeInstances[i] = new NativeInterop.T3dxProjectedTradeInstance
+                {
+                    x = model.X, y = model.Y, originZ = model.OriginZ, baseZ = model.BaseZ,
+                    radiusX = model.RadiusX, radiusY = model.RadiusY, height = model.Height,
+                    fillRgba = model.Fill, sideRgba = model.Side, topRgba = model.Top, outlineRgba = model.Outline,
+                    buyRgba = model.BuyFill, sellRgba = model.SellFill, shape = (uint)settings.TradeMarkerModeIndex, segments = 24,
+                    outlineWidth = settings.TradeBubbleOutlineThicknessDip, badgeOpacity = settings.TradeNumberBadgeBadgeOpacity,
+                    textScale = settings.TradeNumberBadgeTextScale, frameThickness = settings.TradeNumberBadgeFrameThickness,
+                };
+                AddTradeMarkerHitTarget(model, model.BaseZ);
+            }
+            Check(NativeInterop.T3dxDrawProjectedTradeInstances(handle, ref scene, projectedTradeInstances, markers.Length), "projected trades");
+        }
+
+        if (bars.Count > 0)
+        {
+            if (panelBarInstances.Length < bars.Count)
+                Array.Resize(ref panelBarInstances, bars.Count);
+            for (int i = 0; i < bars.Count; i++)
+            {
+                var bar = bars[i];
+                panelBarInstances[i] = new NativeInterop.T3dxPanelBarInstance { x0 = bar.X0, x1 = bar.X1, y0 = bar.Y - bar.Thickness * 0.5f, y1 = bar.Y + bar.Thickness * 0.5f, heightDip = bar.Thickness, rgba = bar.Rgba, panelId = (uint)bar.PanelKind, priceTicks = bar.PriceTicks };
+            }
+            Check(NativeInterop.T3dxDrawPanelBarInstances(handle, ref scene, panelBarInstances, bars.Count), "projected panel bars");
+        }
+    }
+
+    /// <summary>
+    /// One horizontal bar per price level of a panel: the DOM at the right edge growing left, the
+    /// session and visible volume profiles at the left edge growing right. Bars are as long as
+    /// their value against the panel's largest, or against the depth ceiling when the DOM is
+    /// normalized, and take the side's colour at the panel's opacity.
+    /// </summary>
+    private static List<PanelBar> PanelBars(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
+    {
+        var bars = new List<PanelBar>();
+        float thickness = Math.Max(1f, ViewportProjection.RowHeightPx / Math.Max(1, projection.PriceBucketTicks) * 0.8f);
+        bool Visible(int price) => projection.PriceToY(price) is var y && y >= 0f && y <= projection.ChartHeight;
+        if (settings.HistogramOverlayEnabled && frame.Histogram != null && frame.Histogram.Levels.Length > 0)
+        {
+            float scale = settings.CurrentDomDepthNormalizationEnabled ? settings.CurrentDomDepthNormalizationCeilingUnits : frame.Histogram.Levels.Max(l => l.Size);
+            foreach (var level in frame.Histogram.Levels)
+            {
+                if (!Visible(level.PriceTicks))
+                    continue;
+                float length = PanelWidthPx * Math.Min(1f, level.Size / Math.Max(1f, scale));
+                uint rgba = WithOpacity(level.Side == (byte)DepthSide.Bid ? settings.HistogramBidColorRgba : settings.HistogramAskColorRgba, settings.HistogramOpacity);
+                bars.Add(new PanelBar(ProjectedPanelKind.Dom, projection.ChartWidth - length, projection.ChartWidth, projection.PriceToY(level.PriceTicks), thickness, level.PriceTicks, level.Size, rgba));
+            }
+        }
+        void Profile(VolumeProfileFrame? profile, bool enabled, int panelKind, float left, float opacity)
+        {
+            if (!enabled || profile == null || profile.Entries.Length == 0)
+                return;
+            long max = Math.Max(1L, profile.Entries.Max(e => e.Total));
+            foreach (var entry in profile.Entries)
+            {
+                if (Visible(entry.PriceTicks))
+                    bars.Add(new PanelBar(panelKind, left, left + PanelWidthPx * entry.Total / max, projection.PriceToY(entry.PriceTicks), thickness, entry.PriceTicks, entry.Total,
+                        WithOpacity(entry.Buy >= entry.Sell ? settings.TradeBubbleBuyColorRgba : settings.TradeBubbleSellColorRgba, opacity)));
+            }
+        }
+        Profile(frame.SessionVolumeProfile, settings.SessionVolumeProfileEnabled, ProjectedPanelKind.SessionVolumeProfile, 0f, settings.SessionVolumeProfileOpacity);
+        Profile(frame.VisibleVolumeProfile, settings.VisibleVolumeProfileEnabled, ProjectedPanelKind.VisibleVolumeProfile, PanelWidthPx, settings.VisibleVolumeProfileOpacity);
+        return bars;
+    }
+
+    /// <summary>
+    /// The DOM title and its value labels, and the POC label of each volume profile, in their
+    /// bars' colours.
+    /// </summary>
+    private void DrawPanelLabels(OverlaySettings settings, List<PanelBar> bars)
+    {
+        float size = settings.ChartAxisLabelFontSizeDip;
+        var dom = bars.Where(b => b.PanelKind == ProjectedPanelKind.Dom).ToList();
+        if (dom.Count > 0 && settings.HistogramShowDomLabel)
+            Check(NativeInterop.T3dxDrawTextUtf16(handle, "DOM", dom[0].X1 - PanelWidthPx, 0f, settings.ChartPanelTitleFontSizeDip, settings.ChartTooltipTextColorRgba), "label");
+        if (settings.HistogramShowValueLabels)
+        {
+            foreach (var bar in dom)
+                Check(NativeInterop.T3dxDrawTextUtf16(handle, bar.Value.ToString(CultureInfo.InvariantCulture), bar.X0, bar.Y - size * 0.5f, size, bar.Rgba), "label");
+        }
+        foreach (var (kind, show) in new[] { (ProjectedPanelKind.SessionVolumeProfile, settings.SessionVolumeProfileShowPoc), (ProjectedPanelKind.VisibleVolumeProfile, settings.VisibleVolumeProfileShowPoc) })
+        {
+            var profile = bars.Where(b => b.PanelKind == kind).ToList();
+            if (!show || profile.Count == 0)
+                continue;
+            var poc = profile.MaxBy(b => b.Value);
+            Check(NativeInterop.T3dxDrawTextUtf16(handle, "POC " + poc.Value.ToString(CultureInfo.InvariantCulture), poc.X1, poc.Y - size * 0.5f, size, poc.Rgba), "label");
+        }
+    }
+
+    /// <summary>
+    /// A step line through the bid or ask quotes: level until the next quote, then a vertical
+    /// step, ending at the right edge.
+    /// </summary>
+    private void DrawBboLine(RawEventRecord[] quotes, ViewportProjection projection, bool bid, float thickness, uint rgba)
+    {
+        if (quotes.Length == 0)
+            return;
+        if (bboLineVertices.Length < quotes.Length * 2)
+            Array.Resize(ref bboLineVertices, quotes.Length * 2);
+        int count = 0;
+        for (int i = 0; i < quotes.Length; i++)
+        {
+            float y = projection.PriceToY(bid ? quotes[i].BidTicks : quotes[i].AskTicks);
+            float x0 = Math.Max(0f, projection.TimeToX(quotes[i].UnixMs));
+            float x1 = i + 1 < quotes.Length ? projection.TimeToX(quotes[i + 1].UnixMs) : projection.ChartWidth;
+            bboLineVertices[count++] = new NativeInterop.T3dxLineVertex { x = x0, y = y };
+            bboLineVertices[count++] = new NativeInterop.T3dxLineVertex { x = x1, y = y };
+        }
+        Check(NativeInterop.T3dxDrawPolyline(handle, bboLineVertices, count, thickness, rgba), "BBO line");
+    }
+
+    private int AddBboSegments(RawEventRecord[] quotes, ViewportProjection projection, bool bid, float thickness, uint rgba, int count)
+    {
+        if (projectedBboInstances.Length < count + quotes.Length)
+            Array.Resize(ref projectedBboInstances, (count + quotes.Length) * 2);
+        for (int i = 0; i < quotes.Length; i++)
+        {
+            float y = projection.PriceToY(bid ? quotes[i].BidTicks : quotes[i].AskTicks);
+            projectedBboInstances[count++] = new NativeInterop.T3dxProjectedBboInstance
+            {
+                x0 = Math.Max(0f, projection.TimeToX(quotes[i].UnixMs)),
+                x1 = i + 1 < quotes.Length ? projection.TimeToX(quotes[i + 1].UnixMs) : projection.ChartWidth,
+                y0 = y,
+                y1 = y,
+                r = (rgba >> 16 & 255) / 255f,
+                g = (rgba >> 8 & 255) / 255f,
+                b = (rgba & 255) / 255f,
+                a = (rgba >> 24) / 255f,
+                borderThickness = thickness,
+            };
+        }
+        return count;
+    }
+
+    /// <summary>
+    /// Uploads the heatmap's values when its TileKey holds other content; the signature tells.
+    /// </summary>
+    private void UploadHeatmap(HeatmapFrame heatmap, ViewportProjection projection)
+    {
+        if (uploadedHeat.TryGetValue(heatmap.TileKey, out ulong signature) && signature == heatmap.Signature)
+            return;
+        var desc = new NativeInterop.T3dxMinuteTileDescV2
+        {
+            minuteKey = heatmap.TileKey,
+            width = heatmap.Width,
+            height = heatmap.Height,
+            rowPitchBytes = heatmap.Width * 2,
+            x0 = projection.TimeToX(heatmap.StartMs),
+            y0 = projection.PriceToY(heatmap.LastTickEx - 0.5),
+            x1 = projection.TimeToX(heatmap.EndMs),
+            y1 = projection.PriceToY(heatmap.FirstTick - 0.5),
+            sourceFirstTick = heatmap.FirstTick,
+            sourceLastTickExclusive = heatmap.LastTickEx,
+            sourceRowCount = heatmap.Height,
+            visibleFirstTick = heatmap.FirstTick,
+            visibleLastTickExclusive = heatmap.LastTickEx,
+            visibleTickCount = heatmap.LastTickEx - heatmap.FirstTick,
+            canonicalSliceMs = heatmap.SliceMs,
+            rawMax = heatmap.RawMax,
+            heatmapBucketTicksPerRow = heatmap.PriceBucketTicks,
+        };
+        Check(NativeInterop.T3dxUploadMinuteTile16V2(handle, ref desc, heatmap.Values), "heatmap upload");
+        uploadedHeat[heatmap.TileKey] = heatmap.Signature;
+    }
+
+    /// <summary>
+    /// Bubble and marker radius grows with the square root of the volume against the frame's
+    /// largest, from TradeBubbleMinSizeDip to TradeBubbleMaxSizeDip across, scaled by
+    /// TradeBubbleScalePercent.
+    /// </summary>
+    private static float MarkerRadius(OverlaySettings settings, int volume, int maxVolume)
+    {
+        float share = maxVolume > 0 ? (float)Math.Sqrt(Math.Max(0, volume) / (double)maxVolume) : 0f;
+        return (settings.TradeBubbleMinSizeDip + (settings.TradeBubbleMaxSizeDip - settings.TradeBubbleMinSizeDip) * share) * 0.5f * settings.TradeBubbleScalePercent / 100f;
+    }
+
+    private TradeMarkerModel TradeMarkerModelFor(TradeMarkerMeta meta, OverlaySettings settings, ViewportProjection projection, int maxVolume)
+    {
+        (uint buy, uint sell, uint outline) = settings.TradeMarkerModeIndex switch
+        {
+            2 => (settings.TradeRobotBuyColorRgba, settings.TradeRobotSellColorRgba, settings.TradeRobotOutlineColorRgba),
+            3 => (settings.TradeRocketBuyColorRgba, settings.TradeRocketSellColorRgba, settings.TradeRocketOutlineColorRgba),
+            4 => (settings.TradeNumberBadgeBuyColorRgba, settings.TradeNumberBadgeSellColorRgba, settings.TradeNumberBadgeContourColorRgba),
+            _ => (settings.TradeConeBuyColorRgba, settings.TradeConeSellColorRgba, settings.TradeConeOutlineColorRgba),
+        };
+        activeFrameEvaluation!.TradeMarker.ResolveBookImbalance(meta.BookImbalance, out _, out float signedImbalance, out bool bookDepthAvailable);
+        uint fill = meta.Kind == 1 ? buy : meta.Kind == 2 ? sell : BlendRgba(buy, sell);
+        float radius = MarkerRadius(settings, meta.Volume, maxVolume);
+        return new TradeMarkerModel
+        {
+            Instrument = meta.Instrument, MarkerId = meta.MarkerId, Key = meta.Key, TimeMs = meta.TimeMs, PriceTicks = meta.PriceTicks,
+            Volume = meta.Volume, BuyVolume = meta.BuyVolume, SellVolume = meta.SellVolume, NeutralVolume = meta.NeutralVolume,
+            PrintCount = meta.PrintCount, Kind = meta.Kind, StartTimeMs = meta.StartTimeMs, EndTimeMs = meta.EndTimeMs,
+            LargestTradeVolume = meta.LargestTradeVolume, LargestTradeSide = meta.LargestTradeSide, LargestTradeTimeMs = meta.LargestTradeTimeMs,
+            LargestTradePriceTicks = meta.LargestTradePriceTicks, NativePriceLevelCount = meta.NativePriceLevelCount, TimeSliceCount = meta.TimeSliceCount,
+            ConsolidatedGroupCount = meta.ConsolidatedGroupCount, AggregationWindowMs = meta.AggregationWindowMs, SourceKind = "live",
+            BookImbalance = meta.BookImbalance, BookDepthAvailable = bookDepthAvailable,
+            BidPercent = bookDepthAvailable ? (1f + signedImbalance) * 50f : 0f, AskPercent = bookDepthAvailable ? (1f - signedImbalance) * 50f : 0f,
+            X = projection.TimeToX(meta.TimeMs), Y = projection.PriceToY(meta.PriceTicks), RadiusX = radius, RadiusY = radius,
+            Height = Math.Clamp(settings.TradeMarkerMinHeightDip + meta.Volume * settings.TradeMarkerHeightDipPerContract, settings.TradeMarkerMinHeightDip, settings.TradeMarkerMaxHeightDip),
+            Fill = fill, Side = fill, Top = fill, Outline = outline, BuyFill = buy, SellFill = sell,
+        };
+    }
+
+    /// <summary>
+    /// The camera from the TradeExtrusionCamera settings, looking at the chart's centre, and the
+    /// scene light from the SceneLight settings.
+    /// </summary>
+    private static NativeInterop.T3dxProjectedSceneDesc SceneDescription(OverlaySettings settings, ViewportProjection projection)
+    {
+        double yaw = settings.TradeExtrusionCameraYawDeg * Math.PI / 180, pitch = settings.TradeExtrusionCameraPitchDeg * Math.PI / 180;
+        double lightYaw = settings.SceneLightYawDeg * Math.PI / 180, lightPitch = settings.SceneLightPitchDeg * Math.PI / 180;
+        return new NativeInterop.T3dxProjectedSceneDesc
+        {
+            viewportWidth = projection.ChartWidth,
+            viewportHeight = projection.ChartHeight,
+            screenCenterX = projection.ChartWidth * 0.5f + settings.TradeExtrusionCameraFocalOffsetXDip,
+            screenCenterY = projection.ChartHeight * 0.5f + settings.TradeExtrusionCameraFocalOffsetYDip,
+            originScreenX = projection.ChartWidth * 0.5f,
+            originScreenY = projection.ChartHeight * 0.5f,
+            yawCos = (float)Math.Cos(yaw),
+            yawSin = (float)Math.Sin(yaw),
+            pitchCos = (float)Math.Cos(pitch),
+            pitchSin = (float)Math.Sin(pitch),
+            distanceDip = settings.TradeExtrusionCameraDistanceDip,
+            projectionDistanceDip = settings.TradeExtrusionCameraDistanceDip,
+            scale = settings.TradeExtrusionCameraScale,
+            orthographic = settings.ProjectionLensModeIndex == 1 ? 1f : 0f,
+            lightDirX = (float)(Math.Cos(lightPitch) * Math.Sin(lightYaw)),
+            lightDirY = (float)Math.Sin(lightPitch),
+            lightDirZ = (float)(Math.Cos(lightPitch) * Math.Cos(lightYaw)),
+            lightAmbient = settings.SceneLightAmbientStrength,
+            lightDirectional = settings.SceneLightDirectionalStrength,
+            lightRim = settings.SceneLightRimStrength,
+            lightEnabled = settings.SceneLightingEnabled ? 1f : 0f,
+        };
+    }
+
+    private static NativeInterop.T3dxHeatmapExtrusionStyleDesc ExtrusionStyle(OverlaySettings settings, ViewportProjection projection) => new()
+    {
+        heightDipPerUnit = settings.HeatmapDepthHeightDipPerUnit,
+        normalizationCeilingUnits = settings.HeatmapDomDepthNormalizationCeilingUnits,
+        normalizationEnabled = settings.HeatmapDomDepthNormalizationEnabled ? 1f : 0f,
+        thresholdBucket = settings.HeatmapExtrusionThresholdBucket,
+        fadeEnabled = settings.HeatmapShaderDistanceFadeEnabled ? 1f : 0f,
+        currentPriceY0 = projection.PriceToY(projection.MarketPrice.PriceTicks + 0.5),
+        currentPriceY1 = projection.PriceToY(projection.MarketPrice.PriceTicks - 0.5),
+        currentPriceStrength = 1f,
+        bboBidCapLineRgba = settings.BboBidColorRgba,
+        bboAskCapLineRgba = settings.BboAskColorRgba,
+        bboCapLineEnabled = settings.BboOverlayEnabled ? 1f : 0f,
+        bboCapLineWidthPx = settings.BboBidThicknessDip,
+    };
+
+    /// <summary>
+    /// Scales the alpha of a 0xAARRGGBB colour.
+    /// </summary>
+    private static uint WithOpacity(uint argb, float opacity) => (uint)Math.Round((argb >> 24) * Math.Clamp(opacity, 0f, 1f)) << 24 | argb & 0x00FFFFFFu;
+
+    private readonly record struct PanelBar(int PanelKind, float X0, float X1, float Y, float Thickness, int PriceTicks, long Value, uint Rgba);
 
     public void Dispose()
     {

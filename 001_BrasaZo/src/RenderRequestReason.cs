@@ -6,4 +6,5 @@ namespace BrasaZo;
 internal enum RenderRequestReason
 {
     Settings,
+    LiveData,
 }

@@ -1,9 +1,10 @@
 namespace BrasaZo
 {
     /// <summary>
-    /// The trade bubbles one frame draws.
+    /// The trade bubbles one frame draws, one marker per trade, oldest first.
     /// </summary>
     internal sealed class TradeBubbleFrame
     {
+        internal TradeMarkerMeta[] Markers = System.Array.Empty<TradeMarkerMeta>();
     }
 }

@@ -1,9 +1,10 @@
 namespace BrasaZo
 {
     /// <summary>
-    /// A volume profile one frame draws.
+    /// One volume profile a frame draws: traded volume per price, price ascending.
     /// </summary>
     internal sealed class VolumeProfileFrame
     {
+        internal VolumeAtPrice[] Entries = System.Array.Empty<VolumeAtPrice>();
     }
 }

@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.IO.Pipes;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using BrasaZo;
 using Xunit;
 
@@ -222,6 +225,85 @@ public sealed class ViewerJobTests : ViewerTestHome
         Assert.NotSame(connected, await Task.WhenAny(connected, Task.Delay(1500)));
         Assert.Equal(BrasaZoConnectionState.NotConfigured, worker.BuildStatus().State);
     }
+
+    [Fact]
+    public void LiveFramesReachTheRendererAndOverlaySettingsRemoveTheirDraws()
+    {
+        var frames = DrawLiveFrames((worker, renderer) =>
+        {
+            var settings = new OverlaySettings();
+            var frame = worker.BuildFrame(settings, 1600, 900);
+            renderer.Draw(frame);
+            settings.HeatmapOverlayEnabled = settings.BboOverlayEnabled = settings.TradeBubbleOverlayEnabled = false;
+            worker.InvalidateFrameCache();
+            renderer.Draw(worker.BuildFrame(settings, 1600, 900));
+            return frame;
+        }, out var drawn);
+
+        Assert.True(drawn.Bbo.Quotes.Length >= 10 && drawn.Trades.Markers.Length >= 3);
+        Assert.Equal((1, 1, 2, 4 * drawn.Bbo.Quotes.Length, drawn.Trades.Markers.Length), (frames[0]["tileUploads"], frames[0]["tiles"], frames[0]["polylines"], frames[0]["lineVertices"], frames[0]["bubbles"]));
+        Assert.True(frames[0]["rects"] >= 40 && frames[0]["text"] > 40);
+        Assert.Equal((0, 0, 0, 0), (frames[1]["tiles"], frames[1]["lineVertices"], frames[1]["bubbles"], frames[1]["projectedTrades"]));
+        Assert.True(frames[1]["rects"] >= 40);
+    }
+
+    [Fact]
+    public void TheThreeDimensionalSurfaceDrawsTheFrameThroughTheProjectedCalls()
+    {
+        var frames = DrawLiveFrames((worker, renderer) =>
+        {
+            var frame = worker.BuildFrame(new OverlaySettings { ProjectedSceneEnabled = true }, 1600, 900);
+            renderer.Draw(frame);
+            return frame;
+        }, out var drawn);
+
+        var counts = Assert.Single(frames);
+        Assert.Equal((2 * drawn.Bbo.Quotes.Length, drawn.Trades.Markers.Length), (counts["projectedBbo"], counts["projectedTrades"]));
+        Assert.True(counts["extrusions"] > 0 && counts["panelBars"] >= 40);
+        Assert.Equal((0, 0, 0, 0, 0), (counts["tiles"], counts["lineVertices"], counts["bubbles"], counts["rects"], counts["tileUploads"]));
+    }
+
+    /// <summary>
+    /// Runs the simulated bridge into a worker until three trades have come, lets draw build and
+    /// draw frames through the renderer stand-in, and returns the stand-in's frame counts.
+    /// </summary>
+    private Dictionary<string, int>[] DrawLiveFrames(Func<BridgeConnectionWorker, INativeChartRenderer, NativeChartRenderFrame> draw, out NativeChartRenderFrame drawn)
+    {
+        string log = RendererStandIn.LogTo(Path.Combine(Home, "renderer.log"));
+        using var bridge = SimulatedBridge.Start();
+        var worker = new BridgeConnectionWorker();
+        worker.Start();
+        using var renderer = NativeRendererFactory.CreateAttached(0, 1600, 900, 1.0, out _)!;
+        try
+        {
+            Wait.Until(() => worker.Snapshot().TradeEvents >= 3);
+            drawn = draw(worker, renderer);
+            return RendererStandIn.Frames(log);
+        }
+        finally
+        {
+            worker.Stop();
+        }
+    }
+
+    [Fact]
+    public void WithoutTheRendererLibraryAttachFailsAndIsRecorded()
+    {
+        // A fresh copy of the viewer's assembly has none of the tests' library resolution, as in a
+        // viewer installed without BrasaZoRenderer.dll.
+        var context = new AssemblyLoadContext("without-renderer", isCollectible: true);
+        var viewer = context.LoadFromAssemblyPath(typeof(NativeRendererFactory).Assembly.Location);
+        var createAttached = viewer.GetType("BrasaZo.NativeRendererFactory")!.GetMethod("CreateAttached", BindingFlags.Static | BindingFlags.NonPublic)!;
+        object?[] arguments = { IntPtr.Zero, 800, 600, 1.0, null };
+
+        Assert.Null(createAttached.Invoke(null, arguments));
+
+        Assert.Contains("BrasaZoRenderer.dll", (string)arguments[4]!);
+        string errors = File.ReadAllText(StandaloneAppPaths.LogPath("StandaloneErrors.log"));
+        Assert.Contains("context=Native renderer initialization", errors);
+        Assert.Contains("DllNotFoundException", errors);
+        context.Unload();
+    }
 }
 
 /// <summary>
@@ -309,4 +391,32 @@ internal static class Wait
             Thread.Sleep(20);
         }
     }
+}
+
+/// <summary>
+/// The renderer stand-in built from stubs/renderer by test.sh, bound to the viewer's renderer
+/// imports, and its frame log.
+/// </summary>
+internal static class RendererStandIn
+{
+    static RendererStandIn()
+    {
+        string library = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/renderer/BrasaZoRenderer.dll"));
+        NativeLibrary.SetDllImportResolver(typeof(NativeInterop).Assembly, (name, _, _) => name == "BrasaZoRenderer.dll" ? NativeLibrary.Load(library) : IntPtr.Zero);
+    }
+
+    /// <summary>
+    /// Points BRASAZO_RENDERER_LOG at path in the native environment, which the stand-in reads.
+    /// </summary>
+    internal static string LogTo(string path)
+    {
+        setenv("BRASAZO_RENDERER_LOG", path, 1);
+        return path;
+    }
+
+    internal static Dictionary<string, int>[] Frames(string log) =>
+        File.ReadAllLines(log).Select(line => line.Split(' ').Select(pair => pair.Split('=')).Where(pair => int.TryParse(pair[1], out _)).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]))).ToArray();
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 }

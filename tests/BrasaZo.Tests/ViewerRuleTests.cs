@@ -142,6 +142,73 @@ public sealed class ViewerRuleTests : ViewerTestHome
             worker.Stop();
         }
     }
+
+    [Fact]
+    public void ProjectionMapsTimeAndPriceToPixelsAndFitsThePricesInView()
+    {
+        var segment = new OpenSegmentSnapshot { BboEvents = 1, LastBidTicks = 199, LastAskTicks = 201, TradeEvents = 1, LastTradeTicks = 201 };
+        var book = new[] { new RawDepthBookLevel { PriceTicks = 100, Size = 1 }, new RawDepthBookLevel { PriceTicks = 300, Side = 1, Size = 1 } };
+        var none = Array.Empty<RawEventRecord>();
+
+        var fitted = LiveFrameBuilder.Projection(new OverlaySettings(), segment, book, none, none, 60_000, 1_000_000, 1200, 900);
+
+        Assert.Equal((true, 200, 3, LivePriceSource.Midpoint, 940_000L), (fitted.IsValid, fitted.CenterPriceTicks, fitted.PriceBucketTicks, fitted.MarketPrice.Source, fitted.LeftUnixMs));
+        Assert.Equal((0f, 600f, 1200f), (fitted.TimeToX(940_000), fitted.TimeToX(970_000), fitted.TimeToX(1_000_000)));
+        Assert.Equal((450f, 438f, 462f), (fitted.PriceToY(200), fitted.PriceToY(203), fitted.PriceToY(197)));
+        Assert.InRange(fitted.PriceToY(300), 0f, 900f);
+        Assert.InRange(fitted.PriceToY(100), 0f, 900f);
+
+        var oneTick = LiveFrameBuilder.Projection(new OverlaySettings { PriceAutoFitEnabled = false }, segment with { BboEvents = 0 }, book, none, none, 60_000, 1_000_000, 1200, 900);
+        Assert.Equal((201, 1, LivePriceSource.LastTrade, 438f), (oneTick.CenterPriceTicks, oneTick.PriceBucketTicks, oneTick.MarketPrice.Source, oneTick.PriceToY(202)));
+        Assert.False(LiveFrameBuilder.Projection(new OverlaySettings(), new OpenSegmentSnapshot(), book, none, none, 60_000, 1_000_000, 1200, 900).IsValid);
+    }
+
+    [Fact]
+    public void HeatmapColumnsHoldTheBookInForceAtEachSliceSummedPerRow()
+    {
+        RawDepthBookLevel Level(int price, int size) => new() { PriceTicks = price, Size = size, Side = (byte)(price > 100 ? 1 : 0) };
+        var columns = new List<(long, RawDepthBookLevel[])>
+        {
+            (120, new[] { Level(98, 5), Level(99, 4), Level(101, 7), Level(200, 50) }),
+            (530, new[] { Level(101, 9) }),
+            (990, Array.Empty<RawDepthBookLevel>()),
+        };
+        // 20 columns of 50 ms; 10 rows of two ticks from 90.
+        var projection = new ViewportProjection { IsValid = true, SpanMs = 1000, LeftUnixMs = 0, RightUnixMs = 1000, CenterPriceTicks = 100, PriceBucketTicks = 2, ChartWidth = 400, ChartHeight = 120 };
+
+        var heatmap = LiveFrameBuilder.Heatmap(columns, projection);
+
+        Assert.Equal((20, 10, 90, 110, true, 9), (heatmap.Width, heatmap.Height, heatmap.FirstTick, heatmap.LastTickEx, heatmap.HasData, heatmap.RawMax));
+        int Cell(int column, int price) => heatmap.Values[(price - 90) / 2 * 20 + column];
+        Assert.Equal((0, 0, 9, 7), (Cell(1, 98), Cell(1, 101), Cell(2, 99), Cell(2, 101)));
+        Assert.Equal((9, 7, 0, 9), (Cell(9, 98), Cell(9, 101), Cell(10, 98), Cell(10, 101)));
+        Assert.Equal((9, 0), (Cell(18, 101), Cell(19, 101)));
+        Assert.Equal(8 * 2 + 9, heatmap.Values.Count(v => v > 0));
+
+        var before = heatmap.Signature;
+        columns[1] = (530, new[] { Level(101, 8) });
+        Assert.NotEqual(before, LiveFrameBuilder.Heatmap(columns, projection).Signature);
+    }
+
+    [Fact]
+    public void ProjectionSignatureChangesWithWhatTheProjectionShows()
+    {
+        ViewportProjection Projection() => new() { IsValid = true, SpanMs = 60_000, LeftUnixMs = 940_000, RightUnixMs = 1_000_000, CenterPriceTicks = 200, PriceBucketTicks = 1, ChartWidth = 1200, ChartHeight = 900, MarketPrice = new LivePriceAuthority { IsValid = true, PriceTicks = 200 } };
+        ulong signature = PresentationFrameSignature.Projection(Projection());
+
+        Assert.Equal(signature, PresentationFrameSignature.Projection(Projection()));
+        Assert.Equal(0UL, PresentationFrameSignature.Projection(null!));
+        foreach (var change in new Action<ViewportProjection>[]
+        {
+            p => p.RightUnixMs += 1L << 32, p => p.CenterPriceTicks++, p => p.PriceBucketTicks = 2, p => p.ChartWidth = 1201,
+            p => p.MarketPrice.LastTradeTicks = 201, p => p.MarketPrice.Source = LivePriceSource.LastTrade,
+        })
+        {
+            var changed = Projection();
+            change(changed);
+            Assert.NotEqual(signature, PresentationFrameSignature.Projection(changed));
+        }
+    }
 }
 
 /// <summary>
