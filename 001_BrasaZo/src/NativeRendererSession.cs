@@ -670,6 +670,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             return;
         activeFrameEvaluation = frame.Evaluation;
         activeTradeMarkerInspectionRecords = frame.TradeMarkerInspectionRecords;
+        tradeMarkerHitIndex.Clear();
         var settings = frame.Settings ?? new OverlaySettings();
         var projection = frame.Projection;
         Check(NativeInterop.T3dxBeginFrame(handle), "begin frame");

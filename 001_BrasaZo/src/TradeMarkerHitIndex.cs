@@ -24,6 +24,8 @@ namespace BrasaZo
 
         private readonly List<Entry> entries = new List<Entry>(1024);
 
+        internal void Clear() => entries.Clear();
+
         internal void AddProjected(string instrument, ulong markerId, int key, long timeMs, int priceTicks,
             float centerX, float centerY, float baseX, float baseY, float topX, float topY, float bodyRadiusPx, float depth,
             float x, float y, int volume, int buy, int sell, int neutral, int printCount, int kind, int shape,
