@@ -117,10 +117,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Draws live data at most once per LiveFrameAvailableMinIntervalMs.
+    /// Draws live data at most once per LiveFrameAvailableMinIntervalMs. The licence is checked
+    /// again on each tick, so the feed stops when it no longer allows it.
     /// </summary>
     private void OnLiveFrameTick()
     {
+        ResolveConnectionStatus();
         liveFrameTimer.Interval = TimeSpan.FromMilliseconds(Math.Max(1, settings.LiveFrameAvailableMinIntervalMs));
         RequestRender(RenderRequestReason.LiveData);
     }

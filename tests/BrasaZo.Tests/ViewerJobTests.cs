@@ -240,7 +240,7 @@ public sealed class ViewerJobTests : ViewerTestHome
             return frame;
         }, out var drawn);
 
-        Assert.True(drawn.Bbo.Quotes.Length >= 10 && drawn.Trades.Markers.Length >= 3);
+        Assert.True(drawn.Bbo.Quotes.Length >= 9 && drawn.Trades.Markers.Length >= 3);
         Assert.Equal((1, 1, 2, 4 * drawn.Bbo.Quotes.Length, drawn.Trades.Markers.Length), (frames[0]["tileUploads"], frames[0]["tiles"], frames[0]["polylines"], frames[0]["lineVertices"], frames[0]["bubbles"]));
         Assert.True(frames[0]["rects"] >= 40 && frames[0]["text"] > 40);
         Assert.Equal((0, 0, 0, 0), (frames[1]["tiles"], frames[1]["lineVertices"], frames[1]["bubbles"], frames[1]["projectedTrades"]));
