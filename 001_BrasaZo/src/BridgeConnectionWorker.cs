@@ -140,41 +140,12 @@ internal sealed class BridgeConnectionWorker
     }
 
     /// <summary>
-    /// Attached is true only while a connection has named its instrument; the level counts are
-    /// those of the book now.
+    /// Attached is true only while a connection has named its instrument.
     /// </summary>
     internal OpenSegmentSnapshot Snapshot()
     {
         lock (sync)
-        {
-            var snapshot = segment;
-            foreach (var level in book.Snapshot())
-            {
-                if (level.Side == (byte)DepthSide.Bid)
-                    snapshot.BidLevels++;
-                else
-                    snapshot.AskLevels++;
-            }
-            return snapshot;
-        }
-    }
-
-    internal RawDepthBookLevel[] BookSnapshot()
-    {
-        lock (sync)
-            return book.Snapshot();
-    }
-
-    internal RawEventRecord[] BboEvents()
-    {
-        lock (sync)
-            return bboEvents.ToArray();
-    }
-
-    internal RawEventRecord[] TradeEvents()
-    {
-        lock (sync)
-            return tradeEvents.ToArray();
+            return segment;
     }
 
     /// <summary>

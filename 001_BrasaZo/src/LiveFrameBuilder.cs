@@ -159,7 +159,7 @@ internal static class LiveFrameBuilder
     /// One marker per trade, the newest maxVisible when there are more. Aggressor side 1 is a buy,
     /// 2 a sell, anything else neutral; the trade's book depth gives the imbalance weights.
     /// </summary>
-    internal static TradeMarkerMeta[] Markers(string instrument, RawEventRecord[] trades, int maxVisible)
+    private static TradeMarkerMeta[] Markers(string instrument, RawEventRecord[] trades, int maxVisible)
     {
         return trades.Skip(Math.Max(0, trades.Length - Math.Max(0, maxVisible))).Select((t, i) => new TradeMarkerMeta
         {

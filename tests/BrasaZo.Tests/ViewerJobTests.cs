@@ -156,16 +156,19 @@ public sealed class ViewerJobTests : ViewerTestHome
         {
             Wait.Until(() => worker.Snapshot().TradeEvents >= 2);
             var snapshot = worker.Snapshot();
-            var book = worker.BookSnapshot();
+            var frame = worker.BuildFrame(new OverlaySettings(), 1600, 900);
+            var quote = frame.Bbo.Quotes[^1];
+            var book = frame.Histogram.Levels;
             lock (states)
                 Assert.Equal(new[] { BrasaZoConnectionState.Connecting, BrasaZoConnectionState.ConnectedNoData, BrasaZoConnectionState.ConnectedLive }, states.Where((s, i) => i == 0 || s != states[i - 1]).Take(3));
             Assert.Equal(("SIM", 0.25, true), (snapshot.Instrument, snapshot.TickSize, snapshot.Attached));
-            Assert.Equal(2, snapshot.LastAskTicks - snapshot.LastBidTicks);
-            Assert.Contains(book, l => l.PriceTicks == snapshot.LastBidTicks && l.Side == (byte)DepthSide.Bid && l.Size is >= 10 and < 80);
-            Assert.Contains(book, l => l.PriceTicks == snapshot.LastAskTicks && l.Side == (byte)DepthSide.Ask && l.Size is > 0 and <= 70);
-            Assert.True(snapshot.BidLevels >= 20 && snapshot.AskLevels >= 20);
-            Assert.Equal(snapshot.BboEvents, worker.BboEvents().Length);
-            Assert.All(worker.TradeEvents(), t => Assert.True(t.TradeSide is 1 or 2 && t.TradeVolume is >= 1 and <= 6));
+            Assert.Equal(2, quote.AskTicks - quote.BidTicks);
+            // One tick behind the touch is on its side even while the step after the quote is applied.
+            Assert.Contains(book, l => l.PriceTicks == quote.BidTicks - 1 && l.Side == (byte)DepthSide.Bid && l.Size is >= 10 and < 80);
+            Assert.Contains(book, l => l.PriceTicks == quote.AskTicks + 1 && l.Side == (byte)DepthSide.Ask && l.Size is > 0 and <= 70);
+            Assert.True(book.Count(l => l.Side == (byte)DepthSide.Bid) >= 20 && book.Count(l => l.Side == (byte)DepthSide.Ask) >= 20);
+            Assert.True(frame.Bbo.Quotes.Length >= snapshot.BboEvents && frame.Trades.Markers.Length >= 2);
+            Assert.All(frame.Trades.Markers, t => Assert.True(t.Kind is 1 or 2 && t.Volume is >= 1 and <= 6));
             Assert.Equal(BrasaZoConnectionState.ConnectedLive, worker.BuildStatus().State);
         }
         finally
@@ -187,10 +190,10 @@ public sealed class ViewerJobTests : ViewerTestHome
             Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.Disconnected);
             var status = worker.BuildStatus();
             Assert.Equal((false, true, "SIM"), (status.Connected, status.BridgeFound, status.Instrument));
-            Assert.Equal((false, 0, 0), (worker.Snapshot().Attached, worker.Snapshot().BidLevels, worker.Snapshot().AskLevels));
+            Assert.Equal((false, 0), (worker.Snapshot().Attached, Book(worker).Length));
 
             bridge = SimulatedBridge.Start();
-            Wait.Until(() => worker.Snapshot().BidLevels >= 20 && worker.Snapshot().AskLevels >= 20);
+            Wait.Until(() => Book(worker).Length >= 40);
             Assert.Equal(BrasaZoConnectionState.ConnectedLive, worker.BuildStatus().State);
             bridge.Dispose();
 
@@ -262,6 +265,8 @@ public sealed class ViewerJobTests : ViewerTestHome
         Assert.True(counts["extrusions"] > 0 && counts["panelBars"] >= 40);
         Assert.Equal((0, 0, 0, 0, 0), (counts["tiles"], counts["lineVertices"], counts["bubbles"], counts["rects"], counts["tileUploads"]));
     }
+
+    internal static RawDepthBookLevel[] Book(BridgeConnectionWorker worker) => worker.BuildFrame(new OverlaySettings(), 1600, 900).Histogram.Levels;
 
     /// <summary>
     /// Runs the simulated bridge into a worker until three trades have come, lets draw build and

@@ -129,13 +129,13 @@ public sealed class ViewerRuleTests : ViewerTestHome
             pipe.Write(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 1, payload.Length).Concat(payload).ToArray());
             pipe.Write(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 7, 5).Concat(new byte[5]).ToArray());
             pipe.Write(Frames.BridgeDepth(401, 8, "ARCA,5,0"));
-            Wait.Until(() => worker.Snapshot().BidLevels == 1);
+            Wait.Until(() => ViewerJobTests.Book(worker).Length == 1);
             Assert.Equal(("TEST", 0.25), (worker.Snapshot().Instrument, worker.Snapshot().TickSize));
 
             pipe.Write(Frames.Header(0x12345678, 2, 2, 65));
             Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.Error);
             Assert.Contains("header", worker.BuildStatus().Error);
-            Assert.Empty(worker.BookSnapshot());
+            Assert.Empty(ViewerJobTests.Book(worker));
         }
         finally
         {
