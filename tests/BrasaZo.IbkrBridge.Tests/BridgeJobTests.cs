@@ -151,6 +151,8 @@ public sealed class BridgeJobTests
         PumpUntil(() => form.LogBox.Text.Contains("Bridge exited with code 0."));
         Assert.Null(form.ChildProcess);
 
+        // The first run's lines are cleared so the wait below sees the second child running.
+        form.LogBox.Clear();
         form.StartBridge();
         var childId = form.ChildProcess!.Id;
         PumpUntil(() => form.LogBox.Text.Contains("Simulated BrasaZo feed is running for SIM."));

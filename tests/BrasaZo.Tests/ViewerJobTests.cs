@@ -187,8 +187,8 @@ public sealed class ViewerJobTests : ViewerTestHome
         {
             Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.ConnectedLive);
             bridge.Dispose();
-            Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.Disconnected);
             var status = worker.BuildStatus();
+            Wait.Until(() => (status = worker.BuildStatus()).State == BrasaZoConnectionState.Disconnected);
             Assert.Equal((false, true, "SIM"), (status.Connected, status.BridgeFound, status.Instrument));
             Assert.Equal((false, 0), (worker.Snapshot().Attached, Book(worker).Length));
 

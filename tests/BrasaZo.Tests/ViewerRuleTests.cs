@@ -133,8 +133,9 @@ public sealed class ViewerRuleTests : ViewerTestHome
             Assert.Equal(("TEST", 0.25), (worker.Snapshot().Instrument, worker.Snapshot().TickSize));
 
             pipe.Write(Frames.Header(0x12345678, 2, 2, 65));
-            Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.Error);
-            Assert.Contains("header", worker.BuildStatus().Error);
+            var dropped = worker.BuildStatus();
+            Wait.Until(() => (dropped = worker.BuildStatus()).State == BrasaZoConnectionState.Error);
+            Assert.Contains("header", dropped.Error);
             Assert.Empty(ViewerJobTests.Book(worker));
         }
         finally
