@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -157,7 +158,8 @@ public sealed class BridgeJobTests
         var childId = form.ChildProcess!.Id;
         PumpUntil(() => form.LogBox.Text.Contains("Simulated BrasaZo feed is running for SIM."));
         form.Close();
-        Assert.Throws<ArgumentException>(() => Process.GetProcessById(childId));
+        // The process list is read from the system, which drops the child once Mono has reaped it.
+        PumpUntil(() => Process.GetProcesses().All(p => p.Id != childId));
     }
 
     private static void PumpUntil(Func<bool> condition)
