@@ -27,7 +27,7 @@ internal sealed class BridgeConnectionWorker
     private readonly List<RawEventRecord> bboEvents = new();
     private readonly List<RawEventRecord> tradeEvents = new();
     private readonly List<(long UnixMs, RawDepthBookLevel[] Levels)> depthColumns = new();
-    private readonly Dictionary<int, VolumeAtPrice> sessionVolume = new();
+    private readonly List<(long MinuteMs, Dictionary<int, VolumeAtPrice> Volume)> sessionMinutes = new();
     private Thread? thread;
     private CancellationTokenSource? stop;
     private Stream? pipe;
@@ -35,7 +35,7 @@ internal sealed class BridgeConnectionWorker
     private string error = string.Empty;
     private OpenSegmentSnapshot segment = new() { Instrument = string.Empty };
     private long heldRightUnixMs;
-    private (long RenderVersion, int FrameCacheVersion, float Width, float Height, bool Follow) cachedFrameKey;
+    private (long RenderVersion, int FrameCacheVersion, bool AggregatedDomAllowed, float Width, float Height, bool Follow) cachedFrameKey;
     private NativeChartRenderFrame? cachedFrame;
 
     /// <summary>
@@ -149,21 +149,22 @@ internal sealed class BridgeConnectionWorker
     }
 
     /// <summary>
-    /// The frame for the chart size from the live state. Following, the span ends at the latest
-    /// event; not following, it stays where it was. The same frame comes back until an event, a
-    /// settings change (InvalidateFrameCache), the size or the follow state changes it.
+    /// The frame for the chart size from the live state, with the Agg DOM column only while the
+    /// licence allows it. Following, the span ends at the latest event; not following, it stays
+    /// where it was. The same frame comes back until an event, a settings change
+    /// (InvalidateFrameCache), the licence, the size or the follow state changes it.
     /// </summary>
-    internal NativeChartRenderFrame BuildFrame(OverlaySettings settings, float chartWidth, float chartHeight)
+    internal NativeChartRenderFrame BuildFrame(OverlaySettings settings, bool aggregatedDomAllowed, float chartWidth, float chartHeight)
     {
         lock (sync)
         {
-            var key = (segment.RenderVersion, FrameCacheVersion, chartWidth, chartHeight, FollowLatest);
+            var key = (segment.RenderVersion, FrameCacheVersion, aggregatedDomAllowed, chartWidth, chartHeight, FollowLatest);
             if (cachedFrame != null && key == cachedFrameKey)
                 return cachedFrame;
             if (FollowLatest || heldRightUnixMs == 0)
                 heldRightUnixMs = segment.LastUnixMs;
             cachedFrameKey = key;
-            cachedFrame = LiveFrameBuilder.Build(settings, segment, book.Snapshot(), depthColumns, bboEvents, tradeEvents, sessionVolume.Values, SpanMs, heldRightUnixMs, chartWidth, chartHeight);
+            cachedFrame = LiveFrameBuilder.Build(settings, aggregatedDomAllowed, segment, book.Snapshot(), depthColumns, bboEvents, tradeEvents, sessionMinutes, SpanMs, heldRightUnixMs, chartWidth, chartHeight);
             return cachedFrame;
         }
     }
@@ -282,7 +283,7 @@ internal sealed class BridgeConnectionWorker
                 bboEvents.Clear();
                 tradeEvents.Clear();
                 depthColumns.Clear();
-                sessionVolume.Clear();
+                sessionMinutes.Clear();
             }
             segment.Instrument = instrument;
             segment.TickSize = tickSize;
@@ -295,7 +296,8 @@ internal sealed class BridgeConnectionWorker
     /// Depth goes to the book, and the book after it is kept as the depth column of its
     /// LiveHeatmapGeometry slice; a reset clears it and does not count as data. BBO and trade
     /// events and the columns are kept for LiveHeatmapGeometry.WindowMs behind the latest; the
-    /// session's volume per price is kept for the instrument. Other kinds are ignored.
+    /// session's volume per price is kept minute by minute for the instrument. Other kinds are
+    /// ignored.
     /// </summary>
     private void Apply(RawEventRecord record)
     {
@@ -325,6 +327,10 @@ internal sealed class BridgeConnectionWorker
                 segment.LastTradeTicks = record.PriceTicks;
                 segment.LastTradeVolume = record.TradeVolume;
                 Keep(tradeEvents, record);
+                long minuteMs = record.UnixMs - record.UnixMs % 60_000L;
+                if (sessionMinutes.Count == 0 || sessionMinutes[^1].MinuteMs < minuteMs)
+                    sessionMinutes.Add((minuteMs, new Dictionary<int, VolumeAtPrice>()));
+                var sessionVolume = sessionMinutes[^1].Volume;
                 sessionVolume.TryGetValue(record.PriceTicks, out var volume);
                 volume.PriceTicks = record.PriceTicks;
                 volume.Total += record.TradeVolume;

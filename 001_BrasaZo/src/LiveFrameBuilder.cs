@@ -7,28 +7,38 @@ namespace BrasaZo;
 /// <summary>
 /// Builds the frame the chart draws from the live state: the projection over the time span and
 /// the fitted price range, the heatmap of depth over time, the BBO, the trades, the DOM histogram
-/// and the visible and session volume profiles, with a snapshot of the settings.
+/// and the visible and session volume profiles, with a snapshot of the settings. Each docked
+/// window that is shown and whose data is built (the Agg DOM also only while the licence allows
+/// it) is a column beside the chart, which narrows by their width; a column not drawn has no data
+/// in the frame.
 /// </summary>
 internal static class LiveFrameBuilder
 {
     internal static NativeChartRenderFrame Build(
         OverlaySettings settings,
+        bool aggregatedDomAllowed,
         OpenSegmentSnapshot segment,
         RawDepthBookLevel[] book,
         IReadOnlyList<(long UnixMs, RawDepthBookLevel[] Levels)> depthColumns,
         IReadOnlyList<RawEventRecord> bboEvents,
         IReadOnlyList<RawEventRecord> tradeEvents,
-        IEnumerable<VolumeAtPrice> sessionVolume,
+        IReadOnlyList<(long MinuteMs, Dictionary<int, VolumeAtPrice> Volume)> sessionMinutes,
         long spanMs,
         long rightUnixMs,
         float chartWidth,
         float chartHeight)
     {
-        var projection = Projection(settings, segment, book, bboEvents, tradeEvents, spanMs, rightUnixMs, chartWidth, chartHeight);
+        bool dom = settings.DockedDomWindowVisible && settings.HistogramOverlayEnabled;
+        bool aggregatedDom = aggregatedDomAllowed && settings.DockedAggregatedDomWindowVisible && settings.HistogramAggregatedOverlayEnabled;
+        bool visibleProfile = settings.DockedVisibleVpWindowVisible && settings.VisibleVolumeProfileEnabled;
+        bool sessionProfile = settings.DockedSessionVpWindowVisible && settings.SessionVolumeProfileEnabled;
+        int columns = (dom ? 1 : 0) + (aggregatedDom ? 1 : 0) + (visibleProfile ? 1 : 0) + (sessionProfile ? 1 : 0);
+        var projection = Projection(settings, segment, book, bboEvents, tradeEvents, spanMs, rightUnixMs, chartWidth - columns * NativeRendererSession.PanelWidthPx, chartHeight);
         var trades = tradeEvents.Where(t => t.UnixMs >= projection.LeftUnixMs && t.UnixMs <= projection.RightUnixMs).ToArray();
         int firstQuote = 0;
         while (firstQuote + 1 < bboEvents.Count && bboEvents[firstQuote + 1].UnixMs <= projection.LeftUnixMs)
             firstQuote++;
+        int aggregatedTicks = ViewportProjection.TicksPerRow(settings.AggregatedDomPriceScaleModeIndex);
         var evaluation = new FrameEvaluation
         {
             ProjectedSceneEnabled = settings.ProjectedSceneEnabled,
@@ -46,9 +56,14 @@ internal static class LiveFrameBuilder
             Heatmaps = projection.IsValid ? new[] { Heatmap(depthColumns, projection) } : Array.Empty<HeatmapFrame>(),
             Bbo = new BboFrame { Quotes = bboEvents.Skip(firstQuote).Where(q => q.UnixMs <= projection.RightUnixMs).ToArray() },
             Trades = new TradeBubbleFrame { Markers = Markers(segment.Instrument, trades, settings.TradeBubbleMaxVisibleCount) },
-            Histogram = new DomHistogramFrame { Levels = book },
-            VisibleVolumeProfile = new VolumeProfileFrame { Entries = Profile(trades.Select(Volume)) },
-            SessionVolumeProfile = new VolumeProfileFrame { Entries = Profile(sessionVolume) },
+            Histogram = dom ? new DomHistogramFrame { Levels = book } : null,
+            AggregatedHistogram = aggregatedDom && projection.MarketPrice.IsValid
+                ? new DomHistogramFrame { Levels = AggregatedLevels(book, projection.MarketPrice.PriceTicks, aggregatedTicks), TicksPerRow = aggregatedTicks }
+                : null,
+            VisibleVolumeProfile = visibleProfile ? VolumeProfile(trades.Select(Volume), 1, settings.VisibleVolumeProfileValueAreaPercent) : null,
+            SessionVolumeProfile = sessionProfile
+                ? VolumeProfile(SessionVolume(sessionMinutes, settings.SessionVolumeProfileLookbackMinutes, rightUnixMs), ViewportProjection.TicksPerRow(settings.SessionVolumeProfilePriceScaleModeIndex), settings.SessionVolumeProfileValueAreaPercent)
+                : null,
             CurrentTimeMs = projection.RightUnixMs,
         };
     }
@@ -200,12 +215,63 @@ internal static class LiveFrameBuilder
     };
 
     /// <summary>
-    /// Sums the volumes per price. A sell aggressor trades at the bid and a buy aggressor at the
-    /// ask.
+    /// Sums each side's depth into rows of ticksPerRow ticks centred on the market price: row k
+    /// covers the ticksPerRow ticks around marketTicks + k * ticksPerRow, which is the price its
+    /// level carries.
     /// </summary>
-    private static VolumeAtPrice[] Profile(IEnumerable<VolumeAtPrice> volumes) =>
-        volumes.GroupBy(v => v.PriceTicks)
+    internal static RawDepthBookLevel[] AggregatedLevels(RawDepthBookLevel[] book, int marketTicks, int ticksPerRow) =>
+        book.GroupBy(l => (Row: FloorDiv(l.PriceTicks - marketTicks + ticksPerRow / 2, ticksPerRow), l.Side))
+            .Select(g => new RawDepthBookLevel { PriceTicks = marketTicks + g.Key.Row * ticksPerRow, Side = g.Key.Side, Size = g.Sum(l => l.Size) })
+            .OrderBy(l => l.PriceTicks)
+            .ThenBy(l => l.Side)
+            .ToArray();
+
+    /// <summary>
+    /// The session's volume in the minutes that reach into the last lookbackMinutes before
+    /// rightUnixMs; 0 takes the whole session.
+    /// </summary>
+    internal static IEnumerable<VolumeAtPrice> SessionVolume(IReadOnlyList<(long MinuteMs, Dictionary<int, VolumeAtPrice> Volume)> sessionMinutes, int lookbackMinutes, long rightUnixMs)
+    {
+        long from = lookbackMinutes > 0 ? rightUnixMs - lookbackMinutes * 60_000L : long.MinValue;
+        return sessionMinutes.Where(m => m.MinuteMs + 60_000L > from).SelectMany(m => m.Volume.Values);
+    }
+
+    /// <summary>
+    /// Sums the volumes into rows of ticksPerRow ticks, each at its lowest price. A sell aggressor
+    /// trades at the bid and a buy aggressor at the ask. The POC is the row with the most volume
+    /// (the lowest of equals); the value area grows from it a row at a time towards the side whose
+    /// next row holds more (upwards on a tie) until it holds valueAreaPercent of the volume.
+    /// </summary>
+    internal static VolumeProfileFrame VolumeProfile(IEnumerable<VolumeAtPrice> volumes, int ticksPerRow, float valueAreaPercent)
+    {
+        var entries = volumes.GroupBy(v => FloorDiv(v.PriceTicks, ticksPerRow) * ticksPerRow)
             .Select(g => new VolumeAtPrice { PriceTicks = g.Key, Total = g.Sum(v => v.Total), Buy = g.Sum(v => v.Buy), Sell = g.Sum(v => v.Sell), Bid = g.Sum(v => v.Sell), Ask = g.Sum(v => v.Buy) })
             .OrderBy(v => v.PriceTicks)
             .ToArray();
+        var profile = new VolumeProfileFrame { Entries = entries, TicksPerRow = ticksPerRow };
+        if (entries.Length == 0)
+            return profile;
+
+        int poc = 0;
+        long total = 0;
+        for (int i = 0; i < entries.Length; i++)
+        {
+            total += entries[i].Total;
+            if (entries[i].Total > entries[poc].Total)
+                poc = i;
+        }
+        int low = poc, high = poc;
+        long inside = entries[poc].Total;
+        while (inside * 100.0 < total * (double)valueAreaPercent && (low > 0 || high < entries.Length - 1))
+        {
+            long below = low > 0 ? entries[low - 1].Total : -1, above = high < entries.Length - 1 ? entries[high + 1].Total : -1;
+            inside += above >= below ? entries[++high].Total : entries[--low].Total;
+        }
+        profile.PocPriceTicks = entries[poc].PriceTicks;
+        profile.ValueAreaLowTicks = entries[low].PriceTicks;
+        profile.ValueAreaHighTicks = entries[high].PriceTicks;
+        return profile;
+    }
+
+    private static int FloorDiv(int value, int divisor) => (int)Math.Floor(value / (double)divisor);
 }

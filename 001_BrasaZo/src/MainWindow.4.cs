@@ -36,6 +36,7 @@ public partial class MainWindow
     private readonly DispatcherTimer liveFrameTimer = new();
     private NativeChartRenderFrame? lastRenderedFrame;
     private bool follow = true;
+    private bool aggregatedDomAllowed;
     private bool settingsUiBuilt;
     private bool settingsSaveDirty;
     private string selectedSettingsCategory = ChartDockWindowId;
@@ -106,7 +107,7 @@ public partial class MainWindow
     /// </summary>
     private void RequestRender(RenderRequestReason reason)
     {
-        var frame = liveBridge.BuildFrame(settings, RenderHost?.PixelWidth ?? 0f, RenderHost?.PixelHeight ?? 0f);
+        var frame = liveBridge.BuildFrame(settings, aggregatedDomAllowed, RenderHost?.PixelWidth ?? 0f, RenderHost?.PixelHeight ?? 0f);
         if (reason == RenderRequestReason.LiveData && ReferenceEquals(frame, lastRenderedFrame))
             return;
         RenderHost?.Draw(frame);
@@ -155,14 +156,13 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// The docked windows are columns of the chart's own frame (LiveFrameBuilder). Each change of
+    /// settings or licence reads again whether the licence allows the Agg DOM column.
+    /// </summary>
     private void UpdateDetachedPanels()
     {
-        if (settings == null)
-            return;
-        CurrentDomDockPanel.Visibility = settings.DockedDomWindowVisible ? Visibility.Visible : Visibility.Collapsed;
-        AggregatedDomDockPanel.Visibility = settings.DockedAggregatedDomWindowVisible && licenseService.CanUse(LicenseFeature.AggDom) ? Visibility.Visible : Visibility.Collapsed;
-        VisibleVolumeProfileDockPanel.Visibility = settings.DockedVisibleVpWindowVisible ? Visibility.Visible : Visibility.Collapsed;
-        SessionVolumeProfileDockPanel.Visibility = settings.DockedSessionVpWindowVisible ? Visibility.Visible : Visibility.Collapsed;
+        aggregatedDomAllowed = licenseService.CanUse(LicenseFeature.AggDom);
     }
 
     private void SetDockedWindowVisible(DockedPricePanelKind kind, bool visible)

@@ -611,12 +611,16 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
 
     private const int MaxUploadedHeatTiles = 64;
     private const uint BackgroundRgba = 0xFF0B0E13u;
-    private const float PanelWidthPx = 120f;
+    internal const float PanelWidthPx = 120f;
+    private const uint PanelTextRgba = 0xFFD0D5DAu;
     private nint handle;
     private FrameEvaluation? activeFrameEvaluation;
     private TradeMarkerInspectionRecordSet? activeTradeMarkerInspectionRecords;
     private readonly Queue<HeatmapFrame> deferredHeatmapUploads = new Queue<HeatmapFrame>();
     private NativeInterop.T3dxLineVertex[] bboLineVertices = new NativeInterop.T3dxLineVertex[1024];
+    private PanelBar[] panelBars = new PanelBar[1024];
+    private int panelBarCount;
+    private readonly float[] panelColumnLeft = new float[5];
 
     public bool IsReady => handle != 0;
 
@@ -677,17 +681,17 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         Check(NativeInterop.T3dxClear(handle, BackgroundRgba), "clear");
         if (projection != null && projection.IsValid)
         {
-            var bars = PanelBars(frame, settings, projection);
+            AddDockedColumns(frame, settings, projection);
             if (settings.ProjectedSceneEnabled)
-                DrawProjectedScene(frame, settings, projection, bars);
+                DrawProjectedScene(frame, settings, projection);
             else
-                DrawFlatChart(frame, settings, projection, bars);
-            DrawPanelLabels(settings, bars);
+                DrawFlatChart(frame, settings, projection);
+            DrawPanelLabels(frame, settings, projection);
         }
         Check(NativeInterop.T3dxEndFrame(handle, 1), "end frame");
     }
 
-    private void DrawFlatChart(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection, List<PanelBar> bars)
+    private void DrawFlatChart(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
     {
         if (settings.HeatmapOverlayEnabled && frame.Heatmaps != null)
         {
@@ -740,14 +744,20 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             Check(NativeInterop.T3dxDrawTradeBubbles(handle, sealedTradeBubbles, markers.Length), "trade bubbles");
         }
 
-        int rectCount = 0;
-        foreach (var bar in bars)
+        // One batch of rects a column.
+        int start = 0;
+        while (start < panelBarCount)
         {
-            if (rectCount < rects.Length)
-                rects[rectCount++] = new NativeInterop.T3dxRect { x = bar.X0, y = bar.Y - bar.Thickness * 0.5f, width = bar.X1 - bar.X0, height = bar.Thickness, rgba = bar.Rgba };
+            int count = 0;
+            int panelKind = panelBars[start].PanelKind;
+            while (start + count < panelBarCount && panelBars[start + count].PanelKind == panelKind && count < rects.Length)
+            {
+                PanelBar bar = panelBars[start + count];
+                rects[count++] = new NativeInterop.T3dxRect { x = bar.X0, y = bar.Y - bar.Thickness * 0.5f, width = bar.X1 - bar.X0, height = bar.Thickness, rgba = bar.Rgba };
+            }
+            Check(NativeInterop.T3dxDrawRects(handle, rects, count), "panel bars");
+            start += count;
         }
-        if (rectCount > 0)
-            Check(NativeInterop.T3dxDrawRects(handle, rects, rectCount), "panel bars");
     }
 
     /// <summary>
@@ -755,7 +765,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     /// one block), BBO segments, trade markers in the TradeMarkerModeIndex shape with their hit
     /// targets, and the panel bars, all seen through the camera settings.
     /// </summary>
-    private void DrawProjectedScene(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection, List<PanelBar> bars)
+    private void DrawProjectedScene(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
     {
         var scene = SceneDescription(settings, projection);
         if (settings.HeatmapOverlayEnabled && frame.Heatmaps != null)
@@ -835,82 +845,218 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             Check(NativeInterop.T3dxDrawProjectedTradeInstances(handle, ref scene, projectedTradeInstances, markers.Length), "projected trades");
         }
 
-        if (bars.Count > 0)
+        if (panelBarCount > 0)
         {
-            if (panelBarInstances.Length < bars.Count)
-                Array.Resize(ref panelBarInstances, bars.Count);
-            for (int i = 0; i < bars.Count; i++)
+            if (panelBarInstances.Length < panelBarCount)
             {
-                var bar = bars[i];
-                panelBarInstances[i] = new NativeInterop.T3dxPanelBarInstance { x0 = bar.X0, x1 = bar.X1, y0 = bar.Y - bar.Thickness * 0.5f, y1 = bar.Y + bar.Thickness * 0.5f, heightDip = bar.Thickness, rgba = bar.Rgba, panelId = (uint)bar.PanelKind, priceTicks = bar.PriceTicks };
+                Array.Resize(ref panelBarInstances, panelBarCount);
             }
-            Check(NativeInterop.T3dxDrawPanelBarInstances(handle, ref scene, panelBarInstances, bars.Count), "projected panel bars");
+            for (int i = 0; i < panelBarCount; i++)
+            {
+                PanelBar bar = panelBars[i];
+                panelBarInstances[i] = new NativeInterop.T3dxPanelBarInstance
+                {
+                    x0 = bar.X0,
+                    x1 = bar.X1,
+                    y0 = bar.Y - bar.Thickness * 0.5f,
+                    y1 = bar.Y + bar.Thickness * 0.5f,
+                    heightDip = bar.Thickness,
+                    rgba = bar.Rgba,
+                    panelId = (uint)bar.PanelKind,
+                    priceTicks = bar.PriceTicks,
+                };
+            }
+            Check(NativeInterop.T3dxDrawPanelBarInstances(handle, ref scene, panelBarInstances, panelBarCount), "projected panel bars");
         }
     }
 
     /// <summary>
-    /// One horizontal bar per price level of a panel: the DOM at the right edge growing left, the
-    /// session and visible volume profiles at the left edge growing right. Bars are as long as
-    /// their value against the panel's largest, or against the depth ceiling when the DOM is
-    /// normalized, and take the side's colour at the panel's opacity.
+    /// The docked columns beside the chart, left to right: DOM, Agg DOM, visible and session volume
+    /// profile, each PanelWidthPx wide and drawn only when the frame carries its data. Their bars
+    /// sit on the chart's price rows and grow rightwards from the column's left edge.
     /// </summary>
-    private static List<PanelBar> PanelBars(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
+    private void AddDockedColumns(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
     {
-        var bars = new List<PanelBar>();
-        float thickness = Math.Max(1f, ViewportProjection.RowHeightPx / Math.Max(1, projection.PriceBucketTicks) * 0.8f);
-        bool Visible(int price) => projection.PriceToY(price) is var y && y >= 0f && y <= projection.ChartHeight;
-        if (settings.HistogramOverlayEnabled && frame.Histogram != null && frame.Histogram.Levels.Length > 0)
+        panelBarCount = 0;
+        float left = projection.ChartWidth;
+        Array.Fill(panelColumnLeft, float.NaN);
+        if (frame.Histogram != null)
         {
-            float scale = settings.CurrentDomDepthNormalizationEnabled ? settings.CurrentDomDepthNormalizationCeilingUnits : frame.Histogram.Levels.Max(l => l.Size);
-            foreach (var level in frame.Histogram.Levels)
-            {
-                if (!Visible(level.PriceTicks))
-                    continue;
-                float length = PanelWidthPx * Math.Min(1f, level.Size / Math.Max(1f, scale));
-                uint rgba = WithOpacity(level.Side == (byte)DepthSide.Bid ? settings.HistogramBidColorRgba : settings.HistogramAskColorRgba, settings.HistogramOpacity);
-                bars.Add(new PanelBar(ProjectedPanelKind.Dom, projection.ChartWidth - length, projection.ChartWidth, projection.PriceToY(level.PriceTicks), thickness, level.PriceTicks, level.Size, rgba));
-            }
+            panelColumnLeft[ProjectedPanelKind.Dom] = left;
+            AddDomBars(frame.Histogram, ProjectedPanelKind.Dom, left, settings, projection, settings.CurrentDomDepthNormalizationEnabled, settings.CurrentDomDepthNormalizationCeilingUnits,
+                settings.HistogramColorModeIndex, settings.HistogramOpacity, settings.HistogramBidColorRgba, settings.HistogramAskColorRgba, settings.HistogramShowValueLabels);
+            left += PanelWidthPx;
         }
-        void Profile(VolumeProfileFrame? profile, bool enabled, int panelKind, float left, float opacity)
+        if (frame.AggregatedHistogram != null)
         {
-            if (!enabled || profile == null || profile.Entries.Length == 0)
-                return;
-            long max = Math.Max(1L, profile.Entries.Max(e => e.Total));
-            foreach (var entry in profile.Entries)
-            {
-                if (Visible(entry.PriceTicks))
-                    bars.Add(new PanelBar(panelKind, left, left + PanelWidthPx * entry.Total / max, projection.PriceToY(entry.PriceTicks), thickness, entry.PriceTicks, entry.Total,
-                        WithOpacity(entry.Buy >= entry.Sell ? settings.TradeBubbleBuyColorRgba : settings.TradeBubbleSellColorRgba, opacity)));
-            }
+            panelColumnLeft[ProjectedPanelKind.AggregatedDom] = left;
+            AddDomBars(frame.AggregatedHistogram, ProjectedPanelKind.AggregatedDom, left, settings, projection, settings.AggregatedDomDepthNormalizationEnabled, settings.AggregatedDomDepthNormalizationCeilingUnits,
+                settings.AggregatedHistogramColorModeIndex, settings.AggregatedHistogramOpacity, settings.AggregatedHistogramBidColorRgba, settings.AggregatedHistogramAskColorRgba, settings.AggregatedHistogramShowValueLabels);
+            left += PanelWidthPx;
         }
-        Profile(frame.SessionVolumeProfile, settings.SessionVolumeProfileEnabled, ProjectedPanelKind.SessionVolumeProfile, 0f, settings.SessionVolumeProfileOpacity);
-        Profile(frame.VisibleVolumeProfile, settings.VisibleVolumeProfileEnabled, ProjectedPanelKind.VisibleVolumeProfile, PanelWidthPx, settings.VisibleVolumeProfileOpacity);
-        return bars;
+        if (frame.VisibleVolumeProfile != null)
+        {
+            panelColumnLeft[ProjectedPanelKind.VisibleVolumeProfile] = left;
+            AddProfileBars(frame.VisibleVolumeProfile, ProjectedPanelKind.VisibleVolumeProfile, left, settings, projection, settings.VisibleVolumeProfileModeIndex, settings.VisibleVolumeProfileOpacity, settings.VisibleVolumeProfileShowValueArea);
+            left += PanelWidthPx;
+        }
+        if (frame.SessionVolumeProfile != null)
+        {
+            panelColumnLeft[ProjectedPanelKind.SessionVolumeProfile] = left;
+            AddProfileBars(frame.SessionVolumeProfile, ProjectedPanelKind.SessionVolumeProfile, left, settings, projection, settings.SessionVolumeProfileModeIndex, settings.SessionVolumeProfileOpacity, settings.SessionVolumeProfileShowValueArea);
+        }
     }
 
     /// <summary>
-    /// The DOM title and its value labels, and the POC label of each volume profile, in their
-    /// bars' colours.
+    /// One bar per level, as long as its size against the normalization ceiling when normalized,
+    /// or else against the largest level, in the side's colour (Mono: both blended) at the
+    /// column's opacity.
     /// </summary>
-    private void DrawPanelLabels(OverlaySettings settings, List<PanelBar> bars)
+    private void AddDomBars(DomHistogramFrame dom, int panelKind, float left, OverlaySettings settings, ViewportProjection projection, bool normalize, float ceiling,
+        int colorMode, float opacity, uint bidRgba, uint askRgba, bool valueLabels)
+    {
+        RawDepthBookLevel[] levels = dom.Levels;
+        float scale = ceiling;
+        if (!normalize)
+        {
+            scale = 0f;
+            for (int i = 0; i < levels.Length; i++)
+            {
+                scale = Math.Max(scale, levels[i].Size);
+            }
+        }
+        float thickness = PanelRowThickness(settings, projection, dom.TicksPerRow);
+        uint mono = BlendRgba(bidRgba, askRgba);
+        for (int i = 0; i < levels.Length; i++)
+        {
+            float y = projection.PriceToY(levels[i].PriceTicks);
+            if (y < 0f || y > projection.ChartHeight)
+            {
+                continue;
+            }
+            uint rgba = colorMode == 1 ? mono : levels[i].Side == (byte)DepthSide.Bid ? bidRgba : askRgba;
+            float length = PanelWidthPx * Math.Min(1f, levels[i].Size / Math.Max(1f, scale));
+            AddPanelBar(new PanelBar(panelKind, left, left + length, y, thickness, levels[i].PriceTicks, levels[i].Size, WithOpacity(rgba, opacity), valueLabels));
+        }
+    }
+
+    /// <summary>
+    /// Bars per row by mode against the largest row total: 0 Total (in the larger side's colour),
+    /// 1 Buy/Sell and 2 Bid/Ask (the two side by side), 3 Delta (buy less sell, against the
+    /// largest), 4 Split (buy in the row's upper half, sell in its lower half); then the value
+    /// area's high and low edges as lines across the column.
+    /// </summary>
+    private void AddProfileBars(VolumeProfileFrame profile, int panelKind, float left, OverlaySettings settings, ViewportProjection projection, int mode, float opacity, bool showValueArea)
+    {
+        VolumeAtPrice[] entries = profile.Entries;
+        long max = 1, maxDelta = 1;
+        for (int i = 0; i < entries.Length; i++)
+        {
+            max = Math.Max(max, entries[i].Total);
+            maxDelta = Math.Max(maxDelta, Math.Abs(entries[i].Buy - entries[i].Sell));
+        }
+        float thickness = PanelRowThickness(settings, projection, profile.TicksPerRow);
+        float rowCenter = (profile.TicksPerRow - 1) * 0.5f;
+        uint buy = WithOpacity(settings.TradeBubbleBuyColorRgba, opacity), sell = WithOpacity(settings.TradeBubbleSellColorRgba, opacity);
+        uint bid = WithOpacity(settings.HistogramBidColorRgba, opacity), ask = WithOpacity(settings.HistogramAskColorRgba, opacity);
+        for (int i = 0; i < entries.Length; i++)
+        {
+            VolumeAtPrice entry = entries[i];
+            float y = projection.PriceToY(entry.PriceTicks + rowCenter);
+            if (y < 0f || y > projection.ChartHeight)
+            {
+                continue;
+            }
+            float buyLength = PanelWidthPx * entry.Buy / max, sellLength = PanelWidthPx * entry.Sell / max;
+            switch (mode)
+            {
+                case 1:
+                    AddPanelBar(new PanelBar(panelKind, left, left + buyLength, y, thickness, entry.PriceTicks, entry.Buy, buy, false));
+                    AddPanelBar(new PanelBar(panelKind, left + buyLength, left + buyLength + sellLength, y, thickness, entry.PriceTicks, entry.Sell, sell, false));
+                    break;
+                case 2:
+                    float bidLength = PanelWidthPx * entry.Bid / max;
+                    AddPanelBar(new PanelBar(panelKind, left, left + bidLength, y, thickness, entry.PriceTicks, entry.Bid, bid, false));
+                    AddPanelBar(new PanelBar(panelKind, left + bidLength, left + bidLength + PanelWidthPx * entry.Ask / max, y, thickness, entry.PriceTicks, entry.Ask, ask, false));
+                    break;
+                case 3:
+                    long delta = entry.Buy - entry.Sell;
+                    AddPanelBar(new PanelBar(panelKind, left, left + PanelWidthPx * Math.Abs(delta) / maxDelta, y, thickness, entry.PriceTicks, delta, delta >= 0 ? buy : sell, false));
+                    break;
+                case 4:
+                    AddPanelBar(new PanelBar(panelKind, left, left + buyLength, y - thickness * 0.25f, thickness * 0.5f, entry.PriceTicks, entry.Buy, buy, false));
+                    AddPanelBar(new PanelBar(panelKind, left, left + sellLength, y + thickness * 0.25f, thickness * 0.5f, entry.PriceTicks, entry.Sell, sell, false));
+                    break;
+                default:
+                    AddPanelBar(new PanelBar(panelKind, left, left + PanelWidthPx * entry.Total / max, y, thickness, entry.PriceTicks, entry.Total, entry.Buy >= entry.Sell ? buy : sell, false));
+                    break;
+            }
+        }
+        if (showValueArea && entries.Length > 0)
+        {
+            float rowHeight = ViewportProjection.RowHeightPx / Math.Max(1, projection.PriceBucketTicks) * profile.TicksPerRow;
+            float high = projection.PriceToY(profile.ValueAreaHighTicks + rowCenter) - rowHeight * 0.5f, low = projection.PriceToY(profile.ValueAreaLowTicks + rowCenter) + rowHeight * 0.5f;
+            AddPanelBar(new PanelBar(panelKind, left, left + PanelWidthPx, high, 1f, profile.ValueAreaHighTicks, 0, PanelTextRgba, false));
+            AddPanelBar(new PanelBar(panelKind, left, left + PanelWidthPx, low, 1f, profile.ValueAreaLowTicks, 0, PanelTextRgba, false));
+        }
+    }
+
+    private void AddPanelBar(PanelBar bar)
+    {
+        if (panelBarCount == panelBars.Length)
+        {
+            Array.Resize(ref panelBars, panelBarCount * 2);
+        }
+        panelBars[panelBarCount++] = bar;
+    }
+
+    /// <summary>
+    /// A bar fills its row of ticksPerRow ticks, less the row gap when the gaps reach across the
+    /// DOM and volume-profile columns.
+    /// </summary>
+    private static float PanelRowThickness(OverlaySettings settings, ViewportProjection projection, int ticksPerRow)
+    {
+        float rowHeight = ViewportProjection.RowHeightPx / Math.Max(1, projection.PriceBucketTicks) * ticksPerRow;
+        float gap = settings.TickRowGapsEnabled && settings.TickRowGapsPanelsEnabled ? settings.TickRowGapDip : 0f;
+        return Math.Max(1f, rowHeight - gap);
+    }
+
+    /// <summary>
+    /// The DOM title over its column, the value labels of the DOM columns beside their bars, and
+    /// the POC label of each volume profile.
+    /// </summary>
+    private void DrawPanelLabels(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
     {
         float size = settings.ChartAxisLabelFontSizeDip;
-        var dom = bars.Where(b => b.PanelKind == ProjectedPanelKind.Dom).ToList();
-        if (dom.Count > 0 && settings.HistogramShowDomLabel)
-            Check(NativeInterop.T3dxDrawTextUtf16(handle, "DOM", dom[0].X1 - PanelWidthPx, 0f, settings.ChartPanelTitleFontSizeDip, settings.ChartTooltipTextColorRgba), "label");
-        if (settings.HistogramShowValueLabels)
+        if (frame.Histogram != null && settings.HistogramShowDomLabel)
         {
-            foreach (var bar in dom)
-                Check(NativeInterop.T3dxDrawTextUtf16(handle, bar.Value.ToString(CultureInfo.InvariantCulture), bar.X0, bar.Y - size * 0.5f, size, bar.Rgba), "label");
+            Check(NativeInterop.T3dxDrawTextUtf16(handle, "DOM", panelColumnLeft[ProjectedPanelKind.Dom] + 4f, 0f, settings.ChartPanelTitleFontSizeDip, PanelTextRgba), "label");
         }
-        foreach (var (kind, show) in new[] { (ProjectedPanelKind.SessionVolumeProfile, settings.SessionVolumeProfileShowPoc), (ProjectedPanelKind.VisibleVolumeProfile, settings.VisibleVolumeProfileShowPoc) })
+        for (int i = 0; i < panelBarCount; i++)
         {
-            var profile = bars.Where(b => b.PanelKind == kind).ToList();
-            if (!show || profile.Count == 0)
-                continue;
-            var poc = profile.MaxBy(b => b.Value);
-            Check(NativeInterop.T3dxDrawTextUtf16(handle, "POC " + poc.Value.ToString(CultureInfo.InvariantCulture), poc.X1, poc.Y - size * 0.5f, size, poc.Rgba), "label");
+            if (panelBars[i].ValueLabel)
+            {
+                Check(NativeInterop.T3dxDrawTextUtf16(handle, panelBars[i].Value.ToString(CultureInfo.InvariantCulture), panelBars[i].X1 + 2f, panelBars[i].Y - size * 0.5f, size, PanelTextRgba), "label");
+            }
         }
+        if (frame.VisibleVolumeProfile != null && settings.VisibleVolumeProfileShowPoc)
+        {
+            DrawPocLabel(frame.VisibleVolumeProfile, panelColumnLeft[ProjectedPanelKind.VisibleVolumeProfile], size, projection);
+        }
+        if (frame.SessionVolumeProfile != null && settings.SessionVolumeProfileShowPoc)
+        {
+            DrawPocLabel(frame.SessionVolumeProfile, panelColumnLeft[ProjectedPanelKind.SessionVolumeProfile], size, projection);
+        }
+    }
+
+    private void DrawPocLabel(VolumeProfileFrame profile, float left, float size, ViewportProjection projection)
+    {
+        float y = projection.PriceToY(profile.PocPriceTicks + (profile.TicksPerRow - 1) * 0.5f);
+        if (profile.Entries.Length == 0 || y < 0f || y > projection.ChartHeight)
+        {
+            return;
+        }
+        Check(NativeInterop.T3dxDrawTextUtf16(handle, "POC", left + PanelWidthPx - size * 2.5f, y - size * 0.5f, size, PanelTextRgba), "label");
     }
 
     /// <summary>
@@ -1083,7 +1229,34 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     /// </summary>
     private static uint WithOpacity(uint argb, float opacity) => (uint)Math.Round((argb >> 24) * Math.Clamp(opacity, 0f, 1f)) << 24 | argb & 0x00FFFFFFu;
 
-    private readonly record struct PanelBar(int PanelKind, float X0, float X1, float Y, float Thickness, int PriceTicks, long Value, uint Rgba);
+    /// <summary>
+    /// One bar of a docked column, on the row centred at Y.
+    /// </summary>
+    private readonly struct PanelBar
+    {
+        internal readonly int PanelKind;
+        internal readonly float X0;
+        internal readonly float X1;
+        internal readonly float Y;
+        internal readonly float Thickness;
+        internal readonly int PriceTicks;
+        internal readonly long Value;
+        internal readonly uint Rgba;
+        internal readonly bool ValueLabel;
+
+        internal PanelBar(int panelKind, float x0, float x1, float y, float thickness, int priceTicks, long value, uint rgba, bool valueLabel)
+        {
+            PanelKind = panelKind;
+            X0 = x0;
+            X1 = x1;
+            Y = y;
+            Thickness = thickness;
+            PriceTicks = priceTicks;
+            Value = value;
+            Rgba = rgba;
+            ValueLabel = valueLabel;
+        }
+    }
 
     public void Dispose()
     {

@@ -8,11 +8,9 @@ namespace BrasaZo;
 /// </summary>
 internal sealed class TickNavigationRail : TextBlock
 {
-    private static readonly int[] TicksPerRow = { 1, 2, 4, 8, 12, 16, 24, 32, 48, 64 };
-
     internal void SetState(int priceScaleModeIndex, bool priceAutoFit)
     {
-        int ticks = TicksPerRow[System.Math.Clamp(priceScaleModeIndex, 0, TicksPerRow.Length - 1)];
+        int ticks = ViewportProjection.TicksPerRow(priceScaleModeIndex);
         Text = ticks + (ticks == 1 ? " tick" : " ticks") + " per row" + (priceAutoFit ? " · auto-fit" : string.Empty);
     }
 }

@@ -8,6 +8,7 @@ namespace BrasaZo
     internal sealed class ViewportProjection
     {
         internal const float RowHeightPx = 12f;
+        private static readonly int[] TicksPerRowChoices = { 1, 2, 4, 8, 12, 16, 24, 32, 48, 64 };
 
         internal bool IsValid;
         internal long SpanMs;
@@ -18,6 +19,12 @@ namespace BrasaZo
         internal LivePriceAuthority MarketPrice;
         internal float ChartWidth;
         internal float ChartHeight;
+
+        /// <summary>
+        /// The ticks per row of a price scale choice (1, 2, 4, ... 64 ticks), as the settings pages
+        /// list them.
+        /// </summary>
+        internal static int TicksPerRow(int priceScaleModeIndex) => TicksPerRowChoices[System.Math.Clamp(priceScaleModeIndex, 0, TicksPerRowChoices.Length - 1)];
 
         internal float TimeToX(long unixMs) => SpanMs <= 0 ? 0f : (float)((unixMs - LeftUnixMs) * (double)ChartWidth / SpanMs);
 

@@ -4,7 +4,9 @@
  * that mirror NativeInterop's layouts, checks the call order (a frame begins before it is drawn
  * into) and the arguments it can, and draws nothing: at each EndFrame it appends one line to the
  * file named by BRASAZO_RENDERER_LOG with what the frame drew (rects, line vertices, bubbles,
- * heatmap tiles, text and the projected-scene instances). Return values: 0 is success.
+ * heatmap tiles, text and the projected-scene instances), then where each batch of rects began
+ * (rectRuns=x:count,...) and the panel bars per panel id 1 to 4 (panelBarsById). Return values: 0
+ * is success.
  *
  * Build: gcc -shared -fPIC -O2 -o stubs/renderer/BrasaZoRenderer.dll stubs/renderer/BrasaZoRenderer.c
  */
@@ -38,12 +40,14 @@ typedef struct { int32_t seriesKey, lineKind, style; float thicknessDip; uint32_
     chartWidth, chartHeight, slotX, slotWidth, sourceLeftU, sourceRightU; int32_t sourceSliceCount,
     visiblePriceMinTicks, visiblePriceMaxTicks, crispCenterRows; } BboDrawDesc;
 typedef struct { int32_t width, height, dpiX, dpiY, enableD2D, debugLayer; } InitOptions;
+typedef struct { float x, y, width, height; uint32_t rgba; } Rect;
 typedef struct { int32_t minuteKey, width, height, rowPitchBytes; } TileDescHead;
 
 /* What one frame drew, written out at EndFrame. */
 typedef struct {
     long clears, rects, polylines, lineVertices, solidQuads, bubbles, meshVertices, tileUploads, tiles, text,
-        projectedTrades, projectedBbo, extrusions, deltaArrows, panelBars, bboSeriesDraws;
+        projectedTrades, projectedBbo, extrusions, deltaArrows, panelBars, bboSeriesDraws, panelBarsById[5];
+    char rectRuns[2048];
 } Counts;
 
 typedef struct {
@@ -139,10 +143,11 @@ int T3dxEndFrame(intptr_t handle, int syncInterval)
     Counts *c = &r->counts;
     fprintf(log, "frame=%ld size=%dx%d clears=%ld rects=%ld polylines=%ld lineVertices=%ld solidQuads=%ld bubbles=%ld "
             "meshVertices=%ld tileUploads=%ld tiles=%ld text=%ld projectedTrades=%ld projectedBbo=%ld extrusions=%ld "
-            "deltaArrows=%ld panelBars=%ld bboSeriesDraws=%ld\n",
+            "deltaArrows=%ld panelBars=%ld bboSeriesDraws=%ld rectRuns=%s panelBarsById=%ld,%ld,%ld,%ld\n",
             r->frame, r->width, r->height, c->clears, c->rects, c->polylines, c->lineVertices, c->solidQuads, c->bubbles,
             c->meshVertices, c->tileUploads, c->tiles, c->text, c->projectedTrades, c->projectedBbo, c->extrusions,
-            c->deltaArrows, c->panelBars, c->bboSeriesDraws);
+            c->deltaArrows, c->panelBars, c->bboSeriesDraws, c->rectRuns[0] ? c->rectRuns : "-",
+            c->panelBarsById[1], c->panelBarsById[2], c->panelBarsById[3], c->panelBarsById[4]);
     fclose(log);
     return 0;
 }
@@ -164,7 +169,19 @@ int T3dxDrawPolyline(intptr_t handle, const void *vertices, int count, float str
     int name(intptr_t handle, const SceneDesc *scene, const type *items, int count) \
     { Renderer *r = (Renderer *)handle; if (r && !scene) return fail(r, "no scene"); return draw(r, items, count, r ? &r->counts.field : NULL, count); }
 
-COUNTED(T3dxDrawRects, rects, void)
+/* A batch of rects is logged as the smallest x it reaches and its count. */
+int T3dxDrawRects(intptr_t handle, const Rect *items, int count)
+{
+    Renderer *r = (Renderer *)handle;
+    int result = draw(r, items, count, r ? &r->counts.rects : NULL, count);
+    if (result != 0 || count == 0) return result;
+    float x = items[0].x;
+    for (int i = 1; i < count; i++) if (items[i].x < x) x = items[i].x;
+    size_t used = strlen(r->counts.rectRuns);
+    snprintf(r->counts.rectRuns + used, sizeof r->counts.rectRuns - used, "%s%d:%d", used ? "," : "", (int)x, count);
+    return 0;
+}
+
 COUNTED(T3dxDrawSolidQuads, solidQuads, void)
 COUNTED(T3dxDrawTradeBubbles, bubbles, void)
 COUNTED(T3dxDrawHeatmapBlockMesh, meshVertices, void)
@@ -174,7 +191,16 @@ COUNTED(T3dxDrawBboSeriesBatch, bboSeriesDraws, BboDrawDesc)
 SCENE_COUNTED(T3dxDrawProjectedTradeInstances, projectedTrades, TradeInstance)
 SCENE_COUNTED(T3dxDrawProjectedBboInstances, projectedBbo, BboInstance)
 SCENE_COUNTED(T3dxDrawHeatmapDeltaArrowInstances, deltaArrows, BboInstance)
-SCENE_COUNTED(T3dxDrawPanelBarInstances, panelBars, PanelBar)
+
+int T3dxDrawPanelBarInstances(intptr_t handle, const SceneDesc *scene, const PanelBar *items, int count)
+{
+    Renderer *r = (Renderer *)handle;
+    if (r && !scene) return fail(r, "no scene");
+    int result = draw(r, items, count, r ? &r->counts.panelBars : NULL, count);
+    for (int i = 0; result == 0 && i < count; i++)
+        if (items[i].panelId >= 1 && items[i].panelId <= 4) r->counts.panelBarsById[items[i].panelId]++;
+    return result;
+}
 
 int T3dxDrawHeatmapExtrusionInstances(intptr_t handle, const SceneDesc *scene, const ExtrusionStyle *style, const ExtrusionInstance *items, int count)
 {

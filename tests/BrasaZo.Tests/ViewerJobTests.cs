@@ -156,7 +156,7 @@ public sealed class ViewerJobTests : ViewerTestHome
         {
             Wait.Until(() => worker.Snapshot().TradeEvents >= 2);
             var snapshot = worker.Snapshot();
-            var frame = worker.BuildFrame(new OverlaySettings(), 1600, 900);
+            var frame = worker.BuildFrame(new OverlaySettings(), false, 1600, 900);
             var quote = frame.Bbo.Quotes[^1];
             var book = frame.Histogram.Levels;
             lock (states)
@@ -235,11 +235,11 @@ public sealed class ViewerJobTests : ViewerTestHome
         var frames = DrawLiveFrames((worker, renderer) =>
         {
             var settings = new OverlaySettings();
-            var frame = worker.BuildFrame(settings, 1600, 900);
+            var frame = worker.BuildFrame(settings, false, 1600, 900);
             renderer.Draw(frame);
             settings.HeatmapOverlayEnabled = settings.BboOverlayEnabled = settings.TradeBubbleOverlayEnabled = false;
             worker.InvalidateFrameCache();
-            renderer.Draw(worker.BuildFrame(settings, 1600, 900));
+            renderer.Draw(worker.BuildFrame(settings, false, 1600, 900));
             return frame;
         }, out var drawn);
 
@@ -255,7 +255,7 @@ public sealed class ViewerJobTests : ViewerTestHome
     {
         var frames = DrawLiveFrames((worker, renderer) =>
         {
-            var frame = worker.BuildFrame(new OverlaySettings { ProjectedSceneEnabled = true }, 1600, 900);
+            var frame = worker.BuildFrame(new OverlaySettings { ProjectedSceneEnabled = true }, false, 1600, 900);
             renderer.Draw(frame);
             return frame;
         }, out var drawn);
@@ -266,7 +266,44 @@ public sealed class ViewerJobTests : ViewerTestHome
         Assert.Equal((0, 0, 0, 0, 0), (counts["tiles"], counts["lineVertices"], counts["bubbles"], counts["rects"], counts["tileUploads"]));
     }
 
-    internal static RawDepthBookLevel[] Book(BridgeConnectionWorker worker) => worker.BuildFrame(new OverlaySettings(), 1600, 900).Histogram.Levels;
+    [Fact]
+    public void DockedWindowsAreColumnsBesideTheChartInBothSurfacesAndTheLicenceKeepsTheAggDomAway()
+    {
+        var settings = new OverlaySettings { DockedAggregatedDomWindowVisible = true, HistogramAggregatedOverlayEnabled = true, DockedVisibleVpWindowVisible = true, DockedSessionVpWindowVisible = true };
+        var visibleRows = new int[2];
+        var frames = DrawLiveFrames((worker, renderer) =>
+        {
+            // The licence is passed as allowed here: the columns are drawn behind its check.
+            var frame = worker.BuildFrame(settings, true, 1600, 900);
+            renderer.Draw(frame);
+            visibleRows[0] = frame.VisibleVolumeProfile.Entries.Length;
+            settings.ProjectedSceneEnabled = true;
+            worker.InvalidateFrameCache();
+            renderer.Draw(worker.BuildFrame(settings, true, 1600, 900));
+            settings.ProjectedSceneEnabled = settings.VisibleVolumeProfileShowValueArea = settings.SessionVolumeProfileEnabled = false;
+            settings.VisibleVolumeProfileModeIndex = 1;
+            worker.InvalidateFrameCache();
+            frame = worker.BuildFrame(settings, new LicenseService(() => false).CanUse(LicenseFeature.AggDom), 1600, 900);
+            renderer.Draw(frame);
+            visibleRows[1] = frame.VisibleVolumeProfile.Entries.Length;
+            return frame;
+        }, out var drawn);
+
+        // The chart narrows to 1120 px for four columns of 120 px: DOM, Agg DOM, visible VP (its
+        // rows and the value area's two edges), session VP.
+        var runs = RendererStandIn.RectRuns(RendererStandIn.Log);
+        Assert.Equal(new[] { 1120, 1240, 1360, 1480 }, runs[0].Select(r => r.X));
+        Assert.Equal(visibleRows[0] + 2, runs[0][2].Count);
+        Assert.All(RendererStandIn.PanelBarsById(RendererStandIn.Log)[1], count => Assert.True(count > 0));
+        Assert.Equal(frames[0]["rects"], frames[1]["panelBars"]);
+        // Unlicensed, without the session profile's data, and with the visible profile in Buy/Sell
+        // without its value area: the DOM at 1360 and two bars a row of the visible profile.
+        Assert.Equal(new[] { 1360, 1480 }, runs[2].Select(r => r.X));
+        Assert.Equal(2 * visibleRows[1], runs[2][1].Count);
+        Assert.Null(drawn.AggregatedHistogram);
+    }
+
+    internal static RawDepthBookLevel[] Book(BridgeConnectionWorker worker) => worker.BuildFrame(new OverlaySettings(), false, 1600, 900).Histogram.Levels;
 
     /// <summary>
     /// Runs the simulated bridge into a worker until three trades have come, lets draw build and
@@ -416,11 +453,27 @@ internal static class RendererStandIn
     internal static string LogTo(string path)
     {
         setenv("BRASAZO_RENDERER_LOG", path, 1);
-        return path;
+        return Log = path;
     }
+
+    internal static string Log { get; private set; } = string.Empty;
 
     internal static Dictionary<string, int>[] Frames(string log) =>
         File.ReadAllLines(log).Select(line => line.Split(' ').Select(pair => pair.Split('=')).Where(pair => int.TryParse(pair[1], out _)).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]))).ToArray();
+
+    /// <summary>
+    /// Each frame's rect batches, as the smallest x each reached and its count.
+    /// </summary>
+    internal static (int X, int Count)[][] RectRuns(string log) =>
+        Field(log, "rectRuns").Select(runs => runs == "-" ? Array.Empty<(int, int)>() : runs.Split(',').Select(run => (int.Parse(run.Split(':')[0]), int.Parse(run.Split(':')[1]))).ToArray()).ToArray();
+
+    /// <summary>
+    /// Each frame's projected panel bars for panel ids 1 to 4.
+    /// </summary>
+    internal static int[][] PanelBarsById(string log) => Field(log, "panelBarsById").Select(counts => counts.Split(',').Select(int.Parse).ToArray()).ToArray();
+
+    private static IEnumerable<string> Field(string log, string name) =>
+        File.ReadAllLines(log).Select(line => line.Split(' ').Single(pair => pair.StartsWith(name + "=")).Substring(name.Length + 1));
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);

@@ -192,6 +192,32 @@ public sealed class ViewerRuleTests : ViewerTestHome
     }
 
     [Fact]
+    public void DockedColumnsSumTheAggDomAroundTheMarketAndTheProfilesOverTheirRowsAndLookback()
+    {
+        // Rows of four ticks centred on 100 cover 98-101, 102-105 and 94-97; the sides stay apart.
+        RawDepthBookLevel Level(int price, int size, byte side) => new() { PriceTicks = price, Size = size, Side = side };
+        var book = new[] { Level(95, 1, 0), Level(98, 2, 0), Level(99, 3, 0), Level(101, 4, 1), Level(102, 5, 1), Level(105, 6, 1) };
+        Assert.Equal(new[] { (96, 0, 1), (100, 0, 5), (100, 1, 4), (104, 1, 11) },
+            LiveFrameBuilder.AggregatedLevels(book, 100, 4).Select(l => (l.PriceTicks, (int)l.Side, l.Size)));
+
+        // The POC is 102; up to 70% of 100 the area takes the larger neighbour (the upper on a
+        // tie) each step: 101, 103, 104.
+        VolumeAtPrice Volume(int price, long total) => new() { PriceTicks = price, Total = total, Buy = total };
+        var volumes = new[] { Volume(100, 5), Volume(101, 15), Volume(102, 30), Volume(103, 5), Volume(104, 20), Volume(105, 10), Volume(106, 15) };
+        var profile = LiveFrameBuilder.VolumeProfile(volumes, 1, 70);
+        Assert.Equal((102, 101, 104), (profile.PocPriceTicks, profile.ValueAreaLowTicks, profile.ValueAreaHighTicks));
+        var rows = LiveFrameBuilder.VolumeProfile(volumes, 4, 70);
+        Assert.Equal(new[] { (100L, 55L, 55L), (104L, 45L, 45L) }, rows.Entries.Select(e => ((long)e.PriceTicks, e.Total, e.Ask)));
+        Assert.Equal((100, 100, 104), (rows.PocPriceTicks, rows.ValueAreaLowTicks, rows.ValueAreaHighTicks));
+
+        // Minutes from 0, 5 and 10 min: six minutes before 10:30 reach back to 4:30, one to 9:30.
+        var minutes = new[] { 0, 5, 10 }.Select(m => (m * 60_000L, new Dictionary<int, VolumeAtPrice> { [m] = Volume(m, 1) })).ToList();
+        Assert.Equal(new[] { 5, 10 }, LiveFrameBuilder.SessionVolume(minutes, 6, 630_000).Select(v => v.PriceTicks));
+        Assert.Equal(new[] { 10 }, LiveFrameBuilder.SessionVolume(minutes, 1, 630_000).Select(v => v.PriceTicks));
+        Assert.Equal(3, LiveFrameBuilder.SessionVolume(minutes, 0, 630_000).Count());
+    }
+
+    [Fact]
     public void ProjectionSignatureChangesWithWhatTheProjectionShows()
     {
         ViewportProjection Projection() => new() { IsValid = true, SpanMs = 60_000, LeftUnixMs = 940_000, RightUnixMs = 1_000_000, CenterPriceTicks = 200, PriceBucketTicks = 1, ChartWidth = 1200, ChartHeight = 900, MarketPrice = new LivePriceAuthority { IsValid = true, PriceTicks = 200 } };
