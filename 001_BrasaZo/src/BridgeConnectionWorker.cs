@@ -28,6 +28,7 @@ internal sealed class BridgeConnectionWorker
     private readonly List<RawEventRecord> tradeEvents = new();
     private readonly List<(long UnixMs, RawDepthBookLevel[] Levels)> depthColumns = new();
     private readonly List<(long MinuteMs, Dictionary<int, VolumeAtPrice> Volume)> sessionMinutes = new();
+    private readonly SortedDictionary<int, int> sessionTradeVolumeCounts = new();
     private Thread? thread;
     private CancellationTokenSource? stop;
     private Stream? pipe;
@@ -164,7 +165,7 @@ internal sealed class BridgeConnectionWorker
             if (FollowLatest || heldRightUnixMs == 0)
                 heldRightUnixMs = segment.LastUnixMs;
             cachedFrameKey = key;
-            cachedFrame = LiveFrameBuilder.Build(settings, aggregatedDomAllowed, segment, book.Snapshot(), depthColumns, bboEvents, tradeEvents, sessionMinutes, SpanMs, heldRightUnixMs, chartWidth, chartHeight);
+            cachedFrame = LiveFrameBuilder.Build(settings, aggregatedDomAllowed, segment, book.Snapshot(), depthColumns, bboEvents, tradeEvents, sessionMinutes, sessionTradeVolumeCounts, SpanMs, heldRightUnixMs, chartWidth, chartHeight);
             return cachedFrame;
         }
     }
@@ -284,6 +285,7 @@ internal sealed class BridgeConnectionWorker
                 tradeEvents.Clear();
                 depthColumns.Clear();
                 sessionMinutes.Clear();
+                sessionTradeVolumeCounts.Clear();
             }
             segment.Instrument = instrument;
             segment.TickSize = tickSize;
@@ -296,8 +298,8 @@ internal sealed class BridgeConnectionWorker
     /// Depth goes to the book, and the book after it is kept as the depth column of its
     /// LiveHeatmapGeometry slice; a reset clears it and does not count as data. BBO and trade
     /// events and the columns are kept for LiveHeatmapGeometry.WindowMs behind the latest; the
-    /// session's volume per price is kept minute by minute for the instrument. Other kinds are
-    /// ignored.
+    /// session's volume per price is kept minute by minute for the instrument, and its trades
+    /// counted per volume. Other kinds are ignored.
     /// </summary>
     private void Apply(RawEventRecord record)
     {
@@ -327,6 +329,8 @@ internal sealed class BridgeConnectionWorker
                 segment.LastTradeTicks = record.PriceTicks;
                 segment.LastTradeVolume = record.TradeVolume;
                 Keep(tradeEvents, record);
+                sessionTradeVolumeCounts.TryGetValue(record.TradeVolume, out int trades);
+                sessionTradeVolumeCounts[record.TradeVolume] = trades + 1;
                 long minuteMs = record.UnixMs - record.UnixMs % 60_000L;
                 if (sessionMinutes.Count == 0 || sessionMinutes[^1].MinuteMs < minuteMs)
                     sessionMinutes.Add((minuteMs, new Dictionary<int, VolumeAtPrice>()));

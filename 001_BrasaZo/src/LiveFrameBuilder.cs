@@ -23,6 +23,7 @@ internal static class LiveFrameBuilder
         IReadOnlyList<RawEventRecord> bboEvents,
         IReadOnlyList<RawEventRecord> tradeEvents,
         IReadOnlyList<(long MinuteMs, Dictionary<int, VolumeAtPrice> Volume)> sessionMinutes,
+        SortedDictionary<int, int> sessionTradeVolumeCounts,
         long spanMs,
         long rightUnixMs,
         float chartWidth,
@@ -33,7 +34,8 @@ internal static class LiveFrameBuilder
         bool visibleProfile = settings.DockedVisibleVpWindowVisible && settings.VisibleVolumeProfileEnabled;
         bool sessionProfile = settings.DockedSessionVpWindowVisible && settings.SessionVolumeProfileEnabled;
         int columns = (dom ? 1 : 0) + (aggregatedDom ? 1 : 0) + (visibleProfile ? 1 : 0) + (sessionProfile ? 1 : 0);
-        var projection = Projection(settings, segment, book, bboEvents, tradeEvents, spanMs, rightUnixMs, chartWidth - columns * NativeRendererSession.PanelWidthPx, chartHeight);
+        float priceGutter = settings.ShowPriceScale ? settings.PriceAxisWidthDip : 0f, timeAxis = settings.ShowTimeScale ? NativeRendererSession.TimeAxisHeight(settings) : 0f;
+        var projection = Projection(settings, segment, book, bboEvents, tradeEvents, spanMs, rightUnixMs, chartWidth - priceGutter - columns * NativeRendererSession.PanelWidthPx, chartHeight - timeAxis);
         var trades = tradeEvents.Where(t => t.UnixMs >= projection.LeftUnixMs && t.UnixMs <= projection.RightUnixMs).ToArray();
         int firstQuote = 0;
         while (firstQuote + 1 < bboEvents.Count && bboEvents[firstQuote + 1].UnixMs <= projection.LeftUnixMs)
@@ -55,7 +57,12 @@ internal static class LiveFrameBuilder
             HeatmapBlockHitIndex = new ProjectedHeatmapHitIndex(),
             Heatmaps = projection.IsValid ? new[] { Heatmap(depthColumns, projection) } : Array.Empty<HeatmapFrame>(),
             Bbo = new BboFrame { Quotes = bboEvents.Skip(firstQuote).Where(q => q.UnixMs <= projection.RightUnixMs).ToArray() },
-            Trades = new TradeBubbleFrame { Markers = Markers(segment.Instrument, trades, settings.TradeBubbleMaxVisibleCount) },
+            Trades = new TradeBubbleFrame
+            {
+                Markers = Markers(segment.Instrument, trades, settings.TradeBubbleFilterModeIndex, settings.TradeBubbleMaxVisibleCount),
+                SessionMaxVolume = sessionTradeVolumeCounts.Count > 0 ? sessionTradeVolumeCounts.Keys.Last() : 0,
+                SessionPercentileVolume = Percentile(sessionTradeVolumeCounts, TradeMarkerNormalizationPercentile(settings)),
+            },
             Histogram = dom ? new DomHistogramFrame { Levels = book } : null,
             AggregatedHistogram = aggregatedDom && projection.MarketPrice.IsValid
                 ? new DomHistogramFrame { Levels = AggregatedLevels(book, projection.MarketPrice.PriceTicks, aggregatedTicks), TicksPerRow = aggregatedTicks }
@@ -71,8 +78,8 @@ internal static class LiveFrameBuilder
     /// <summary>
     /// The span ends at rightUnixMs. The market price is the BBO midpoint, or the last trade when
     /// there is no quote. With price auto-fit the rows cover every book level, quote and trade in
-    /// view, a bucket of ticks per row; without it they are one tick each around the market price.
-    /// Nothing known to show gives an invalid projection.
+    /// view, a bucket of ticks per row; without it they are PriceScaleModeIndex's ticks each around
+    /// the market price. Nothing known to show gives an invalid projection.
     /// </summary>
     internal static ViewportProjection Projection(
         OverlaySettings settings,
@@ -98,7 +105,8 @@ internal static class LiveFrameBuilder
             RightUnixMs = rightUnixMs,
             MarketPrice = market,
             CenterPriceTicks = market.PriceTicks,
-            PriceBucketTicks = 1,
+            PriceBucketTicks = ViewportProjection.TicksPerRow(settings.PriceScaleModeIndex),
+            TickSize = segment.TickSize,
             ChartWidth = chartWidth,
             ChartHeight = chartHeight,
         };
@@ -171,11 +179,13 @@ internal static class LiveFrameBuilder
     }
 
     /// <summary>
-    /// One marker per trade, the newest maxVisible when there are more. Aggressor side 1 is a buy,
-    /// 2 a sell, anything else neutral; the trade's book depth gives the imbalance weights.
+    /// One marker per trade that passes the filter (0 all, 1 buys, 2 sells, 3 neutral), the newest
+    /// maxVisible when there are more. Aggressor side 1 is a buy, 2 a sell, anything else neutral;
+    /// the trade's book depth gives the imbalance weights.
     /// </summary>
-    private static TradeMarkerMeta[] Markers(string instrument, RawEventRecord[] trades, int maxVisible)
+    internal static TradeMarkerMeta[] Markers(string instrument, RawEventRecord[] trades, int filterMode, int maxVisible)
     {
+        trades = trades.Where(t => filterMode switch { 1 => t.TradeSide == 1, 2 => t.TradeSide == 2, 3 => t.TradeSide is not (1 or 2), _ => true }).ToArray();
         return trades.Skip(Math.Max(0, trades.Length - Math.Max(0, maxVisible))).Select((t, i) => new TradeMarkerMeta
         {
             Instrument = instrument,
@@ -271,6 +281,26 @@ internal static class LiveFrameBuilder
         profile.ValueAreaLowTicks = entries[low].PriceTicks;
         profile.ValueAreaHighTicks = entries[high].PriceTicks;
         return profile;
+    }
+
+    /// <summary>
+    /// The percent the 3D markers' session normalization takes: P95, P99 or P99.5.
+    /// </summary>
+    internal static double TradeMarkerNormalizationPercentile(OverlaySettings settings) => settings.TradeMarkerNormalizationPercentileIndex switch { 1 => 99.0, 2 => 99.5, _ => 95.0 };
+
+    /// <summary>
+    /// The nearest-rank percentile of volumes counted per volume, ascending; 0 when there are none.
+    /// </summary>
+    internal static int Percentile(SortedDictionary<int, int> volumeCounts, double percent)
+    {
+        long total = volumeCounts.Values.Sum(c => (long)c), rank = Math.Max(1, (long)Math.Ceiling(total * percent / 100)), seen = 0;
+        foreach (var (volume, count) in volumeCounts)
+        {
+            seen += count;
+            if (seen >= rank)
+                return volume;
+        }
+        return 0;
     }
 
     private static int FloorDiv(int value, int divisor) => (int)Math.Floor(value / (double)divisor);

@@ -613,6 +613,11 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     private const uint BackgroundRgba = 0xFF0B0E13u;
     internal const float PanelWidthPx = 120f;
     private const uint PanelTextRgba = 0xFFD0D5DAu;
+    private const uint GridRgba = 0xFFFFFFFFu;
+    private const uint FrameRgba = 0xFF3A4150u;
+    private const float BadgeLodMinWidthPx = 16f;
+    private const uint TradeMarkerFlagTopDisk = 1u, TradeMarkerFlagSilhouette = 2u, TradeMarkerFlagThrust = 4u, TradeMarkerFlagSonicRings = 8u, TradeMarkerFlagCorners = 16u, TradeMarkerFlagSelected = 32u;
+    private static readonly long[] TimeTickStepsMs = { 1000, 2000, 5000, 10_000, 15_000, 30_000, 60_000, 120_000, 300_000, 600_000, 900_000, 1_800_000, 3_600_000 };
     private nint handle;
     private FrameEvaluation? activeFrameEvaluation;
     private TradeMarkerInspectionRecordSet? activeTradeMarkerInspectionRecords;
@@ -621,6 +626,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     private PanelBar[] panelBars = new PanelBar[1024];
     private int panelBarCount;
     private readonly float[] panelColumnLeft = new float[5];
+    private int[] priceTicks = new int[256];
+    private long[] timeTicks = new long[256];
+    private int priceTickCount, timeTickCount;
 
     public bool IsReady => handle != 0;
 
@@ -643,9 +651,18 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         {
             NativeInterop.ValidateAbi();
             int dpi = (int)Math.Round(96.0 * dpiScale);
-            var options = new NativeInterop.T3dxInitOptions { width = width, height = height, dpiX = dpi, dpiY = dpi, enableD2D = 1 };
+            var options = new NativeInterop.T3dxInitOptions
+            {
+                width = width,
+                height = height,
+                dpiX = dpi,
+                dpiY = dpi,
+                enableD2D = 1,
+            };
             if (NativeInterop.T3dxCreateRenderer(windowHandle, ref options, out nint created) != 0 || created == 0)
+            {
                 throw new InvalidOperationException("The native renderer could not be created: " + NativeInterop.LastError(created));
+            }
             handle = created;
         }
     }
@@ -653,13 +670,17 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     public void Resize(int width, int height, double dpiScale)
     {
         if (handle != 0)
+        {
             Check(NativeInterop.T3dxResize(handle, width, height), "resize");
+        }
     }
 
     public void Clear(uint rgba)
     {
         if (handle != 0)
+        {
             Check(NativeInterop.T3dxClear(handle, rgba), "clear");
+        }
     }
 
     /// <summary>
@@ -671,21 +692,32 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     public void Draw(NativeChartRenderFrame frame)
     {
         if (handle == 0 || frame == null)
+        {
             return;
+        }
         activeFrameEvaluation = frame.Evaluation;
         activeTradeMarkerInspectionRecords = frame.TradeMarkerInspectionRecords;
         tradeMarkerHitIndex.Clear();
         var settings = frame.Settings ?? new OverlaySettings();
         var projection = frame.Projection;
         Check(NativeInterop.T3dxBeginFrame(handle), "begin frame");
+        if (settings.AntiAliasingModeIndex != lastAntiAliasingMode)
+        {
+            Check(NativeInterop.T3dxSetAntiAliasingMode(handle, settings.AntiAliasingModeIndex), "anti-aliasing");
+            lastAntiAliasingMode = settings.AntiAliasingModeIndex;
+        }
         Check(NativeInterop.T3dxClear(handle, BackgroundRgba), "clear");
         if (projection != null && projection.IsValid)
         {
             AddDockedColumns(frame, settings, projection);
             if (settings.ProjectedSceneEnabled)
+            {
                 DrawProjectedScene(frame, settings, projection);
+            }
             else
+            {
                 DrawFlatChart(frame, settings, projection);
+            }
             DrawPanelLabels(frame, settings, projection);
         }
         Check(NativeInterop.T3dxEndFrame(handle, 1), "end frame");
@@ -699,30 +731,54 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             foreach (var heatmap in frame.Heatmaps)
             {
                 if (heatmap == null || !heatmap.HasData)
+                {
                     continue;
+                }
                 UploadHeatmap(heatmap, projection);
                 if (count == heatCommands.Length)
+                {
                     Array.Resize(ref heatCommands, count * 2);
+                }
                 float top = projection.PriceToY(heatmap.LastTickEx - 0.5), bottom = projection.PriceToY(heatmap.FirstTick - 0.5);
                 float left = projection.TimeToX(heatmap.StartMs), right = projection.TimeToX(heatmap.EndMs);
-                heatCommands[count++] = new NativeInterop.T3dxHeatmapTileRegionCommand { minuteKey = heatmap.TileKey, sourceRightU = 1f, sourceBottomV = 1f, x = left, y = top, width = right - left, height = bottom - top, opacity = 1f };
+                heatCommands[count++] = new NativeInterop.T3dxHeatmapTileRegionCommand
+                {
+                    minuteKey = heatmap.TileKey,
+                    sourceRightU = 1f,
+                    sourceBottomV = 1f,
+                    x = left,
+                    y = top,
+                    width = right - left,
+                    height = bottom - top,
+                    opacity = 1f,
+                };
             }
             if (count > 0)
+            {
                 Check(NativeInterop.T3dxDrawHeatmapTileRegionsBatch(handle, heatCommands, count), "heatmap draw");
+                DrawRowGaps(settings, projection);
+            }
         }
+        DrawChartGrid(settings, projection);
 
         if (settings.BboOverlayEnabled && frame.Bbo != null)
         {
-            DrawBboLine(frame.Bbo.Quotes, projection, true, settings.BboBidThicknessDip, settings.BboBidColorRgba);
-            DrawBboLine(frame.Bbo.Quotes, projection, false, settings.BboAskThicknessDip, settings.BboAskColorRgba);
+            if (settings.BboLinesVisible)
+            {
+                DrawBboLine(frame.Bbo.Quotes, projection, true, settings.BboBidThicknessDip, settings.BboBidColorRgba);
+                DrawBboLine(frame.Bbo.Quotes, projection, false, settings.BboAskThicknessDip, settings.BboAskColorRgba);
+            }
+            DrawBboSteps(frame.Bbo.Quotes, settings, projection);
         }
 
         if (settings.TradeBubbleOverlayEnabled && frame.Trades != null && frame.Trades.Markers.Length > 0)
         {
             var markers = frame.Trades.Markers;
             if (sealedTradeBubbles.Length < markers.Length)
+            {
                 Array.Resize(ref sealedTradeBubbles, markers.Length);
-            int maxVolume = markers.Max(m => m.Volume);
+            }
+            float reference = BubbleNormalizationVolume(settings, frame.Trades);
             uint buy = settings.TradeBubbleBuyColorRgba, sell = settings.TradeBubbleSellColorRgba;
             for (int i = 0; i < markers.Length; i++)
             {
@@ -731,7 +787,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
                 {
                     x = projection.TimeToX(marker.TimeMs),
                     y = projection.PriceToY(marker.PriceTicks),
-                    radius = MarkerRadius(settings, marker.Volume, maxVolume),
+                    radius = MarkerRadius(settings, marker.Volume, reference),
                     fillRgba = marker.Kind == 1 ? buy : marker.Kind == 2 ? sell : BlendRgba(buy, sell),
                     buyFillRgba = buy,
                     sellFillRgba = sell,
@@ -743,6 +799,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             }
             Check(NativeInterop.T3dxDrawTradeBubbles(handle, sealedTradeBubbles, markers.Length), "trade bubbles");
         }
+        DrawChartFrameAndLabels(settings, projection);
 
         // One batch of rects a column.
         int start = 0;
@@ -753,7 +810,14 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             while (start + count < panelBarCount && panelBars[start + count].PanelKind == panelKind && count < rects.Length)
             {
                 PanelBar bar = panelBars[start + count];
-                rects[count++] = new NativeInterop.T3dxRect { x = bar.X0, y = bar.Y - bar.Thickness * 0.5f, width = bar.X1 - bar.X0, height = bar.Thickness, rgba = bar.Rgba };
+                rects[count++] = new NativeInterop.T3dxRect
+                {
+                    x = bar.X0,
+                    y = bar.Y - bar.Thickness * 0.5f,
+                    width = bar.X1 - bar.X0,
+                    height = bar.Thickness,
+                    rgba = bar.Rgba,
+                };
             }
             Check(NativeInterop.T3dxDrawRects(handle, rects, count), "panel bars");
             start += count;
@@ -771,14 +835,17 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         if (settings.HeatmapOverlayEnabled && frame.Heatmaps != null)
         {
             int count = 0;
+            float gap = settings.TickRowGapsEnabled ? settings.TickRowGapDip : 0f;
             foreach (var heatmap in frame.Heatmaps)
             {
                 if (heatmap == null || !heatmap.HasData)
+                {
                     continue;
+                }
                 for (int row = 0; row < heatmap.Height; row++)
                 {
                     int rowStartTick = heatmap.FirstTick + row * heatmap.PriceBucketTicks;
-                    float y0 = projection.PriceToY(rowStartTick + heatmap.PriceBucketTicks - 0.5), y1 = projection.PriceToY(rowStartTick - 0.5);
+                    float y0 = projection.PriceToY(rowStartTick + heatmap.PriceBucketTicks - 0.5) + gap * 0.5f, y1 = projection.PriceToY(rowStartTick - 0.5) - gap * 0.5f;
                     for (int column = 0; column < heatmap.Width;)
                     {
                         ushort value = heatmap.Values[row * heatmap.Width + column];
@@ -788,7 +855,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
                         if (value > 0)
                         {
                             if (count == heatmapExtrusionInstances.Length)
+                            {
                                 Array.Resize(ref heatmapExtrusionInstances, count * 2);
+                            }
                             heatmapExtrusionInstances[count++] = new NativeInterop.T3dxHeatmapExtrusionInstance
                             {
                                 x0 = projection.TimeToX(heatmap.StartMs + (long)column * heatmap.SliceMs),
@@ -813,7 +882,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             }
         }
 
-        if (settings.BboOverlayEnabled && frame.Bbo != null && frame.Bbo.Quotes.Length > 0)
+        if (settings.BboOverlayEnabled && settings.BboLinesVisible && frame.Bbo != null && frame.Bbo.Quotes.Length > 0)
         {
             int count = AddBboSegments(frame.Bbo.Quotes, projection, true, settings.BboBidThicknessDip, settings.BboBidColorRgba, 0);
             count = AddBboSegments(frame.Bbo.Quotes, projection, false, settings.BboAskThicknessDip, settings.BboAskColorRgba, count);
@@ -822,27 +891,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
 
         if (settings.TradeBubbleOverlayEnabled && settings.TradeMarkerModeIndex != 0 && frame.Trades != null && frame.Trades.Markers.Length > 0)
         {
-            var markers = frame.Trades.Markers;
-            EnsureTradeMarkerModels(markers.Length);
-            if (projectedTradeInstances.Length < markers.Length)
-                Array.Resize(ref projectedTradeInstances, markers.Length);
-            int maxVolume = markers.Max(m => m.Volume);
-            for (int i = 0; i < markers.Length; i++)
-            {
-                tradeMarkerModels[i] = TradeMarkerModelFor(markers[i], settings, projection, maxVolume);
-                var model = tradeMarkerModels[i];
-                projectedTradeInstances[i] = new NativeInterop.T3dxProjectedTradeInstance
-                {
-                    x = model.X, y = model.Y, originZ = model.OriginZ, baseZ = model.BaseZ,
-                    radiusX = model.RadiusX, radiusY = model.RadiusY, height = model.Height,
-                    fillRgba = model.Fill, sideRgba = model.Side, topRgba = model.Top, outlineRgba = model.Outline,
-                    buyRgba = model.BuyFill, sellRgba = model.SellFill, shape = (uint)settings.TradeMarkerModeIndex, segments = 24,
-                    outlineWidth = settings.TradeBubbleOutlineThicknessDip, badgeOpacity = settings.TradeNumberBadgeBadgeOpacity,
-                    textScale = settings.TradeNumberBadgeTextScale, frameThickness = settings.TradeNumberBadgeFrameThickness,
-                };
-                AddTradeMarkerHitTarget(model, model.BaseZ);
-            }
-            Check(NativeInterop.T3dxDrawProjectedTradeInstances(handle, ref scene, projectedTradeInstances, markers.Length), "projected trades");
+            DrawProjectedTradeMarkers(frame.Trades, settings, projection, ref scene);
         }
 
         if (panelBarCount > 0)
@@ -871,14 +920,573 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     }
 
     /// <summary>
-    /// The docked columns beside the chart, left to right: DOM, Agg DOM, visible and session volume
-    /// profile, each PanelWidthPx wide and drawn only when the frame carries its data. Their bars
+    /// The 3D trade markers: one model per marker, merged under the Consolidate collision mode,
+    /// sized against the normalization reference, then drawn as instances of the
+    /// TradeMarkerModeIndex shape with their hit targets. Selected-only robots and rockets draw
+    /// only selected markers.
+    /// </summary>
+    private void DrawProjectedTradeMarkers(TradeBubbleFrame trades, OverlaySettings settings, ViewportProjection projection, ref NativeInterop.T3dxProjectedSceneDesc scene)
+    {
+        TradeMarkerMeta[] markers = trades.Markers;
+        int shape = settings.TradeMarkerModeIndex;
+        EnsureTradeMarkerModels(markers.Length);
+        for (int i = 0; i < markers.Length; i++)
+        {
+            tradeMarkerModels[i] = TradeMarkerModelFor(markers[i], settings, projection);
+        }
+        int count = markers.Length;
+        if (settings.TradeMarkerCollisionModeIndex == 1)
+        {
+            count = ConsolidateTradeMarkers(count, settings.TradeMarkerCollisionRadiusPx);
+        }
+
+        frameTradeMarkerNormalizationVolumes.Clear();
+        int maxVolume = 0;
+        for (int i = 0; i < count; i++)
+        {
+            frameTradeMarkerNormalizationVolumes.Add(tradeMarkerModels[i].Volume);
+            maxVolume = Math.Max(maxVolume, tradeMarkerModels[i].Volume);
+        }
+        float reference = TradeMarkerNormalizationReference(settings, frameTradeMarkerNormalizationVolumes, trades);
+        TradeMarkerProportions(settings, shape, out float proportionX, out float proportionY, out float proportionZ);
+        bool selectedOnly = shape == 2 && settings.TradeRobotSelectedOnly || shape == 3 && settings.TradeRocketSelectedOnly;
+        if (projectedTradeInstances.Length < count)
+        {
+            Array.Resize(ref projectedTradeInstances, count);
+        }
+        int drawn = 0;
+        for (int i = 0; i < count; i++)
+        {
+            ref TradeMarkerModel model = ref tradeMarkerModels[i];
+            float radius = MarkerRadius(settings, model.Volume, reference > 0f ? reference : maxVolume);
+            model.RadiusX = radius * proportionX;
+            model.RadiusY = radius * proportionY;
+            model.Height = TradeMarkerHeight(settings, model.Volume, reference) * proportionZ;
+            if (selectedOnly && (model.Flags & TradeMarkerFlagSelected) == 0)
+            {
+                continue;
+            }
+            projectedTradeInstances[drawn++] = TradeInstance(model, settings, shape);
+            AddTradeMarkerHitTarget(model, model.BaseZ);
+        }
+        Check(NativeInterop.T3dxDrawProjectedTradeInstances(handle, ref scene, projectedTradeInstances, drawn), "projected trades");
+    }
+
+    /// <summary>
+    /// Consolidate: markers whose centres lie within radius of each other, directly or through
+    /// others, become one marker in the place of their largest, holding all their volumes, prints,
+    /// time span, largest trade and book weights. Returns how many markers tradeMarkerModels holds
+    /// after it.
+    /// </summary>
+    private int ConsolidateTradeMarkers(int count, float radius)
+    {
+        EnsureTradeMarkerCollisionCapacity(count);
+        ClearTradeMarkerCollisionCells();
+        for (int i = 0; i < count; i++)
+        {
+            tradeMarkerCollisionParent[i] = i;
+            tradeMarkerCollisionRank[i] = 0;
+            tradeMarkerCollisionGroupIndex[i] = -1;
+            int cellX = CollisionCell(tradeMarkerModels[i].X, radius), cellY = CollisionCell(tradeMarkerModels[i].Y, radius);
+            for (int dx = -1; dx <= 1; dx++)
+            {
+                for (int dy = -1; dy <= 1; dy++)
+                {
+                    if (!tradeMarkerCollisionCells.TryGetValue(CollisionKey(cellX + dx, cellY + dy), out List<int>? cell))
+                    {
+                        continue;
+                    }
+                    foreach (int other in cell)
+                    {
+                        float x = tradeMarkerModels[i].X - tradeMarkerModels[other].X, y = tradeMarkerModels[i].Y - tradeMarkerModels[other].Y;
+                        if (x * x + y * y <= radius * radius)
+                        {
+                            UnionTradeMarkerGroups(i, other);
+                        }
+                    }
+                }
+            }
+            long key = CollisionKey(cellX, cellY);
+            if (!tradeMarkerCollisionCells.TryGetValue(key, out List<int>? own))
+            {
+                own = new List<int>(4);
+                tradeMarkerCollisionCells[key] = own;
+            }
+            own.Add(i);
+        }
+
+        int groups = 0;
+        for (int i = 0; i < count; i++)
+        {
+            int root = FindTradeMarkerGroup(i);
+            if (tradeMarkerCollisionGroupIndex[root] < 0)
+            {
+                tradeMarkerCollisionGroupIndex[root] = groups;
+                tradeMarkerMergeGroups[groups++] = new TradeMarkerMergeGroup { StartTimeMs = long.MaxValue, DominantVolume = -1 };
+            }
+            int g = tradeMarkerCollisionGroupIndex[root];
+            ref TradeMarkerModel model = ref tradeMarkerModels[i];
+            ref TradeMarkerMergeGroup group = ref tradeMarkerMergeGroups[g];
+            group.Count++;
+            group.TotalVolume += model.Volume;
+            group.BuyVolume += model.BuyVolume;
+            group.SellVolume += model.SellVolume;
+            group.NeutralVolume += model.NeutralVolume;
+            group.PrintCount += model.PrintCount;
+            group.ConsolidatedGroupCount += Math.Max(1, model.ConsolidatedGroupCount);
+            group.StartTimeMs = Math.Min(group.StartTimeMs, model.StartTimeMs);
+            group.EndTimeMs = Math.Max(group.EndTimeMs, model.EndTimeMs);
+            AddBookImbalance(ref group.BookImbalance, model.BookImbalance);
+            if (model.LargestTradeVolume > group.LargestTradeVolume)
+            {
+                group.LargestTradeVolume = model.LargestTradeVolume;
+                group.LargestTradeSide = model.LargestTradeSide;
+                group.LargestTradeTimeMs = model.LargestTradeTimeMs;
+                group.LargestTradePriceTicks = model.LargestTradePriceTicks;
+            }
+            if (model.Volume > group.DominantVolume)
+            {
+                group.DominantVolume = model.Volume;
+                tradeMarkerConsolidatedModels[g] = model;
+            }
+        }
+
+        for (int g = 0; g < groups; g++)
+        {
+            ref TradeMarkerMergeGroup group = ref tradeMarkerMergeGroups[g];
+            TradeMarkerModel model = tradeMarkerConsolidatedModels[g];
+            model.Volume = group.TotalVolume;
+            model.BuyVolume = group.BuyVolume;
+            model.SellVolume = group.SellVolume;
+            model.NeutralVolume = group.NeutralVolume;
+            model.PrintCount = group.PrintCount;
+            model.ConsolidatedGroupCount = group.ConsolidatedGroupCount;
+            model.StartTimeMs = group.StartTimeMs;
+            model.EndTimeMs = group.EndTimeMs;
+            model.LargestTradeVolume = group.LargestTradeVolume;
+            model.LargestTradeSide = group.LargestTradeSide;
+            model.LargestTradeTimeMs = group.LargestTradeTimeMs;
+            model.LargestTradePriceTicks = group.LargestTradePriceTicks;
+            model.BookImbalance = group.BookImbalance;
+            model.Kind = TradeKind(group.BuyVolume, group.SellVolume);
+            model.Fill = model.Kind == 1 ? model.BuyFill : model.Kind == 2 ? model.SellFill : BlendRgba(model.BuyFill, model.SellFill);
+            model.Side = model.Fill;
+            model.Top = model.Fill;
+            SetBookPercents(ref model);
+            tradeMarkerModels[g] = model;
+        }
+        return groups;
+    }
+
+    /// <summary>
+    /// The volume a 3D marker's height is measured against: 0 Raw has none (the height grows by
+    /// TradeMarkerHeightDipPerContract), 1 Visible auto takes the normalization percentile of the
+    /// markers drawn, 2 Session auto that of the session's trades, 3 Fixed max
+    /// TradeMarkerFixedMaxContracts.
+    /// </summary>
+    internal static float TradeMarkerNormalizationReference(OverlaySettings settings, List<int> visibleVolumes, TradeBubbleFrame trades)
+    {
+        switch (settings.TradeMarkerNormalizationModeIndex)
+        {
+            case 1:
+                if (visibleVolumes.Count == 0)
+                {
+                    return 0f;
+                }
+                visibleVolumes.Sort();
+                int rank = (int)Math.Ceiling(visibleVolumes.Count * LiveFrameBuilder.TradeMarkerNormalizationPercentile(settings) / 100);
+                return visibleVolumes[Math.Clamp(rank - 1, 0, visibleVolumes.Count - 1)];
+            case 2:
+                return trades.SessionPercentileVolume;
+            case 3:
+                return settings.TradeMarkerFixedMaxContracts;
+            default:
+                return 0f;
+        }
+    }
+
+    /// <summary>
+    /// Without a reference (Raw) the height is TradeMarkerMinHeightDip plus
+    /// TradeMarkerHeightDipPerContract a contract; with one it spans TradeMarkerMinHeightDip to
+    /// TradeMarkerMaxHeightDip over the volume's share of it, capped at 1, through the curve
+    /// (linear, square root or log).
+    /// </summary>
+    private static float TradeMarkerHeight(OverlaySettings settings, int volume, float reference)
+    {
+        float min = settings.TradeMarkerMinHeightDip, max = Math.Max(min, settings.TradeMarkerMaxHeightDip);
+        if (reference <= 0f)
+        {
+            return Math.Clamp(min + volume * settings.TradeMarkerHeightDipPerContract, min, max);
+        }
+        double share = Math.Clamp(volume / (double)reference, 0.0, 1.0);
+        share = settings.TradeMarkerNormalizationCurveIndex switch { 1 => Math.Sqrt(share), 2 => Math.Log(1 + 9 * share, 10), _ => share };
+        return min + (max - min) * (float)share;
+    }
+
+    /// <summary>
+    /// The X, Y and Z proportions of the shape: cones, robots (whose Z is TradeRobotProportionZ),
+    /// rockets, number badges.
+    /// </summary>
+    private static void TradeMarkerProportions(OverlaySettings settings, int shape, out float x, out float y, out float z)
+    {
+        switch (shape)
+        {
+            case 2:
+                x = settings.TradeRobotProportionX;
+                y = settings.TradeRobotProportionY;
+                z = settings.TradeRobotProportionZ;
+                break;
+            case 3:
+                x = settings.TradeRocketProportionX;
+                y = settings.TradeRocketProportionY;
+                z = settings.TradeRocketProportionZ;
+                break;
+            case 4:
+                x = settings.TradeNumberBadgeProportionX;
+                y = settings.TradeNumberBadgeProportionY;
+                z = settings.TradeNumberBadgeProportionZ;
+                break;
+            default:
+                x = settings.TradeConeProportionX;
+                y = settings.TradeConeProportionY;
+                z = settings.TradeConeProportionZ;
+                break;
+        }
+    }
+
+    /// <summary>
+    /// A sized marker's instance with its shape's settings: cones with their mesh segments, top
+    /// disk and silhouette; cones, robots and rockets with their contour and silhouette strengths;
+    /// rockets with their thrust and sonic rings; number badges with their text, backing, frame
+    /// and, past TradeNumberBadgeCornerThreshold of book imbalance, their corners.
+    /// </summary>
+    private static NativeInterop.T3dxProjectedTradeInstance TradeInstance(in TradeMarkerModel model, OverlaySettings settings, int shape)
+    {
+        var instance = new NativeInterop.T3dxProjectedTradeInstance
+        {
+            x = model.X,
+            y = model.Y,
+            originZ = model.OriginZ,
+            baseZ = model.BaseZ,
+            radiusX = model.RadiusX,
+            radiusY = model.RadiusY,
+            height = model.Height,
+            fillRgba = model.Fill,
+            sideRgba = model.Side,
+            topRgba = model.Top,
+            outlineRgba = model.Outline,
+            buyRgba = model.BuyFill,
+            sellRgba = model.SellFill,
+            shape = (uint)shape,
+            flags = model.Flags,
+            segments = (uint)Math.Max(3, settings.TradeConeSegments),
+            outlineWidth = settings.TradeBubbleOutlineThicknessDip,
+        };
+        switch (shape)
+        {
+            case 1:
+                instance.flags |= (settings.TradeConeTopDiskEnabled ? TradeMarkerFlagTopDisk : 0u) | (settings.TradeConeSilhouetteEnabled ? TradeMarkerFlagSilhouette : 0u);
+                instance.contourOpacity = settings.TradeConeContrastOutlineStrength;
+                instance.silhouetteOpacity = settings.TradeConeSilhouetteEnabled ? settings.TradeConeSilhouetteOutlineStrength : 0f;
+                instance.silhouetteExpansion = settings.TradeConeSilhouetteWidthDip;
+                break;
+            case 2:
+                instance.contourOpacity = settings.TradeRobotContrastOutlineStrength;
+                instance.silhouetteOpacity = settings.TradeRobotSilhouetteOutlineStrength;
+                break;
+            case 3:
+                instance.flags |= (settings.TradeRocketThrustEnabled ? TradeMarkerFlagThrust : 0u) | (settings.TradeRocketSonicRingsEnabled ? TradeMarkerFlagSonicRings : 0u);
+                instance.contourOpacity = settings.TradeRocketContrastOutlineStrength;
+                instance.silhouetteOpacity = settings.TradeRocketSilhouetteOutlineStrength;
+                break;
+            case 4:
+                var format = (TradeNumberBadgeValueFormat)settings.TradeNumberBadgeValueFormatIndex;
+                string first, second = string.Empty;
+                switch ((TradeNumberBadgeDisplayMode)settings.TradeNumberBadgeDisplayModeIndex)
+                {
+                    case TradeNumberBadgeDisplayMode.Total:
+                        first = TradeNumberBadgeLine(model.Volume, format, false);
+                        break;
+                    case TradeNumberBadgeDisplayMode.Delta:
+                        first = TradeNumberBadgeLine(model.BuyVolume - model.SellVolume, format, true);
+                        break;
+                    default:
+                        first = TradeNumberBadgeLine(model.SellVolume, format, false);
+                        second = TradeNumberBadgeLine(model.BuyVolume, format, false);
+                        break;
+                }
+                // Auto LOD leaves the text off badges too narrow to read.
+                if ((TradeNumberBadgeLodMode)settings.TradeNumberBadgeLodModeIndex == TradeNumberBadgeLodMode.Off || model.RadiusX * 2f >= BadgeLodMinWidthPx)
+                {
+                    PackBadgeGlyphs(first, out instance.badgeGlyph0Lo, out instance.badgeGlyph0Hi);
+                    PackBadgeGlyphs(second, out instance.badgeGlyph1Lo, out instance.badgeGlyph1Hi);
+                }
+                instance.badgeOpacity = settings.TradeNumberBadgeBadgeOpacity;
+                instance.textScale = settings.TradeNumberBadgeTextScale;
+                instance.frameThickness = settings.TradeNumberBadgeFrameThickness;
+                if (model.BookDepthAvailable && Math.Abs(model.BidPercent - model.AskPercent) / 100f >= settings.TradeNumberBadgeCornerThreshold)
+                {
+                    instance.flags |= TradeMarkerFlagCorners;
+                    instance.cornerOpacity = 1f;
+                }
+                break;
+        }
+        return instance;
+    }
+
+    /// <summary>
+    /// A badge line's text: the value in full (Raw) or, from a thousand on, in thousands as K and
+    /// millions as M to one decimal (Compact); signed values show a plus when above zero.
+    /// </summary>
+    internal static string TradeNumberBadgeLine(long value, TradeNumberBadgeValueFormat format, bool signed)
+    {
+        string sign = signed && value > 0 ? "+" : string.Empty;
+        long magnitude = Math.Abs(value);
+        if (format == TradeNumberBadgeValueFormat.Compact && magnitude >= 1000)
+        {
+            return sign + (magnitude >= 1_000_000 ? (value / 1e6).ToString("0.#", CultureInfo.InvariantCulture) + "M" : (value / 1e3).ToString("0.#", CultureInfo.InvariantCulture) + "K");
+        }
+        return sign + value.ToString(CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// A badge line as the renderer takes it: up to eight ASCII characters, four a word, the first
+    /// in the lowest byte.
+    /// </summary>
+    private static void PackBadgeGlyphs(string text, out uint lo, out uint hi)
+    {
+        lo = 0;
+        hi = 0;
+        for (int i = 0; i < Math.Min(8, text.Length); i++)
+        {
+            uint glyph = (uint)(text[i] & 0x7F) << (i % 4 * 8);
+            if (i < 4)
+            {
+                lo |= glyph;
+            }
+            else
+            {
+                hi |= glyph;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The prices and times the grid and the axis labels mark: the price rows a whole number of
+    /// rows apart that stand at least 40 px apart, and times on the first round step at least
+    /// 100 px wide.
+    /// </summary>
+    private void FindAxisTicks(ViewportProjection projection)
+    {
+        int bucket = Math.Max(1, projection.PriceBucketTicks);
+        int rowsPerMark = Math.Max(1, (int)Math.Ceiling(40f / ViewportProjection.RowHeightPx));
+        priceTickCount = 0;
+        for (int row = 0; row <= projection.VisibleRows; row++)
+        {
+            int price = projection.FirstVisibleTick + row * bucket;
+            float y = projection.PriceToY(price);
+            if ((price / bucket % rowsPerMark + rowsPerMark) % rowsPerMark != 0 || y < 0f || y > projection.ChartHeight)
+            {
+                continue;
+            }
+            if (priceTickCount == priceTicks.Length)
+            {
+                Array.Resize(ref priceTicks, priceTickCount * 2);
+            }
+            priceTicks[priceTickCount++] = price;
+        }
+        long step = TimeTickStepsMs[TimeTickStepsMs.Length - 1];
+        for (int i = 0; i < TimeTickStepsMs.Length; i++)
+        {
+            if (TimeTickStepsMs[i] * projection.ChartWidth >= 100.0 * projection.SpanMs)
+            {
+                step = TimeTickStepsMs[i];
+                break;
+            }
+        }
+        timeTickCount = 0;
+        for (long time = (projection.LeftUnixMs + step - 1) / step * step; time <= projection.RightUnixMs; time += step)
+        {
+            if (timeTickCount == timeTicks.Length)
+            {
+                Array.Resize(ref timeTicks, timeTickCount * 2);
+            }
+            timeTicks[timeTickCount++] = time;
+        }
+    }
+
+    /// <summary>
+    /// Grid lines across the chart at the marked prices and times, at the grid's thickness and
+    /// opacity.
+    /// </summary>
+    private void DrawChartGrid(OverlaySettings settings, ViewportProjection projection)
+    {
+        FindAxisTicks(projection);
+        if (!settings.ShowGrid || settings.ChartGridOpacity <= 0f)
+        {
+            return;
+        }
+        uint rgba = WithOpacity(GridRgba, settings.ChartGridOpacity);
+        float thickness = settings.ChartGridThicknessDip;
+        int count = 0;
+        for (int i = 0; i < priceTickCount && count < rects.Length; i++)
+        {
+            rects[count++] = new NativeInterop.T3dxRect
+            {
+                x = 0f,
+                y = projection.PriceToY(priceTicks[i]) - thickness * 0.5f,
+                width = projection.ChartWidth,
+                height = thickness,
+                rgba = rgba,
+            };
+        }
+        for (int i = 0; i < timeTickCount && count < rects.Length; i++)
+        {
+            rects[count++] = new NativeInterop.T3dxRect
+            {
+                x = projection.TimeToX(timeTicks[i]) - thickness * 0.5f,
+                y = 0f,
+                width = thickness,
+                height = projection.ChartHeight,
+                rgba = rgba,
+            };
+        }
+        if (count > 0)
+        {
+            Check(NativeInterop.T3dxDrawRects(handle, rects, count), "grid");
+        }
+    }
+
+    /// <summary>
+    /// The chart's frame, the marked prices in the price gutter right of the chart and the marked
+    /// times under it.
+    /// </summary>
+    private void DrawChartFrameAndLabels(OverlaySettings settings, ViewportProjection projection)
+    {
+        box[0] = new NativeInterop.T3dxLineVertex { x = 0f, y = 0f };
+        box[1] = new NativeInterop.T3dxLineVertex { x = projection.ChartWidth, y = 0f };
+        box[2] = new NativeInterop.T3dxLineVertex { x = projection.ChartWidth, y = projection.ChartHeight };
+        box[3] = new NativeInterop.T3dxLineVertex { x = 0f, y = projection.ChartHeight };
+        box[4] = box[0];
+        Check(NativeInterop.T3dxDrawPolyline(handle, box, box.Length, settings.ChartFrameThicknessDip, FrameRgba), "frame");
+        float size = settings.ChartAxisLabelFontSizeDip;
+        if (settings.ShowPriceScale)
+        {
+            for (int i = 0; i < priceTickCount; i++)
+            {
+                string price = projection.TickSize > 0 ? (priceTicks[i] * projection.TickSize).ToString("0.#####", CultureInfo.InvariantCulture) : priceTicks[i].ToString(CultureInfo.InvariantCulture);
+                Check(NativeInterop.T3dxDrawTextUtf16(handle, price, projection.ChartWidth + 4f, projection.PriceToY(priceTicks[i]) - size * 0.5f, size, PanelTextRgba), "price label");
+            }
+        }
+        if (settings.ShowTimeScale)
+        {
+            for (int i = 0; i < timeTickCount; i++)
+            {
+                string time = DateTimeOffset.FromUnixTimeMilliseconds(timeTicks[i]).ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+                Check(NativeInterop.T3dxDrawTextUtf16(handle, time, projection.TimeToX(timeTicks[i]) - size * 2f, projection.ChartHeight + 4f, size, PanelTextRgba), "time label");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The height of the time labels' strip under the chart.
+    /// </summary>
+    internal static float TimeAxisHeight(OverlaySettings settings) => settings.ChartAxisLabelFontSizeDip + 8f;
+
+    /// <summary>
+    /// Physical tick row gaps: a strip of TickRowGapDip in the background colour on each border
+    /// between the heatmap's rows.
+    /// </summary>
+    private void DrawRowGaps(OverlaySettings settings, ViewportProjection projection)
+    {
+        if (!settings.TickRowGapsEnabled || settings.TickRowGapDip <= 0f)
+        {
+            return;
+        }
+        int bucket = Math.Max(1, projection.PriceBucketTicks), count = 0;
+        for (int row = 0; row <= projection.VisibleRows && count < rects.Length; row++)
+        {
+            float y = projection.PriceToY(projection.FirstVisibleTick + row * bucket - 0.5);
+            rects[count++] = new NativeInterop.T3dxRect
+            {
+                x = 0f,
+                y = y - settings.TickRowGapDip * 0.5f,
+                width = projection.ChartWidth,
+                height = settings.TickRowGapDip,
+                rgba = BackgroundRgba,
+            };
+        }
+        Check(NativeInterop.T3dxDrawRects(handle, rects, count), "row gaps");
+    }
+
+    /// <summary>
+    /// Where a quote moves the bid or ask: the line's vertical step connector, at the connector's
+    /// thickness and opacity, while the lines are shown, and a square marker on the new price
+    /// while the markers are.
+    /// </summary>
+    private void DrawBboSteps(RawEventRecord[] quotes, OverlaySettings settings, ViewportProjection projection)
+    {
+        bool connectors = settings.BboLinesVisible && settings.BboVerticalStepConnectorThicknessDip > 0f && settings.BboVerticalStepConnectorOpacity > 0f;
+        if (!connectors && !settings.BboMarkersVisible)
+        {
+            return;
+        }
+        int count = 0;
+        for (int i = 1; i < quotes.Length && count + 4 <= rects.Length; i++)
+        {
+            float x = Math.Max(0f, projection.TimeToX(quotes[i].UnixMs));
+            count = AddBboStep(count, x, quotes[i - 1].BidTicks, quotes[i].BidTicks, settings.BboBidThicknessDip, settings.BboBidColorRgba, connectors, settings, projection);
+            count = AddBboStep(count, x, quotes[i - 1].AskTicks, quotes[i].AskTicks, settings.BboAskThicknessDip, settings.BboAskColorRgba, connectors, settings, projection);
+        }
+        if (count > 0)
+        {
+            Check(NativeInterop.T3dxDrawRects(handle, rects, count), "BBO steps");
+        }
+    }
+
+    private int AddBboStep(int count, float x, int fromTicks, int toTicks, float thickness, uint rgba, bool connectors, OverlaySettings settings, ViewportProjection projection)
+    {
+        if (fromTicks == toTicks)
+        {
+            return count;
+        }
+        float y0 = projection.PriceToY(fromTicks), y1 = projection.PriceToY(toTicks);
+        if (connectors)
+        {
+            float width = settings.BboVerticalStepConnectorThicknessDip;
+            rects[count++] = new NativeInterop.T3dxRect
+            {
+                x = x - width * 0.5f,
+                y = Math.Min(y0, y1),
+                width = width,
+                height = Math.Abs(y1 - y0),
+                rgba = WithOpacity(rgba, settings.BboVerticalStepConnectorOpacity),
+            };
+        }
+        if (settings.BboMarkersVisible)
+        {
+            float size = thickness * 3f;
+            rects[count++] = new NativeInterop.T3dxRect
+            {
+                x = x - size * 0.5f,
+                y = y1 - size * 0.5f,
+                width = size,
+                height = size,
+                rgba = rgba,
+            };
+        }
+        return count;
+    }
+
+    /// <summary>
+    /// The docked columns right of the chart and its price gutter, left to right: DOM, Agg DOM,
+    /// visible and session volume profile, each PanelWidthPx wide and drawn only when the frame carries its data. Their bars
     /// sit on the chart's price rows and grow rightwards from the column's left edge.
     /// </summary>
     private void AddDockedColumns(NativeChartRenderFrame frame, OverlaySettings settings, ViewportProjection projection)
     {
         panelBarCount = 0;
-        float left = projection.ChartWidth;
+        float left = projection.ChartWidth + (settings.ShowPriceScale ? settings.PriceAxisWidthDip : 0f);
         Array.Fill(panelColumnLeft, float.NaN);
         if (frame.Histogram != null)
         {
@@ -1066,9 +1674,13 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     private void DrawBboLine(RawEventRecord[] quotes, ViewportProjection projection, bool bid, float thickness, uint rgba)
     {
         if (quotes.Length == 0)
+        {
             return;
+        }
         if (bboLineVertices.Length < quotes.Length * 2)
+        {
             Array.Resize(ref bboLineVertices, quotes.Length * 2);
+        }
         int count = 0;
         for (int i = 0; i < quotes.Length; i++)
         {
@@ -1084,7 +1696,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     private int AddBboSegments(RawEventRecord[] quotes, ViewportProjection projection, bool bid, float thickness, uint rgba, int count)
     {
         if (projectedBboInstances.Length < count + quotes.Length)
+        {
             Array.Resize(ref projectedBboInstances, (count + quotes.Length) * 2);
+        }
         for (int i = 0; i < quotes.Length; i++)
         {
             float y = projection.PriceToY(bid ? quotes[i].BidTicks : quotes[i].AskTicks);
@@ -1110,7 +1724,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     private void UploadHeatmap(HeatmapFrame heatmap, ViewportProjection projection)
     {
         if (uploadedHeat.TryGetValue(heatmap.TileKey, out ulong signature) && signature == heatmap.Signature)
+        {
             return;
+        }
         var desc = new NativeInterop.T3dxMinuteTileDescV2
         {
             minuteKey = heatmap.TileKey,
@@ -1136,17 +1752,43 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     }
 
     /// <summary>
-    /// Bubble and marker radius grows with the square root of the volume against the frame's
-    /// largest, from TradeBubbleMinSizeDip to TradeBubbleMaxSizeDip across, scaled by
+    /// The volume a 2D bubble's size is measured against: 0 the largest marker in the frame, 1 the
+    /// session's largest trade, 2 TradeBubbleFixedMaxMetric.
+    /// </summary>
+    internal static float BubbleNormalizationVolume(OverlaySettings settings, TradeBubbleFrame trades)
+    {
+        switch (settings.TradeBubbleNormalizationModeIndex)
+        {
+            case 1:
+                return trades.SessionMaxVolume;
+            case 2:
+                return settings.TradeBubbleFixedMaxMetric;
+            default:
+                int max = 0;
+                for (int i = 0; i < trades.Markers.Length; i++)
+                {
+                    max = Math.Max(max, trades.Markers[i].Volume);
+                }
+                return max;
+        }
+    }
+
+    /// <summary>
+    /// Bubble and marker radius grows with the square root of the volume's share of the reference,
+    /// capped at 1, from TradeBubbleMinSizeDip to TradeBubbleMaxSizeDip across, scaled by
     /// TradeBubbleScalePercent.
     /// </summary>
-    private static float MarkerRadius(OverlaySettings settings, int volume, int maxVolume)
+    internal static float MarkerRadius(OverlaySettings settings, int volume, float reference)
     {
-        float share = maxVolume > 0 ? (float)Math.Sqrt(Math.Max(0, volume) / (double)maxVolume) : 0f;
+        float share = reference > 0f ? (float)Math.Sqrt(Math.Min(1.0, Math.Max(0, volume) / (double)reference)) : 0f;
         return (settings.TradeBubbleMinSizeDip + (settings.TradeBubbleMaxSizeDip - settings.TradeBubbleMinSizeDip) * share) * 0.5f * settings.TradeBubbleScalePercent / 100f;
     }
 
-    private TradeMarkerModel TradeMarkerModelFor(TradeMarkerMeta meta, OverlaySettings settings, ViewportProjection projection, int maxVolume)
+    /// <summary>
+    /// A marker's model in the shape's colours at its place; it is sized once the markers are
+    /// consolidated.
+    /// </summary>
+    private TradeMarkerModel TradeMarkerModelFor(TradeMarkerMeta meta, OverlaySettings settings, ViewportProjection projection)
     {
         (uint buy, uint sell, uint outline) = settings.TradeMarkerModeIndex switch
         {
@@ -1155,23 +1797,54 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             4 => (settings.TradeNumberBadgeBuyColorRgba, settings.TradeNumberBadgeSellColorRgba, settings.TradeNumberBadgeContourColorRgba),
             _ => (settings.TradeConeBuyColorRgba, settings.TradeConeSellColorRgba, settings.TradeConeOutlineColorRgba),
         };
-        activeFrameEvaluation!.TradeMarker.ResolveBookImbalance(meta.BookImbalance, out _, out float signedImbalance, out bool bookDepthAvailable);
         uint fill = meta.Kind == 1 ? buy : meta.Kind == 2 ? sell : BlendRgba(buy, sell);
-        float radius = MarkerRadius(settings, meta.Volume, maxVolume);
-        return new TradeMarkerModel
+        var model = new TradeMarkerModel
         {
-            Instrument = meta.Instrument, MarkerId = meta.MarkerId, Key = meta.Key, TimeMs = meta.TimeMs, PriceTicks = meta.PriceTicks,
-            Volume = meta.Volume, BuyVolume = meta.BuyVolume, SellVolume = meta.SellVolume, NeutralVolume = meta.NeutralVolume,
-            PrintCount = meta.PrintCount, Kind = meta.Kind, StartTimeMs = meta.StartTimeMs, EndTimeMs = meta.EndTimeMs,
-            LargestTradeVolume = meta.LargestTradeVolume, LargestTradeSide = meta.LargestTradeSide, LargestTradeTimeMs = meta.LargestTradeTimeMs,
-            LargestTradePriceTicks = meta.LargestTradePriceTicks, NativePriceLevelCount = meta.NativePriceLevelCount, TimeSliceCount = meta.TimeSliceCount,
-            ConsolidatedGroupCount = meta.ConsolidatedGroupCount, AggregationWindowMs = meta.AggregationWindowMs, SourceKind = "live",
-            BookImbalance = meta.BookImbalance, BookDepthAvailable = bookDepthAvailable,
-            BidPercent = bookDepthAvailable ? (1f + signedImbalance) * 50f : 0f, AskPercent = bookDepthAvailable ? (1f - signedImbalance) * 50f : 0f,
-            X = projection.TimeToX(meta.TimeMs), Y = projection.PriceToY(meta.PriceTicks), RadiusX = radius, RadiusY = radius,
-            Height = Math.Clamp(settings.TradeMarkerMinHeightDip + meta.Volume * settings.TradeMarkerHeightDipPerContract, settings.TradeMarkerMinHeightDip, settings.TradeMarkerMaxHeightDip),
-            Fill = fill, Side = fill, Top = fill, Outline = outline, BuyFill = buy, SellFill = sell,
+            Instrument = meta.Instrument,
+            MarkerId = meta.MarkerId,
+            Key = meta.Key,
+            TimeMs = meta.TimeMs,
+            PriceTicks = meta.PriceTicks,
+            Volume = meta.Volume,
+            BuyVolume = meta.BuyVolume,
+            SellVolume = meta.SellVolume,
+            NeutralVolume = meta.NeutralVolume,
+            PrintCount = meta.PrintCount,
+            Kind = meta.Kind,
+            StartTimeMs = meta.StartTimeMs,
+            EndTimeMs = meta.EndTimeMs,
+            LargestTradeVolume = meta.LargestTradeVolume,
+            LargestTradeSide = meta.LargestTradeSide,
+            LargestTradeTimeMs = meta.LargestTradeTimeMs,
+            LargestTradePriceTicks = meta.LargestTradePriceTicks,
+            NativePriceLevelCount = meta.NativePriceLevelCount,
+            TimeSliceCount = meta.TimeSliceCount,
+            ConsolidatedGroupCount = meta.ConsolidatedGroupCount,
+            AggregationWindowMs = meta.AggregationWindowMs,
+            SourceKind = "live",
+            BookImbalance = meta.BookImbalance,
+            X = projection.TimeToX(meta.TimeMs),
+            Y = projection.PriceToY(meta.PriceTicks),
+            Fill = fill,
+            Side = fill,
+            Top = fill,
+            Outline = outline,
+            BuyFill = buy,
+            SellFill = sell,
         };
+        SetBookPercents(ref model);
+        return model;
+    }
+
+    /// <summary>
+    /// The bid and ask shares of the model's book weights, when the book's depth is known.
+    /// </summary>
+    private void SetBookPercents(ref TradeMarkerModel model)
+    {
+        activeFrameEvaluation!.TradeMarker.ResolveBookImbalance(model.BookImbalance, out _, out float signedImbalance, out bool bookDepthAvailable);
+        model.BookDepthAvailable = bookDepthAvailable;
+        model.BidPercent = bookDepthAvailable ? (1f + signedImbalance) * 50f : 0f;
+        model.AskPercent = bookDepthAvailable ? (1f - signedImbalance) * 50f : 0f;
     }
 
     /// <summary>
@@ -1261,7 +1934,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     public void Dispose()
     {
         if (handle == 0)
+        {
             return;
+        }
         NativeInterop.T3dxDestroyRenderer(handle);
         handle = 0;
     }
@@ -1269,6 +1944,8 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     private void Check(int result, string step)
     {
         if (result != 0)
+        {
             throw new InvalidOperationException("Native renderer " + step + " failed: " + NativeInterop.LastError(handle));
+        }
     }
 }

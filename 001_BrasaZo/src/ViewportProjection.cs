@@ -16,6 +16,7 @@ namespace BrasaZo
         internal long RightUnixMs;
         internal int CenterPriceTicks;
         internal int PriceBucketTicks;
+        internal double TickSize;
         internal LivePriceAuthority MarketPrice;
         internal float ChartWidth;
         internal float ChartHeight;

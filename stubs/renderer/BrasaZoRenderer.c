@@ -5,8 +5,10 @@
  * into) and the arguments it can, and draws nothing: at each EndFrame it appends one line to the
  * file named by BRASAZO_RENDERER_LOG with what the frame drew (rects, line vertices, bubbles,
  * heatmap tiles, text and the projected-scene instances), then where each batch of rects began
- * (rectRuns=x:count,...) and the panel bars per panel id 1 to 4 (panelBarsById). Return values: 0
- * is success.
+ * (rectRuns=x:count,...), the panel bars per panel id 1 to 4 (panelBarsById), the anti-aliasing
+ * calls and mode, and of the projected trades the first one's shape, all their flags, the most mesh
+ * segments, the sum of their radii and heights and how many carry badge text. Return values: 0 is
+ * success.
  *
  * Build: gcc -shared -fPIC -O2 -o stubs/renderer/BrasaZoRenderer.dll stubs/renderer/BrasaZoRenderer.c
  */
@@ -46,12 +48,13 @@ typedef struct { int32_t minuteKey, width, height, rowPitchBytes; } TileDescHead
 /* What one frame drew, written out at EndFrame. */
 typedef struct {
     long clears, rects, polylines, lineVertices, solidQuads, bubbles, meshVertices, tileUploads, tiles, text,
-        projectedTrades, projectedBbo, extrusions, deltaArrows, panelBars, bboSeriesDraws, panelBarsById[5];
+        projectedTrades, projectedBbo, extrusions, deltaArrows, panelBars, bboSeriesDraws, panelBarsById[5],
+        antiAliasingCalls, tradeShape, tradeFlags, tradeSegments, tradeSize, tradeBadges;
     char rectRuns[2048];
 } Counts;
 
 typedef struct {
-    int width, height, inFrame;
+    int width, height, inFrame, antiAliasingMode;
     long frame;
     Counts counts;
     char error[256];
@@ -143,11 +146,13 @@ int T3dxEndFrame(intptr_t handle, int syncInterval)
     Counts *c = &r->counts;
     fprintf(log, "frame=%ld size=%dx%d clears=%ld rects=%ld polylines=%ld lineVertices=%ld solidQuads=%ld bubbles=%ld "
             "meshVertices=%ld tileUploads=%ld tiles=%ld text=%ld projectedTrades=%ld projectedBbo=%ld extrusions=%ld "
-            "deltaArrows=%ld panelBars=%ld bboSeriesDraws=%ld rectRuns=%s panelBarsById=%ld,%ld,%ld,%ld\n",
+            "deltaArrows=%ld panelBars=%ld bboSeriesDraws=%ld rectRuns=%s panelBarsById=%ld,%ld,%ld,%ld "
+            "antiAliasingCalls=%ld antiAliasingMode=%d tradeShape=%ld tradeFlags=%ld tradeSegments=%ld tradeSize=%ld tradeBadges=%ld\n",
             r->frame, r->width, r->height, c->clears, c->rects, c->polylines, c->lineVertices, c->solidQuads, c->bubbles,
             c->meshVertices, c->tileUploads, c->tiles, c->text, c->projectedTrades, c->projectedBbo, c->extrusions,
             c->deltaArrows, c->panelBars, c->bboSeriesDraws, c->rectRuns[0] ? c->rectRuns : "-",
-            c->panelBarsById[1], c->panelBarsById[2], c->panelBarsById[3], c->panelBarsById[4]);
+            c->panelBarsById[1], c->panelBarsById[2], c->panelBarsById[3], c->panelBarsById[4],
+            c->antiAliasingCalls, r->antiAliasingMode, c->tradeShape, c->tradeFlags, c->tradeSegments, c->tradeSize, c->tradeBadges);
     fclose(log);
     return 0;
 }
@@ -188,7 +193,22 @@ COUNTED(T3dxDrawHeatmapBlockMesh, meshVertices, void)
 COUNTED(T3dxDrawHeatmapTileRegionsBatch, tiles, void)
 COUNTED(T3dxDrawHeatmapTileQuadsBatch, tiles, void)
 COUNTED(T3dxDrawBboSeriesBatch, bboSeriesDraws, BboDrawDesc)
-SCENE_COUNTED(T3dxDrawProjectedTradeInstances, projectedTrades, TradeInstance)
+
+int T3dxDrawProjectedTradeInstances(intptr_t handle, const SceneDesc *scene, const TradeInstance *items, int count)
+{
+    Renderer *r = (Renderer *)handle;
+    if (r && !scene) return fail(r, "no scene");
+    int result = draw(r, items, count, r ? &r->counts.projectedTrades : NULL, count);
+    for (int i = 0; result == 0 && i < count; i++) {
+        Counts *c = &r->counts;
+        if (i == 0) c->tradeShape = items[i].shape;
+        c->tradeFlags |= items[i].flags;
+        if (items[i].segments > c->tradeSegments) c->tradeSegments = items[i].segments;
+        c->tradeSize += (long)(items[i].radiusX + items[i].radiusY + items[i].height);
+        if (items[i].badgeGlyph0Lo) c->tradeBadges++;
+    }
+    return result;
+}
 SCENE_COUNTED(T3dxDrawProjectedBboInstances, projectedBbo, BboInstance)
 SCENE_COUNTED(T3dxDrawHeatmapDeltaArrowInstances, deltaArrows, BboInstance)
 
@@ -230,7 +250,12 @@ int T3dxUploadBboSeries(intptr_t handle, int seriesKey, const BboRun *runs, int 
 int T3dxReleaseBboSeries(intptr_t handle, int seriesKey) { (void)seriesKey; return accept(handle, 1, ""); }
 int T3dxRetainBboSeries(intptr_t handle, const int *keys, int count) { return accept(handle, count >= 0 && (count == 0 || keys), "bad series keys"); }
 int T3dxSetPreferredHeatmapPath(intptr_t handle, int path) { (void)path; return accept(handle, 1, ""); }
-int T3dxSetAntiAliasingMode(intptr_t handle, int mode) { return accept(handle, mode >= 0, "bad anti-aliasing mode"); }
+int T3dxSetAntiAliasingMode(intptr_t handle, int mode)
+{
+    int result = accept(handle, mode >= 0, "bad anti-aliasing mode");
+    if (result == 0) { ((Renderer *)handle)->antiAliasingMode = mode; ((Renderer *)handle)->counts.antiAliasingCalls++; }
+    return result;
+}
 int T3dxSetHeatmapPalette10(intptr_t handle, const uint32_t *rgba10) { return accept(handle, rgba10 != NULL, "no palette"); }
 int T3dxSetHeatmapSamplerMode(intptr_t handle, int mode) { return accept(handle, mode >= 0, "bad sampler mode"); }
 int T3dxSetHeatmapSmoothAggregateTicks(intptr_t handle, int ticks) { return accept(handle, ticks >= 0, "bad smoothing"); }

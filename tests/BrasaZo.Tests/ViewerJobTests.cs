@@ -244,9 +244,10 @@ public sealed class ViewerJobTests : ViewerTestHome
         }, out var drawn);
 
         Assert.True(drawn.Bbo.Quotes.Length >= 9 && drawn.Trades.Markers.Length >= 3);
-        Assert.Equal((1, 1, 2, 4 * drawn.Bbo.Quotes.Length, drawn.Trades.Markers.Length), (frames[0]["tileUploads"], frames[0]["tiles"], frames[0]["polylines"], frames[0]["lineVertices"], frames[0]["bubbles"]));
+        // Two BBO lines and the chart's frame.
+        Assert.Equal((1, 1, 3, 4 * drawn.Bbo.Quotes.Length + 5, drawn.Trades.Markers.Length), (frames[0]["tileUploads"], frames[0]["tiles"], frames[0]["polylines"], frames[0]["lineVertices"], frames[0]["bubbles"]));
         Assert.True(frames[0]["rects"] >= 40 && frames[0]["text"] > 40);
-        Assert.Equal((0, 0, 0, 0), (frames[1]["tiles"], frames[1]["lineVertices"], frames[1]["bubbles"], frames[1]["projectedTrades"]));
+        Assert.Equal((0, 5, 0, 0), (frames[1]["tiles"], frames[1]["lineVertices"], frames[1]["bubbles"], frames[1]["projectedTrades"]));
         Assert.True(frames[1]["rects"] >= 40);
     }
 
@@ -289,18 +290,96 @@ public sealed class ViewerJobTests : ViewerTestHome
             return frame;
         }, out var drawn);
 
-        // The chart narrows to 1120 px for four columns of 120 px: DOM, Agg DOM, visible VP (its
-        // rows and the value area's two edges), session VP.
-        var runs = RendererStandIn.RectRuns(RendererStandIn.Log);
+        // Four columns of 120 px right of the chart and its price gutter: DOM, Agg DOM, visible VP
+        // (its rows and the value area's two edges), session VP.
+        var runs = RendererStandIn.RectRuns(RendererStandIn.Log).Select((frame, i) => frame.Where(r => r.X >= (i == 2 ? 1360 : 1120)).ToArray()).ToArray();
         Assert.Equal(new[] { 1120, 1240, 1360, 1480 }, runs[0].Select(r => r.X));
         Assert.Equal(visibleRows[0] + 2, runs[0][2].Count);
         Assert.All(RendererStandIn.PanelBarsById(RendererStandIn.Log)[1], count => Assert.True(count > 0));
-        Assert.Equal(frames[0]["rects"], frames[1]["panelBars"]);
+        Assert.Equal(runs[0].Sum(r => r.Count), frames[1]["panelBars"]);
         // Unlicensed, without the session profile's data, and with the visible profile in Buy/Sell
         // without its value area: the DOM at 1360 and two bars a row of the visible profile.
         Assert.Equal(new[] { 1360, 1480 }, runs[2].Select(r => r.X));
         Assert.Equal(2 * visibleRows[1], runs[2][1].Count);
         Assert.Null(drawn.AggregatedHistogram);
+    }
+
+    [Fact]
+    public void ChartBboRowGapAndQualitySettingsChangeWhatTheFlatChartDraws()
+    {
+        var settings = new OverlaySettings();
+        var changes = new Action[]
+        {
+            () => settings.ShowGrid = false,
+            () => settings.BboLinesVisible = false,
+            () => settings.BboMarkersVisible = false,
+            () => settings.TickRowGapsEnabled = true,
+            () => settings.ShowPriceScale = false,
+            () => settings.ShowTimeScale = false,
+            () => settings.AntiAliasingModeIndex = 3,
+            () => settings.PriceAutoFitEnabled = false,
+        };
+        var frames = DrawLiveFrames((worker, renderer) =>
+        {
+            var frame = worker.BuildFrame(settings, false, 1600, 900);
+            renderer.Draw(frame);
+            foreach (var change in changes)
+            {
+                change();
+                worker.InvalidateFrameCache();
+                renderer.Draw(worker.BuildFrame(settings, false, 1600, 900));
+            }
+            return frame;
+        }, out var drawn);
+
+        int Change(int frame, string field) => frames[frame][field] - frames[frame - 1][field];
+        Assert.True(Change(1, "rects") < 0, "the grid");
+        Assert.Equal((-2, -4 * drawn.Bbo.Quotes.Length), (Change(2, "polylines"), Change(2, "lineVertices")));
+        Assert.True(Change(2, "rects") < 0 && Change(3, "rects") < 0, "the step connectors, then the quote markers");
+        Assert.Equal(drawn.Projection.VisibleRows + 1, Change(4, "rects"));
+        Assert.True(Change(5, "text") < 0 && Change(6, "text") < 0, "the price, then the time labels");
+        Assert.Equal(new[] { 1, 0, 0, 0, 0, 0, 0, 1, 0 }, frames.Select(f => f["antiAliasingCalls"]));
+        Assert.Equal(3, frames[^1]["antiAliasingMode"]);
+    }
+
+    [Fact]
+    public void ProjectedMarkersCarryTheirShapeSettingsAndTheFilterAndNormalizationChooseAndSizeThem()
+    {
+        var settings = new OverlaySettings { ProjectedSceneEnabled = true, TradeMarkerCollisionModeIndex = 0, TradeConeSegments = 12, TradeNumberBadgeDisplayModeIndex = 1 };
+        var frames = DrawLiveFrames((worker, renderer) =>
+        {
+            NativeChartRenderFrame? frame = null;
+            foreach (var change in new Action[]
+            {
+                () => settings.TradeMarkerModeIndex = 1,
+                () => settings.TradeMarkerModeIndex = 2,
+                () => settings.TradeMarkerModeIndex = 3,
+                () => settings.TradeMarkerModeIndex = 4,
+                () => settings.TradeConeProportionZ = 3f,
+                () => settings.TradeMarkerModeIndex = 1,
+                () => settings.TradeRocketSelectedOnly = true,
+                () => settings.TradeMarkerModeIndex = 3,
+                () => (settings.TradeMarkerModeIndex, settings.TradeMarkerNormalizationModeIndex, settings.TradeMarkerFixedMaxContracts) = (1, 3, 100_000f),
+                () => settings.TradeBubbleFilterModeIndex = 1,
+            })
+            {
+                change();
+                worker.InvalidateFrameCache();
+                frame = worker.BuildFrame(settings, false, 1600, 900);
+                renderer.Draw(frame);
+            }
+            return frame!;
+        }, out var buys);
+
+        Assert.Equal(new[] { 1, 2, 3, 4 }, frames.Take(4).Select(f => f["tradeShape"]));
+        // Cones: top disk and silhouette; rockets: thrust and sonic rings; badges: their text.
+        Assert.Equal((3, 0, 12, 12), (frames[0]["tradeFlags"] & 15, frames[1]["tradeFlags"] & 15, frames[2]["tradeFlags"] & 15, frames[0]["tradeSegments"]));
+        Assert.Equal(frames[3]["projectedTrades"], frames[3]["tradeBadges"]);
+        Assert.True(frames[5]["tradeSize"] > frames[0]["tradeSize"], "the cone's Z proportion");
+        Assert.Equal((0, frames[2]["projectedTrades"]), (frames[7]["projectedTrades"], frames[6]["projectedTrades"]));
+        Assert.True(frames[8]["tradeSize"] < frames[5]["tradeSize"], "a fixed maximum far above the trades");
+        Assert.Equal(buys.Trades.Markers.Length, frames[9]["projectedTrades"]);
+        Assert.All(buys.Trades.Markers, m => Assert.Equal(1, m.Kind));
     }
 
     internal static RawDepthBookLevel[] Book(BridgeConnectionWorker worker) => worker.BuildFrame(new OverlaySettings(), false, 1600, 900).Histogram.Levels;

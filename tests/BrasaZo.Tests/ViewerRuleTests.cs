@@ -159,8 +159,9 @@ public sealed class ViewerRuleTests : ViewerTestHome
         Assert.InRange(fitted.PriceToY(300), 0f, 900f);
         Assert.InRange(fitted.PriceToY(100), 0f, 900f);
 
-        var oneTick = LiveFrameBuilder.Projection(new OverlaySettings { PriceAutoFitEnabled = false }, segment with { BboEvents = 0 }, book, none, none, 60_000, 1_000_000, 1200, 900);
-        Assert.Equal((201, 1, LivePriceSource.LastTrade, 438f), (oneTick.CenterPriceTicks, oneTick.PriceBucketTicks, oneTick.MarketPrice.Source, oneTick.PriceToY(202)));
+        // Without auto-fit the rows are the price scale's: 4 ticks each.
+        var scaled = LiveFrameBuilder.Projection(new OverlaySettings { PriceAutoFitEnabled = false, PriceScaleModeIndex = 2 }, segment with { BboEvents = 0 }, book, none, none, 60_000, 1_000_000, 1200, 900);
+        Assert.Equal((201, 4, LivePriceSource.LastTrade, 438f), (scaled.CenterPriceTicks, scaled.PriceBucketTicks, scaled.MarketPrice.Source, scaled.PriceToY(205)));
         Assert.False(LiveFrameBuilder.Projection(new OverlaySettings(), new OpenSegmentSnapshot(), book, none, none, 60_000, 1_000_000, 1200, 900).IsValid);
     }
 
@@ -215,6 +216,46 @@ public sealed class ViewerRuleTests : ViewerTestHome
         Assert.Equal(new[] { 5, 10 }, LiveFrameBuilder.SessionVolume(minutes, 6, 630_000).Select(v => v.PriceTicks));
         Assert.Equal(new[] { 10 }, LiveFrameBuilder.SessionVolume(minutes, 1, 630_000).Select(v => v.PriceTicks));
         Assert.Equal(3, LiveFrameBuilder.SessionVolume(minutes, 0, 630_000).Count());
+    }
+
+    [Fact]
+    public void BubblesAreFilteredAndSizedAgainstTheirNormalizationAndMarkersAgainstTheirPercentile()
+    {
+        var trades = new[] { (1, 4), (2, 6), (0, 1), (1, 20) }.Select((t, i) => new RawEventRecord { Sequence = i, TradeSide = (byte)t.Item1, TradeVolume = t.Item2 }).ToArray();
+        Assert.Equal(new[] { 4, 20 }, LiveFrameBuilder.Markers("SIM", trades, 1, 10).Select(m => m.Volume));
+        Assert.Equal(new[] { 6 }, LiveFrameBuilder.Markers("SIM", trades, 2, 10).Select(m => m.Volume));
+        Assert.Equal(new[] { 1 }, LiveFrameBuilder.Markers("SIM", trades, 3, 10).Select(m => m.Volume));
+        Assert.Equal(new[] { 1, 20 }, LiveFrameBuilder.Markers("SIM", trades, 0, 2).Select(m => m.Volume));
+
+        var frame = new TradeBubbleFrame { Markers = LiveFrameBuilder.Markers("SIM", trades, 0, 10), SessionMaxVolume = 40, SessionPercentileVolume = 30 };
+        var settings = new OverlaySettings { TradeBubbleMinSizeDip = 4, TradeBubbleMaxSizeDip = 24, TradeBubbleScalePercent = 100, TradeBubbleFixedMaxMetric = 5 };
+        Assert.Equal(new[] { 20f, 40f, 5f }, new[] { 0, 1, 2 }.Select(mode => { settings.TradeBubbleNormalizationModeIndex = mode; return NativeRendererSession.BubbleNormalizationVolume(settings, frame); }));
+        // From half the smallest size up by the square root of the share, capped at the largest.
+        Assert.Equal((2f, 7f, 12f), (NativeRendererSession.MarkerRadius(settings, 0, 20), NativeRendererSession.MarkerRadius(settings, 5, 20), NativeRendererSession.MarkerRadius(settings, 50, 20)));
+
+        var visible = Enumerable.Range(1, 200).ToList();
+        float Reference(int mode, int percentile) => NativeRendererSession.TradeMarkerNormalizationReference(
+            new OverlaySettings { TradeMarkerNormalizationModeIndex = mode, TradeMarkerNormalizationPercentileIndex = percentile, TradeMarkerFixedMaxContracts = 77 }, visible, frame);
+        Assert.Equal(new[] { 0f, 190f, 198f, 199f, 30f, 77f }, new[] { Reference(0, 0), Reference(1, 0), Reference(1, 1), Reference(1, 2), Reference(2, 0), Reference(3, 0) });
+        var counts = new SortedDictionary<int, int> { [1] = 90, [5] = 9, [50] = 1 };
+        Assert.Equal((5, 5, 50), (LiveFrameBuilder.Percentile(counts, 95), LiveFrameBuilder.Percentile(counts, 99), LiveFrameBuilder.Percentile(counts, 99.5)));
+    }
+
+    [Fact]
+    public void ConsolidateMergesMarkersWithinTheRadiusDirectlyOrThroughOthers()
+    {
+        // One pixel a millisecond: markers at 0, 10 and 20 px chain within 12 px; 100 px stands apart.
+        string log = RendererStandIn.LogTo(Path.Combine(Home, "renderer.log"));
+        using var renderer = NativeRendererFactory.CreateAttached(0, 1000, 600, 1.0, out _)!;
+        var projection = new ViewportProjection { IsValid = true, SpanMs = 1000, RightUnixMs = 1000, CenterPriceTicks = 100, PriceBucketTicks = 1, ChartWidth = 1000, ChartHeight = 600 };
+        var markers = new[] { 0, 10, 20, 100 }.Select(time => new TradeMarkerMeta { TimeMs = time, PriceTicks = 100, Volume = 5, BuyVolume = 5, Kind = 1, ConsolidatedGroupCount = 1 }).ToArray();
+        foreach (int mode in new[] { 1, 0 })
+        {
+            var settings = new OverlaySettings { ProjectedSceneEnabled = true, TradeMarkerCollisionModeIndex = mode, TradeMarkerCollisionRadiusPx = 12, DockedDomWindowVisible = false };
+            renderer.Draw(new NativeChartRenderFrame { Projection = projection, Settings = settings, Evaluation = new FrameEvaluation(), Trades = new TradeBubbleFrame { Markers = markers } });
+        }
+
+        Assert.Equal(new[] { 2, 4 }, RendererStandIn.Frames(log).Select(f => f["projectedTrades"]));
     }
 
     [Fact]
