@@ -59,7 +59,7 @@ internal static class LiveFrameBuilder
             Bbo = new BboFrame { Quotes = bboEvents.Skip(firstQuote).Where(q => q.UnixMs <= projection.RightUnixMs).ToArray() },
             Trades = new TradeBubbleFrame
             {
-                Markers = Markers(segment.Instrument, trades, settings.TradeBubbleFilterModeIndex, settings.TradeBubbleMaxVisibleCount),
+                Markers = Markers(segment.Instrument, trades, settings.TradeBubbleFilterModeIndex, settings.TradeBubbleInclusionThreshold, settings.TradeBubbleMaxVisibleCount),
                 SessionMaxVolume = sessionTradeVolumeCounts.Count > 0 ? sessionTradeVolumeCounts.Keys.Last() : 0,
                 SessionPercentileVolume = Percentile(sessionTradeVolumeCounts, TradeMarkerNormalizationPercentile(settings)),
             },
@@ -179,13 +179,16 @@ internal static class LiveFrameBuilder
     }
 
     /// <summary>
-    /// One marker per trade that passes the filter (0 all, 1 buys, 2 sells, 3 neutral), the newest
-    /// maxVisible when there are more. Aggressor side 1 is a buy, 2 a sell, anything else neutral;
-    /// the trade's book depth gives the imbalance weights.
+    /// One marker per trade that passes the filter (0 all, 1 buys, 2 sells, 3 neutral) and holds at
+    /// least the lower threshold's percent of the largest of them, the newest maxVisible when there
+    /// are more. Aggressor side 1 is a buy, 2 a sell, anything else neutral; the trade's book depth
+    /// gives the imbalance weights.
     /// </summary>
-    internal static TradeMarkerMeta[] Markers(string instrument, RawEventRecord[] trades, int filterMode, int maxVisible)
+    internal static TradeMarkerMeta[] Markers(string instrument, RawEventRecord[] trades, int filterMode, float thresholdPercent, int maxVisible)
     {
         trades = trades.Where(t => filterMode switch { 1 => t.TradeSide == 1, 2 => t.TradeSide == 2, 3 => t.TradeSide is not (1 or 2), _ => true }).ToArray();
+        int largest = trades.Length > 0 ? trades.Max(t => t.TradeVolume) : 0;
+        trades = trades.Where(t => t.TradeVolume * 100f >= largest * thresholdPercent).ToArray();
         return trades.Skip(Math.Max(0, trades.Length - Math.Max(0, maxVisible))).Select((t, i) => new TradeMarkerMeta
         {
             Instrument = instrument,

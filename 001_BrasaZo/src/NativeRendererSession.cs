@@ -937,7 +937,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         int count = markers.Length;
         if (settings.TradeMarkerCollisionModeIndex == 1)
         {
-            count = ConsolidateTradeMarkers(count, settings.TradeMarkerCollisionRadiusPx);
+            count = ConsolidateTradeMarkers(count, settings.TradeMarkerCollisionRadiusPx, settings);
         }
 
         frameTradeMarkerNormalizationVolumes.Clear();
@@ -978,7 +978,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     /// time span, largest trade and book weights. Returns how many markers tradeMarkerModels holds
     /// after it.
     /// </summary>
-    private int ConsolidateTradeMarkers(int count, float radius)
+    private int ConsolidateTradeMarkers(int count, float radius, OverlaySettings settings)
     {
         EnsureTradeMarkerCollisionCapacity(count);
         ClearTradeMarkerCollisionCells();
@@ -1069,9 +1069,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             model.LargestTradePriceTicks = group.LargestTradePriceTicks;
             model.BookImbalance = group.BookImbalance;
             model.Kind = TradeKind(group.BuyVolume, group.SellVolume);
-            model.Fill = model.Kind == 1 ? model.BuyFill : model.Kind == 2 ? model.SellFill : BlendRgba(model.BuyFill, model.SellFill);
+            model.Fill = TradeMarkerFill(settings, model.Kind, model.BuyFill, model.SellFill);
             model.Side = model.Fill;
-            model.Top = model.Fill;
+            model.Top = TradeMarkerTop(settings, model.Kind, model.Fill);
             SetBookPercents(ref model);
             tradeMarkerModels[g] = model;
         }
@@ -1797,7 +1797,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             4 => (settings.TradeNumberBadgeBuyColorRgba, settings.TradeNumberBadgeSellColorRgba, settings.TradeNumberBadgeContourColorRgba),
             _ => (settings.TradeConeBuyColorRgba, settings.TradeConeSellColorRgba, settings.TradeConeOutlineColorRgba),
         };
-        uint fill = meta.Kind == 1 ? buy : meta.Kind == 2 ? sell : BlendRgba(buy, sell);
+        uint fill = TradeMarkerFill(settings, meta.Kind, buy, sell);
         var model = new TradeMarkerModel
         {
             Instrument = meta.Instrument,
@@ -1827,7 +1827,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             Y = projection.PriceToY(meta.PriceTicks),
             Fill = fill,
             Side = fill,
-            Top = fill,
+            Top = TradeMarkerTop(settings, meta.Kind, fill),
             Outline = outline,
             BuyFill = buy,
             SellFill = sell,
@@ -1835,6 +1835,19 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         SetBookPercents(ref model);
         return model;
     }
+
+    /// <summary>
+    /// The side's colour; neutral number badges take their own, other neutral markers blend buy and
+    /// sell.
+    /// </summary>
+    private static uint TradeMarkerFill(OverlaySettings settings, int kind, uint buy, uint sell) =>
+        kind == 1 ? buy : kind == 2 ? sell : settings.TradeMarkerModeIndex == 4 ? settings.TradeNumberBadgeNeutralColorRgba : BlendRgba(buy, sell);
+
+    /// <summary>
+    /// A rocket's top is its thrust, in the side's thrust colour; other shapes' tops are their fill.
+    /// </summary>
+    private static uint TradeMarkerTop(OverlaySettings settings, int kind, uint fill) =>
+        settings.TradeMarkerModeIndex != 3 ? fill : kind == 2 ? settings.TradeRocketSellThrustColorRgba : settings.TradeRocketBuyThrustColorRgba;
 
     /// <summary>
     /// The bid and ask shares of the model's book weights, when the book's depth is known.

@@ -222,12 +222,14 @@ public sealed class ViewerRuleTests : ViewerTestHome
     public void BubblesAreFilteredAndSizedAgainstTheirNormalizationAndMarkersAgainstTheirPercentile()
     {
         var trades = new[] { (1, 4), (2, 6), (0, 1), (1, 20) }.Select((t, i) => new RawEventRecord { Sequence = i, TradeSide = (byte)t.Item1, TradeVolume = t.Item2 }).ToArray();
-        Assert.Equal(new[] { 4, 20 }, LiveFrameBuilder.Markers("SIM", trades, 1, 10).Select(m => m.Volume));
-        Assert.Equal(new[] { 6 }, LiveFrameBuilder.Markers("SIM", trades, 2, 10).Select(m => m.Volume));
-        Assert.Equal(new[] { 1 }, LiveFrameBuilder.Markers("SIM", trades, 3, 10).Select(m => m.Volume));
-        Assert.Equal(new[] { 1, 20 }, LiveFrameBuilder.Markers("SIM", trades, 0, 2).Select(m => m.Volume));
+        Assert.Equal(new[] { 4, 20 }, LiveFrameBuilder.Markers("SIM", trades, 1, 0, 10).Select(m => m.Volume));
+        Assert.Equal(new[] { 6 }, LiveFrameBuilder.Markers("SIM", trades, 2, 0, 10).Select(m => m.Volume));
+        Assert.Equal(new[] { 1 }, LiveFrameBuilder.Markers("SIM", trades, 3, 0, 10).Select(m => m.Volume));
+        Assert.Equal(new[] { 1, 20 }, LiveFrameBuilder.Markers("SIM", trades, 0, 0, 2).Select(m => m.Volume));
+        // The lower threshold: at least 25% of the largest, 20.
+        Assert.Equal(new[] { 6, 20 }, LiveFrameBuilder.Markers("SIM", trades, 0, 25, 10).Select(m => m.Volume));
 
-        var frame = new TradeBubbleFrame { Markers = LiveFrameBuilder.Markers("SIM", trades, 0, 10), SessionMaxVolume = 40, SessionPercentileVolume = 30 };
+        var frame = new TradeBubbleFrame { Markers = LiveFrameBuilder.Markers("SIM", trades, 0, 0, 10), SessionMaxVolume = 40, SessionPercentileVolume = 30 };
         var settings = new OverlaySettings { TradeBubbleMinSizeDip = 4, TradeBubbleMaxSizeDip = 24, TradeBubbleScalePercent = 100, TradeBubbleFixedMaxMetric = 5 };
         Assert.Equal(new[] { 20f, 40f, 5f }, new[] { 0, 1, 2 }.Select(mode => { settings.TradeBubbleNormalizationModeIndex = mode; return NativeRendererSession.BubbleNormalizationVolume(settings, frame); }));
         // From half the smallest size up by the square root of the share, capped at the largest.
