@@ -40,8 +40,8 @@ internal sealed class BridgeConnectionWorker
     private NativeChartRenderFrame? cachedFrame;
 
     /// <summary>
-    /// Raised on the worker's thread when the state shown to the user changes, including the
-    /// first data on a connection.
+    /// Raised while the worker runs, on its thread, when the state shown to the user changes,
+    /// including the first data on a connection.
     /// </summary>
     internal event Action? StatusChanged;
 
@@ -392,6 +392,9 @@ internal sealed class BridgeConnectionWorker
                 return;
             state = next;
             error = failure;
+            // A stopped worker raises nothing, as the handler's ResolveStatus would start it again.
+            if (thread == null)
+                return;
         }
         StatusChanged?.Invoke();
     }

@@ -112,7 +112,7 @@ internal sealed class LicenseService
             SetState(LicenseState.Invalid, "Refused");
             return "The license server refused the request: " + refusal;
         }
-        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException || ex is UriFormatException || ex is NotSupportedException || ex is InvalidOperationException)
         {
             SetState(LicenseState.ServerUnavailable, "Server unavailable");
             return "The license server could not be reached: " + ex.Message;

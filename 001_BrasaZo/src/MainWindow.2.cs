@@ -153,6 +153,8 @@ namespace BrasaZo
                 return;
 
             action();
+            ProductDiagnostics.ConfigureRuntimeDiagnostics(settings.DiagnosticsLoggingEnabled);
+            PreviewSoakDiagnostics.Configure(settings.PreviewSoakDiagnosticsEnabled);
             UpdateToolbarToggles();
             // The cached frame is invalidated before the render request, so the next render does
             // not reuse a frame built with the old settings.

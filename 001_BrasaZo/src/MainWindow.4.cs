@@ -111,7 +111,11 @@ public partial class MainWindow
         if (reason == RenderRequestReason.LiveData && ReferenceEquals(frame, lastRenderedFrame))
             return;
         RenderHost?.Draw(frame);
-        rendererInitializationAttempted = RenderHost != null && RenderHost.InitializationAttempted;
+        bool attempted = RenderHost != null && RenderHost.InitializationAttempted;
+        // The pages were built before the host attached; once it has, their renderer rows show it.
+        if (attempted && !rendererInitializationAttempted)
+            Dispatcher.BeginInvoke(() => BuildSettingsUi());
+        rendererInitializationAttempted = attempted;
         rendererInitializationError = RenderHost?.InitializationError ?? string.Empty;
         lastRenderedFrame = frame;
         UpdateNavigationRails(frame);

@@ -25,14 +25,19 @@ internal static class UpdateCheck
             string latest = manifest.RootElement.TryGetProperty("version", out var version) ? version.GetString() ?? string.Empty : string.Empty;
             if (!Version.TryParse(latest, out var latestVersion))
                 return "The version manifest at " + address + " names no version.";
-            if (latestVersion <= Version.Parse(currentVersion))
+            if (Whole(latestVersion) <= Whole(Version.Parse(currentVersion)))
                 return "BrasaZo " + currentVersion + " is up to date.";
             string notes = manifest.RootElement.TryGetProperty("notes", out var text) ? text.GetString() ?? string.Empty : string.Empty;
             return "BrasaZo " + latest + " is available (this is " + currentVersion + ")." + (notes.Length > 0 ? Environment.NewLine + Environment.NewLine + notes : string.Empty);
         }
-        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException || ex is InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException || ex is InvalidOperationException || ex is UriFormatException || ex is NotSupportedException)
         {
             return "The update check failed: " + ex.Message;
         }
     }
+
+    /// <summary>
+    /// The version with its missing parts as 0, so 1.0.0.0 and 1.0.0 are the same.
+    /// </summary>
+    private static Version Whole(Version version) => new(version.Major, version.Minor, Math.Max(0, version.Build), Math.Max(0, version.Revision));
 }

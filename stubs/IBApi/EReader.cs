@@ -33,9 +33,16 @@ public class EReader
         thread.Start();
     }
 
+    /// <summary>
+    /// After a connectionClosed callback the client is disconnected, as the gateway has gone.
+    /// </summary>
     public void processMsgs()
     {
         while (messages.TryDequeue(out var message))
+        {
             message.Callback.Invoke(client.Wrapper, message.Arguments);
+            if (message.Callback.Name == nameof(EWrapper.connectionClosed))
+                client.eDisconnect();
+        }
     }
 }

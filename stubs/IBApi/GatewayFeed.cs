@@ -9,7 +9,8 @@
 //   reqMarketDepth            sleep               500
 //
 // A request name with :argument answers only a request that has that argument (the tick type, the
-// market rule id). $id stands for the request's first argument, the request id the bridge used.
+// market rule id). $id stands for the request's first argument, the request id the bridge used
+// (eConnect's first argument is the host).
 // Arguments are split at spaces; "double quotes" hold one with spaces, and "" is an empty one.
 // The callback overload is the one with as many arguments as the line gives. sleep pauses the
 // later lines of the same request for that many milliseconds. A request with no lines gets no
@@ -64,7 +65,10 @@ internal sealed class GatewayFeed
             var line = (request[0], request.Length > 1 ? request[1] : null, callback, arguments);
             try
             {
-                ToMessage(line, 0);
+                // $id is checked with a value of the type of the request's first argument, as it is
+                // played: eConnect's is its host, which no number takes.
+                var first = typeof(EClientSocket).GetMethod(request[0])?.GetParameters().FirstOrDefault()?.ParameterType;
+                ToMessage(line, first == null ? 0 : first == typeof(string) ? string.Empty : Activator.CreateInstance(first));
             }
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
             {

@@ -54,7 +54,14 @@ public sealed class LiveBridgeTests
         public void Dispose()
         {
             Cancel.Cancel();
-            run?.Wait(10000);
+            // A run that failed has thrown from Finish already.
+            try
+            {
+                run?.Wait(10000);
+            }
+            catch (AggregateException)
+            {
+            }
             Console.SetError(originalError);
             Publisher.Dispose();
         }
@@ -168,6 +175,24 @@ reqMarketRule:26    marketRule          $id """"
             live.Start();
             Assert.Equal(3, live.Finish());
             Assert.Contains("IBKR connection did not become API-ready.", live.Error.ToString());
+        }
+    }
+
+    [Fact]
+    public void AClosedConnectionEndsTheRunAndAnIdOnConnectIsRefusedWithItsLine()
+    {
+        using (var live = new LiveRun("eConnect nextValidId 1\nreqMarketDepth sleep 300\nreqMarketDepth connectionClosed", "--tick-size", "0.25"))
+        {
+            live.Start();
+            Assert.Equal(0, live.Finish());
+            Assert.Contains("IBKR connection closed.", live.Error.ToString());
+        }
+        // eConnect's first argument is the host, which no request id takes.
+        using (var live = new LiveRun("eConnect nextValidId $id", "--tick-size", "0.25"))
+        {
+            live.Start();
+            var failure = Assert.ThrowsAny<Exception>(() => live.Finish());
+            Assert.Contains("(1): ", failure.ToString());
         }
     }
 

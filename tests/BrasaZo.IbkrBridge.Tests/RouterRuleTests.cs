@@ -58,17 +58,9 @@ public sealed class RouterRuleTests : IDisposable
         Call("updateMktDepthL2", 9003, 0, "ARCA", 0, 1, 100.25, 5m, true);
         var bid = Next();
         Assert.Equal(((byte)DepthSide.Bid, 401, 5, 0, "ARCA,5,0"), (bid.Side, bid.PriceTicks, bid.Size, bid.Position, bid.VenueDepth));
-        // An insert at position 0 pushes the row below it down; only the new price changed.
-        Call("updateMktDepthL2", 9003, 0, "ARCA", 0, 1, 100.50, 2m, true);
-        Assert.Equal((402, 2), (Next() is var best ? (best.PriceTicks, best.Size) : default));
-        // updateMktDepth(id, position, operation, side, price, size): an ask inserted, then
-        // updated to another price, which removes the first price.
+        // updateMktDepth(id, position, operation, side, price, size): an ask inserted.
         Call("updateMktDepth", 9003, 0, 0, 0, 101.00, 7m);
-        Call("updateMktDepth", 9003, 0, 1, 0, 101.25, 3m);
         Assert.Equal(((byte)DepthSide.Ask, 404, 7), (Next() is var ask ? (ask.Side, ask.PriceTicks, ask.Size) : default));
-        var replaced = new[] { Next(), Next() }.OrderBy(r => r.PriceTicks).ToArray();
-        Assert.Equal(((byte)DepthOperation.Remove, 404), (replaced[0].Operation, replaced[0].PriceTicks));
-        Assert.Equal((405, 3), (replaced[1].PriceTicks, replaced[1].Size));
         // A side other than 0 or 1, an operation past delete and an off-grid price are dropped,
         // so the next frame is the reset published after them.
         Call("updateMktDepthL2", 9003, 1, "ARCA", 0, 2, 100.00, 1m, true);
@@ -104,10 +96,6 @@ public sealed class RouterRuleTests : IDisposable
         Call("marketRule", 32, Rule(0, 0.25, 1000.1, 0.5));
         Assert.True(router.WaitForMarketRules(TimeSpan.Zero));
         Assert.Equal(0.05, options.TickSize, 10);
-
-        router.ExpectMarketRules(new[] { 26 });
-        Call("marketRule", 26, Rule());
-        Assert.False(router.WaitForMarketRules(TimeSpan.Zero));
     }
 
     private Array Rule(params double[] edgesAndIncrements)

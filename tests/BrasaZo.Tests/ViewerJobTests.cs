@@ -211,19 +211,32 @@ public sealed class ViewerJobTests : ViewerTestHome
     }
 
     [Fact]
+    public void AStoppedWorkerStaysStoppedWhenItsStatusHandlerResolvesTheStatus()
+    {
+        // As the window joins them: each status change resolves the status under the licence.
+        var worker = new BridgeConnectionWorker();
+        worker.StatusChanged += () => worker.ResolveStatus(new LicenseDecision { Allowed = true });
+        worker.Start();
+        Wait.Until(() => worker.BuildStatus().State == BrasaZoConnectionState.BridgeNotFound);
+
+        worker.Stop();
+        Thread.Sleep(1500);
+
+        Assert.Equal(BrasaZoConnectionState.NotConfigured, worker.BuildStatus().State);
+        worker.Stop();
+    }
+
+    [Fact]
     public async Task RefusedLicenceBlocksTheWorkerBeforeAnyConnection()
     {
-        using var server = LicenceServerStandIn.Start();
-        Environment.SetEnvironmentVariable(LicenseService.ServerSetting, server.Address);
         var licence = new LicenseService(() => true);
-        await licence.ActivateAsync("ANY-KEY");
         using var pipe = new NamedPipeServerStream(BrasaZoBridgeProtocol.PipeName, PipeDirection.Out);
         var worker = new BridgeConnectionWorker();
 
         var status = worker.ResolveStatus(licence.CheckFeature(LicenseFeature.LiveBridge));
 
         Assert.Equal(BrasaZoConnectionState.LicenseBlocked, status.State);
-        Assert.Contains("refuses every request", status.Message);
+        Assert.Contains("not activated", status.Message);
         var connected = pipe.WaitForConnectionAsync();
         Assert.NotSame(connected, await Task.WhenAny(connected, Task.Delay(1500)));
         Assert.Equal(BrasaZoConnectionState.NotConfigured, worker.BuildStatus().State);

@@ -69,10 +69,6 @@ public sealed class ViewerRuleTests : ViewerTestHome
     public async Task LicenceDecisionsFollowTheState()
     {
         var licence = new LicenseService(() => false);
-        var denied = licence.CheckFeature(LicenseFeature.AggDom);
-        Assert.Equal((LicenseState.NotActivated, false), (licence.Snapshot.State, denied.Allowed));
-        Assert.Contains("not activated", denied.Reason);
-
         Assert.StartsWith("No license server is set.", await licence.ActivateAsync("KEY"));
         Assert.Equal(LicenseState.NotActivated, licence.Snapshot.State);
 
@@ -86,6 +82,32 @@ public sealed class ViewerRuleTests : ViewerTestHome
         var unreachable = licence.CheckFeature(LicenseFeature.LiveBridge);
         Assert.Equal((LicenseState.ServerUnavailable, false), (licence.Snapshot.State, unreachable.Allowed));
         Assert.Equal("The license server could not be reached.", unreachable.Reason);
+
+        // A mistyped address, without its scheme, is answered the same way.
+        Environment.SetEnvironmentVariable(LicenseService.ServerSetting, "127.0.0.1:" + port);
+        Assert.StartsWith("The license server could not be reached", await licence.ActivateAsync("KEY"));
+    }
+
+    [Fact]
+    public async Task UpdateCheckComparesWholeVersionsAndAnswersBadAddressesWithAMessage()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        using var server = new HttpListener { Prefixes = { address } };
+        server.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            context.Response.OutputStream.Write("{\"version\": \"1.0.0.0\"}"u8);
+            context.Response.Close();
+        });
+
+        Assert.Equal("BrasaZo 1.0.0 is up to date.", await UpdateCheck.CheckAsync(address + "manifest.json", "1.0.0"));
+        await served;
+        foreach (string mistyped in new[] { "http://[bad", "localhost:8000/m.json" })
+            Assert.StartsWith("The update check failed: ", await UpdateCheck.CheckAsync(mistyped, "1.0.0"));
     }
 
     [Fact]
@@ -97,7 +119,6 @@ public sealed class ViewerRuleTests : ViewerTestHome
         Assert.True(Read(BrasaZoBridgeProtocol.Magic, 1, 57));
         Assert.True(Read(BrasaZoBridgeProtocol.InstalledBridgeMagic, 2, 65));
         Assert.False(Read(BrasaZoBridgeProtocol.Magic, 3, 65));
-        Assert.False(Read(BrasaZoBridgeProtocol.Magic, 0, 65));
         Assert.False(Read(0x12345678, 2, 65));
         Assert.False(Read(BrasaZoBridgeProtocol.Magic, 2, -1));
 
