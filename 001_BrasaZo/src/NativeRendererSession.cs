@@ -1157,8 +1157,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     /// <summary>
     /// A sized marker's instance with its shape's settings: cones with their mesh segments, top
     /// disk and silhouette; cones, robots and rockets with their contour and silhouette strengths;
-    /// rockets with their thrust and sonic rings; number badges with their text, backing, frame
-    /// and, past TradeNumberBadgeCornerThreshold of book imbalance, their corners.
+    /// rockets with their thrust and their sonic rings and how many at most; number badges with
+    /// their text, backing, frame and, past TradeNumberBadgeCornerThreshold of book imbalance,
+    /// their corners.
     /// </summary>
     private static NativeInterop.T3dxProjectedTradeInstance TradeInstance(in TradeMarkerModel model, OverlaySettings settings, int shape)
     {
@@ -1196,6 +1197,8 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
                 break;
             case 3:
                 instance.flags |= (settings.TradeRocketThrustEnabled ? TradeMarkerFlagThrust : 0u) | (settings.TradeRocketSonicRingsEnabled ? TradeMarkerFlagSonicRings : 0u);
+                // The most sonic rings a rocket shows, in bits 8 to 11.
+                instance.flags |= (uint)Math.Clamp(settings.TradeRocketMaxSonicRings, 1, 6) << 8;
                 instance.contourOpacity = settings.TradeRocketContrastOutlineStrength;
                 instance.silhouetteOpacity = settings.TradeRocketSilhouetteOutlineStrength;
                 break;
