@@ -684,9 +684,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     }
 
     /// <summary>
-    /// Draws one frame between BeginFrame and EndFrame: the flat chart, or with
-    /// ProjectedSceneEnabled the projected scene, then the panel labels. Each overlay is drawn only
-    /// while its setting is on. The frame's evaluation and inspection records are what the marker
+    /// Draws one frame between BeginFrame and EndFrame, after applying a changed anti-aliasing
+    /// mode: the flat chart, or with ProjectedSceneEnabled the projected scene, then the axis and
+    /// panel labels. Each overlay is drawn only while its setting is on. The frame's evaluation and inspection records are what the marker
     /// hit targets are recorded against.
     /// </summary>
     public void Draw(NativeChartRenderFrame frame)
@@ -710,6 +710,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         if (projection != null && projection.IsValid)
         {
             AddDockedColumns(frame, settings, projection);
+            FindAxisTicks(projection);
             if (settings.ProjectedSceneEnabled)
             {
                 DrawProjectedScene(frame, settings, projection);
@@ -718,6 +719,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             {
                 DrawFlatChart(frame, settings, projection);
             }
+            DrawAxisLabels(settings, projection);
             DrawPanelLabels(frame, settings, projection);
         }
         Check(NativeInterop.T3dxEndFrame(handle, 1), "end frame");
@@ -799,7 +801,7 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
             }
             Check(NativeInterop.T3dxDrawTradeBubbles(handle, sealedTradeBubbles, markers.Length), "trade bubbles");
         }
-        DrawChartFrameAndLabels(settings, projection);
+        DrawChartFrame(settings, projection);
 
         // One batch of rects a column.
         int start = 0;
@@ -1324,7 +1326,6 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     /// </summary>
     private void DrawChartGrid(OverlaySettings settings, ViewportProjection projection)
     {
-        FindAxisTicks(projection);
         if (!settings.ShowGrid || settings.ChartGridOpacity <= 0f)
         {
             return;
@@ -1361,10 +1362,9 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     }
 
     /// <summary>
-    /// The chart's frame, the marked prices in the price gutter right of the chart and the marked
-    /// times under it.
+    /// The flat chart's frame.
     /// </summary>
-    private void DrawChartFrameAndLabels(OverlaySettings settings, ViewportProjection projection)
+    private void DrawChartFrame(OverlaySettings settings, ViewportProjection projection)
     {
         box[0] = new NativeInterop.T3dxLineVertex { x = 0f, y = 0f };
         box[1] = new NativeInterop.T3dxLineVertex { x = projection.ChartWidth, y = 0f };
@@ -1372,6 +1372,13 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         box[3] = new NativeInterop.T3dxLineVertex { x = 0f, y = projection.ChartHeight };
         box[4] = box[0];
         Check(NativeInterop.T3dxDrawPolyline(handle, box, box.Length, settings.ChartFrameThicknessDip, FrameRgba), "frame");
+    }
+
+    /// <summary>
+    /// The marked prices in the price gutter right of the chart and the marked times under it.
+    /// </summary>
+    private void DrawAxisLabels(OverlaySettings settings, ViewportProjection projection)
+    {
         float size = settings.ChartAxisLabelFontSizeDip;
         if (settings.ShowPriceScale)
         {
