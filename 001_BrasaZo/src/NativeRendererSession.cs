@@ -686,8 +686,8 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
     /// <summary>
     /// Draws one frame between BeginFrame and EndFrame, after applying a changed anti-aliasing
     /// mode: the flat chart, or with ProjectedSceneEnabled the projected scene, then the axis and
-    /// panel labels. Each overlay is drawn only while its setting is on. The frame's evaluation and inspection records are what the marker
-    /// hit targets are recorded against.
+    /// panel labels. Each overlay is drawn only while its setting is on. The frame's evaluation
+    /// and inspection records are what the marker hit targets are recorded against.
     /// </summary>
     public void Draw(NativeChartRenderFrame frame)
     {
