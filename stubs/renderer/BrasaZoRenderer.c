@@ -172,7 +172,14 @@ int T3dxDrawPolyline(intptr_t handle, const void *vertices, int count, float str
     { Renderer *r = (Renderer *)handle; return draw(r, items, count, r ? &r->counts.field : NULL, count); }
 #define SCENE_COUNTED(name, field, type) \
     int name(intptr_t handle, const SceneDesc *scene, const type *items, int count) \
-    { Renderer *r = (Renderer *)handle; if (r && !scene) return fail(r, "no scene"); return draw(r, items, count, r ? &r->counts.field : NULL, count); }
+    { Renderer *r = (Renderer *)handle; return scene_draw(r, scene, items, count, r ? &r->counts.field : NULL); }
+
+/* A projected draw also needs the scene it is seen through. */
+static int scene_draw(Renderer *r, const SceneDesc *scene, const void *items, int count, long *counter)
+{
+    if (r && !scene) return fail(r, "no scene");
+    return draw(r, items, count, counter, count);
+}
 
 /* A batch of rects is logged as the smallest x it reaches and its count. */
 int T3dxDrawRects(intptr_t handle, const Rect *items, int count)
@@ -197,8 +204,7 @@ COUNTED(T3dxDrawBboSeriesBatch, bboSeriesDraws, BboDrawDesc)
 int T3dxDrawProjectedTradeInstances(intptr_t handle, const SceneDesc *scene, const TradeInstance *items, int count)
 {
     Renderer *r = (Renderer *)handle;
-    if (r && !scene) return fail(r, "no scene");
-    int result = draw(r, items, count, r ? &r->counts.projectedTrades : NULL, count);
+    int result = scene_draw(r, scene, items, count, r ? &r->counts.projectedTrades : NULL);
     for (int i = 0; result == 0 && i < count; i++) {
         Counts *c = &r->counts;
         if (i == 0) c->tradeShape = items[i].shape;
@@ -215,8 +221,7 @@ SCENE_COUNTED(T3dxDrawHeatmapDeltaArrowInstances, deltaArrows, BboInstance)
 int T3dxDrawPanelBarInstances(intptr_t handle, const SceneDesc *scene, const PanelBar *items, int count)
 {
     Renderer *r = (Renderer *)handle;
-    if (r && !scene) return fail(r, "no scene");
-    int result = draw(r, items, count, r ? &r->counts.panelBars : NULL, count);
+    int result = scene_draw(r, scene, items, count, r ? &r->counts.panelBars : NULL);
     for (int i = 0; result == 0 && i < count; i++)
         if (items[i].panelId >= 1 && items[i].panelId <= 4) r->counts.panelBarsById[items[i].panelId]++;
     return result;
