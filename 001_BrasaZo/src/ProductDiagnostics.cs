@@ -88,6 +88,11 @@ namespace BrasaZo
 
         internal static void SetCurrentInstrument(string instrument)
         {
+            if (string.IsNullOrWhiteSpace(instrument))
+            {
+                return;
+            }
+
             lock (Sync)
             {
                 currentInstrument = Clean(instrument);
