@@ -165,13 +165,18 @@ internal sealed class BrasaZoPipePublisher : IDisposable
                 pipe.WaitForConnection();
                 writer = new BinaryWriter(new BufferedStream(pipe, PipeBufferBytes), Encoding.UTF8, leaveOpen: true);
                 bool ready;
+                string readyInstrument;
+                double readyTickSize;
                 lock (sync)
                 {
                     connected = true;
                     // Anything queued for an earlier client is discarded, and the new one starts
-                    // from the instrument message plus fresh events.
+                    // from the instrument message plus fresh events. The instrument and its tick
+                    // size are read together, so the first message never mixes two instruments.
                     messages.Clear();
                     ready = instrumentReady;
+                    readyInstrument = instrument;
+                    readyTickSize = tickSize;
                     resyncRequired = false;
                 }
                 lastError = null;
@@ -179,7 +184,7 @@ internal sealed class BrasaZoPipePublisher : IDisposable
 
                 if (ready)
                 {
-                    BrasaZoBridgeProtocol.WriteInstrument(writer, instrument, tickSize);
+                    BrasaZoBridgeProtocol.WriteInstrument(writer, readyInstrument, readyTickSize);
                     writer.Flush();
                     // Subscribers can use this to republish a full snapshot, since the queue was
                     // just emptied.

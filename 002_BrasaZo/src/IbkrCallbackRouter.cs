@@ -136,8 +136,10 @@ namespace BrasaZo
 
         /// <summary>
         /// Returns true only when every expected rule arrived, each had an increment, and a common
-        /// tick could be derived; a timeout or cancellation returns false. With no expected ids the
-        /// event is already set but the increment list is empty, so this returns false.
+        /// tick could be derived; a timeout returns false. Cancellation throws
+        /// OperationCanceledException, which the gateway's Run takes as a clean stop. With no
+        /// expected ids the event is already set but the increment list is empty, so this returns
+        /// false.
         /// </summary>
         internal bool WaitForMarketRules(TimeSpan timeout, CancellationToken token = default(CancellationToken))
         {
