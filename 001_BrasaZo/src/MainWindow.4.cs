@@ -87,8 +87,7 @@ public partial class MainWindow
     {
         var status = liveBridge.ResolveStatus(licenseService.CheckFeature(LicenseFeature.LiveBridge));
         ProductDiagnostics.RecordConnectionStatus(settings.DiagnosticsLoggingEnabled, status);
-        if (!string.IsNullOrWhiteSpace(status.Instrument))
-            ProductDiagnostics.SetCurrentInstrument(status.Instrument);
+        ProductDiagnostics.SetCurrentInstrument(status.Instrument);
         return status;
     }
 
