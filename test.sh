@@ -20,7 +20,7 @@ xvfb-run -a mono "$runner" tests/BrasaZo.IbkrBridge.Tests/bin/Release/net48/Bras
 
 # The viewer, built as a WPF app, then its tests, which run on the .NET runtime alone; they draw
 # through the renderer stand-in, built here with gcc.
-dotnet build 001_BrasaZo/BrasaZo.csproj -c Release --nologo -v quiet
+dotnet build BrasaZo/BrasaZo.csproj -c Release --nologo -v quiet
 gcc -shared -fPIC -O2 -o stubs/renderer/BrasaZoRenderer.dll stubs/renderer/BrasaZoRenderer.c
 dotnet test tests/BrasaZo.Tests/BrasaZo.Tests.csproj -c Release --nologo -v quiet \
   | awk '{ print }

@@ -496,7 +496,7 @@ internal sealed class SimulatedBridge : IDisposable
 
     internal static SimulatedBridge Start()
     {
-        string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../002_BrasaZo/bin/Release/net48/BrasaZo.IbkrBridge.exe"));
+        string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../BrasaZo.IbkrBridge/bin/Release/net48/BrasaZo.IbkrBridge.exe"));
         var start = new ProcessStartInfo("mono") { ArgumentList = { exe, "--simulate", "--tick-size", "0.25", "--symbol", "SIM" }, RedirectStandardOutput = true, UseShellExecute = false };
         start.Environment["BRASAZO_HEADLESS"] = "1";
         var process = Process.Start(start)!;
