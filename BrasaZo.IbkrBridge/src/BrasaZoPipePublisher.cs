@@ -36,7 +36,7 @@ internal sealed class BrasaZoPipePublisher : IDisposable
     private double tickSize;
     private bool instrumentReady;
 
-    internal BrasaZoPipePublisher(string pipeName = "BrasaZo.RawEventBridge.v1")
+    internal BrasaZoPipePublisher(string pipeName = BrasaZoBridgeProtocol.PipeName)
     {
         this.pipeName = pipeName;
     }

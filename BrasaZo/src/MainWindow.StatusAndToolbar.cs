@@ -177,7 +177,7 @@ namespace BrasaZo
         private void UpdateNavigationRails(NativeChartRenderFrame frame)
         {
             var timeSpan = 0L;
-            var followTime = follow;
+            bool followTime;
             var projection = frame == null ? null : frame.Projection;
             if (projection != null && projection.IsValid)
                 timeSpan = projection.SpanMs;

@@ -417,7 +417,7 @@ public partial class MainWindow
         slider.ValueChanged += (_, e) =>
         {
             text.Text = e.NewValue.ToString(format, CultureInfo.CurrentCulture);
-            object typed = field.FieldType == typeof(int) ? (object)(int)Math.Round(e.NewValue) : Convert.ChangeType(e.NewValue, field.FieldType, CultureInfo.InvariantCulture);
+            object typed = field.FieldType == typeof(int) ? (int)Math.Round(e.NewValue) : Convert.ChangeType(e.NewValue, field.FieldType, CultureInfo.InvariantCulture);
             ApplySetting(() => field.SetValue(settings, typed));
         };
         row.Children.Add(text);

@@ -213,10 +213,10 @@ namespace BrasaZo
         private static void MixSelection(ref ulong h, HeatmapBlockSelection s)
         {
             Mix(ref h, s.IsSelected ? 1U : 0U);
-            Mix(ref h, (uint)s.TileKey);
-            Mix(ref h, (uint)s.RowIndex);
-            Mix(ref h, (uint)s.SourceColumn0);
-            Mix(ref h, (uint)s.SourceColumn1Exclusive);
+            Mix(ref h, s.TileKey);
+            Mix(ref h, s.RowIndex);
+            Mix(ref h, s.SourceColumn0);
+            Mix(ref h, s.SourceColumn1Exclusive);
         }
 
         /// <summary>

@@ -454,8 +454,8 @@ internal sealed partial class NativeRendererSession : IDisposable, INativeChartR
         {
             // Unsigned ids above int.MaxValue are clamped rather than wrapped, so they can never
             // turn negative. Two such large ids then give the same key value.
-            TileKey = (int)Math.Min((uint)int.MaxValue, tileKey);
-            RowIndex = (int)Math.Min((uint)int.MaxValue, rowIndex);
+            TileKey = (int)Math.Min(int.MaxValue, tileKey);
+            RowIndex = (int)Math.Min(int.MaxValue, rowIndex);
             PriceBucketStartTicks = priceBucketStartTicks;
             PriceBucketTicks = priceBucketTicks;
             SourceColumn0 = sourceColumn0;
