@@ -200,7 +200,7 @@ reqMarketRule:26    marketRule          $id """"
     public void NoApiDllNamesTheIbapiOptionAndFails()
     {
         // The test folder holds no CSharpAPI.dll; the stand-in stays in its own folder.
-        var run = BridgeJobTests.RunBridge("--symbol ES --tick-size 0.25");
+        var run = BridgeProgramTests.RunBridge("--symbol ES --tick-size 0.25");
 
         Assert.NotEqual(0, run.ExitCode);
         Assert.Contains("IBKR C# API DLL was not found. Pass --ibapi", run.Error);

@@ -150,14 +150,14 @@ public sealed class ViewerRuleTests : ViewerTestHome
             pipe.Write(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 1, payload.Length).Concat(payload).ToArray());
             pipe.Write(Frames.Header(BrasaZoBridgeProtocol.Magic, 2, 7, 5).Concat(new byte[5]).ToArray());
             pipe.Write(Frames.BridgeDepth(401, 8, "ARCA,5,0"));
-            Wait.Until(() => ViewerJobTests.Book(worker).Length == 1);
+            Wait.Until(() => ViewerFeatureTests.Book(worker).Length == 1);
             Assert.Equal(("TEST", 0.25), (worker.Snapshot().Instrument, worker.Snapshot().TickSize));
 
             pipe.Write(Frames.Header(0x12345678, 2, 2, 65));
             var dropped = worker.BuildStatus();
             Wait.Until(() => (dropped = worker.BuildStatus()).State == BrasaZoConnectionState.Error);
             Assert.Contains("header", dropped.Error);
-            Assert.Empty(ViewerJobTests.Book(worker));
+            Assert.Empty(ViewerFeatureTests.Book(worker));
         }
         finally
         {

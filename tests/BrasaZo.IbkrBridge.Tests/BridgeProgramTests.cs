@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BrasaZo.IbkrBridge.Tests;
 
-public sealed class BridgeJobTests
+public sealed class BridgeProgramTests
 {
     private static readonly string BridgeExe = typeof(BridgeMainForm).Assembly.Location;
 

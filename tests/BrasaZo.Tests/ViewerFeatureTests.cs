@@ -13,10 +13,10 @@ using Xunit;
 namespace BrasaZo.Tests;
 
 /// <summary>
-/// The viewer's jobs that run without WPF: settings, diagnostics, licence, archive tiles and the
+/// What the viewer does without WPF: settings, diagnostics, licence, archive tiles and the
 /// depth book.
 /// </summary>
-public sealed class ViewerJobTests : ViewerTestHome
+public sealed class ViewerFeatureTests : ViewerTestHome
 {
     [Fact]
     public void SettingsAreSavedAndLoadedWithSurfaceProfilesAndLayoutApart()
