@@ -1,12 +1,5 @@
 namespace BrasaZo
 {
-    internal enum AggressorSide
-    {
-        Unknown = 0,
-        Buy = 1,
-        Sell = 2,
-    }
-
     /// <summary>
     /// Terminal order-book state for an archive segment; HasData false means the other fields carry
     /// nothing.
@@ -23,26 +16,5 @@ namespace BrasaZo
         internal long SegmentStartMs;
         internal long SegmentEndMs;
         internal int Revision;
-    }
-
-    /// <summary>
-    /// Lifecycle states of the bridge adapter connection.
-    /// </summary>
-    internal enum BridgeAdapterState
-    {
-        Stopped = 0,
-        Connecting = 1,
-        BridgeNotFound = 2,
-        Connected = 3,
-        Disconnected = 4,
-        Error = 5
-    }
-
-    internal struct BottomPriceScaleProjection
-    {
-        internal ProjectedPoint AxisTop;
-        internal ProjectedPoint AxisBottom;
-        internal float OutwardX;
-        internal float OutwardY;
     }
 }
