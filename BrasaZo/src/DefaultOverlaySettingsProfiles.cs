@@ -10,8 +10,7 @@ internal static class DefaultOverlaySettingsProfiles
     {
         // Only the projected-scene switch is set; every other value stays at the OverlaySettings
         // initialisers.
-        var s = new OverlaySettings { ProjectedSceneEnabled = true };
-        return s;
+        return new OverlaySettings { ProjectedSceneEnabled = true };
     }
 
     internal static OverlaySettings CreateFlatProfile()
